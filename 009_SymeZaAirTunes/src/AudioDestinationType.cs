@@ -1,0 +1,14 @@
+namespace SymeZa.AirTunes
+{
+    /// <summary>
+    /// Kind of output an audio destination uses.
+    /// </summary>
+    public enum AudioDestinationType
+    {
+        Local,
+        Remote,
+        Group,
+        Bluetooth,
+        Chromecast
+    }
+}
