@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using NLog;
 using NLog.Config;
@@ -200,7 +201,12 @@ namespace SymeZa {
             return filePath;
         }
     
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Write(string format, params object[] args) {
+            WriteFrom(Assembly.GetCallingAssembly(), format, args);
+        }
+        
+        static void WriteFrom(Assembly caller, string format, object[] args) {
         
             // The time is taken at the call, not when the background thread writes, so entries
             // keep their order in time.
@@ -220,8 +226,34 @@ namespace SymeZa {
             }
             
             // Queue any logs if Debug Logging is on to be executed on a background thread
-            string assemblyName = Assembly.GetCallingAssembly().GetName().Name;
+            string assemblyName = caller.GetName().Name;
             _logEntries.Enqueue(new LogEntry(format, args, assemblyName, now));
+        }
+        
+        // Log levels of the SharedLogger call form; every line is written at NLog's Debug level.
+        public enum Level { DEBUG, INFO, WARNING, ERROR }
+        
+        // The instance form `Logger.SharedLogger.Write(...)`, logging under its caller's assembly as Write does.
+        public static readonly LoggerInstance SharedLogger = new LoggerInstance();
+        
+        public sealed class LoggerInstance {
+        
+            internal LoggerInstance() { }
+            
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void Write(string format, params object[] args) {
+                WriteFrom(Assembly.GetCallingAssembly(), format, args);
+            }
+            
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void Write(Level level, string format, params object[] args) {
+                WriteFrom(Assembly.GetCallingAssembly(), format, args);
+            }
+            
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void Write(int level, string format, params object[] args) {
+                WriteFrom(Assembly.GetCallingAssembly(), format, args);
+            }
         }
         
         #region Utility Functions
