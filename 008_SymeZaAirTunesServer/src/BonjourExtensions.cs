@@ -50,7 +50,7 @@ namespace SymeZa.AirTunes.Server
 					ServiceFlags.ForceMulticast, 
 					0, 
 					ipAddress, 
-					ServiceType.Ptr, 
+					ServiceType.PTR, 
 					ServiceClass.IN, 
 					query_record_reply_handler, 
 					IntPtr.Zero);
