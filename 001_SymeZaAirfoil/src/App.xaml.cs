@@ -406,7 +406,7 @@ namespace SymeZa.Airfoil
             _eventAggregator.GetEvent<PurchaseAirfoilEvent>()
                             .Subscribe(x =>
                                 {
-                                	SupportSystem.OpenStorePage( Product.AIRFOIL );
+                                	SupportSystem.OpenStorePage( Product.Airfoil_Windows );
                                 });
 
             // And from the Notification Icon, we want to quit upon request

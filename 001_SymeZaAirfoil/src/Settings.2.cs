@@ -74,18 +74,6 @@ namespace SymeZa.Airfoil {
     }
     bool _Audio_LinkVolume = false;
 
-    public string Registration_Name {
-      get { return _Registration_Name; }
-      set { SetProperty<string>(ref _Registration_Name, value, "Registration_Name"); }
-    }
-    string _Registration_Name = "";
-
-    public string Registration_Key {
-      get { return _Registration_Key; }
-      set { SetProperty<string>(ref _Registration_Key, value, "Registration_Key"); }
-    }
-    string _Registration_Key = "";
-
     public DateTime Registration_DateModified {
       get { return _Registration_DateModified; }
       set { SetProperty<DateTime>(ref _Registration_DateModified, value, "Registration_DateModified"); }

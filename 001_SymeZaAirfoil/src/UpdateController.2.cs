@@ -39,7 +39,7 @@ namespace SymeZa.Airfoil
             DateTime lastCheckTime = _appSettings.Startup_SoftwareUpdate_LastCheck;
 
             int daysBeforePrompt = 14;
-            if (RAVersion.MainAssemblyVersion.CurrentStage != RAVersion.Stage.FINAL) {
+            if (RAVersion.MainAssemblyVersion.CurrentStage != RAVersion.VersionStage.Final) {
                 daysBeforePrompt = 1;
             }
 

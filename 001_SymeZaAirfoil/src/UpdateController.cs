@@ -39,7 +39,7 @@ namespace SymeZa.Airfoil
             int increment = 14;
 
             //whether it is an available full version or not, updates can be checked on interval
-            if (Neurotransmitter.RAVersion.MainAssemblyVersion.CurrentStage != SymeZa.Neurotransmitter.RAVersion.BuildStage.Full)
+            if (Neurotransmitter.RAVersion.MainAssemblyVersion.CurrentStage != SymeZa.Neurotransmitter.RAVersion.VersionStage.Final)
             {
                 //Setting the default increment to every day.
                 increment = 1;

@@ -68,9 +68,9 @@ namespace SymeZa.Airfoil
 				AlertBox.ShowAlert("Unable to Capture System Audio", msgContent, AlertBoxType.Error, false, (r) => {
 					LocalSystem.OSVersion ver = LocalSystem.LocalOSVersion();
 
-					if (ver == LocalSystem.OSVersion.Windows_7)
+					if (ver == LocalSystem.OSVersion.OSVersionWin7)
 						LocalSystem.OpenURL("https://support.microsoft.com/en-us/kb/968211");
-					else if (ver == LocalSystem.OSVersion.Windows_Vista)
+					else if (ver == LocalSystem.OSVersion.OSVersionWinVista)
 						LocalSystem.OpenURL("https://support.microsoft.com/en-us/kb/2929699");
 					else
 						LocalSystem.OpenURL("https://support.microsoft.com/en-us/kb/3099229"); // 8/8.1/10
@@ -142,7 +142,7 @@ namespace SymeZa.Airfoil
 		{
 			// Publishes true here, while the menu's update command publishes false.
 			_eventAggregator.GetEvent<CheckForUpdatesEvent>().Publish(true);
-			SupportSystem.ContactSupport(Product.Airfoil);
+			SupportSystem.ContactSupport(Product.Airfoil_Windows);
 		}
 
 		void ShowAboutWindow(object context)

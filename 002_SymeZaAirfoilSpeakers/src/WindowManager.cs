@@ -75,7 +75,7 @@ namespace SymeZa.AirfoilSpeakers
 
 		void ShowSupportForm(object context)
 		{
-			SupportSystem.ContactSupport(Product.Airfoil);
+			SupportSystem.ContactSupport(Product.Airfoil_Windows);
 		}
 
 		void ShowAboutWindow(object context)

@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Cache;
 using System.Globalization;
 
-namespace SymeZa.AirTunes.Server.PList
+namespace SymeZa.Neurotransmitter.PList
 {
 	/// <summary>
 	/// This is the interface that all of the plist element classes

@@ -1,6 +1,6 @@
 using System;
 
-namespace SymeZa.AirTunes.Server.PList
+namespace SymeZa.Neurotransmitter.PList
 {
     /// <summary>
     /// Some utilities that are just handy when working with plists.

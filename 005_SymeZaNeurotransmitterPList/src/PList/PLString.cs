@@ -1,7 +1,7 @@
 using System;
 
 
-namespace SymeZa.AirTunes.Server.PList
+namespace SymeZa.Neurotransmitter.PList
 {
     /// <summary>
     /// Plist representation for a string

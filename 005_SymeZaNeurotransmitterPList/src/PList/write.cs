@@ -6,7 +6,7 @@ using System.Text;
 
 using System.Xml;
 
-namespace SymeZa.AirTunes.Server.PList
+namespace SymeZa.Neurotransmitter.PList
 {
 	/// <summary>
 	/// This is a class to help write out XML files from a tree
