@@ -547,7 +547,7 @@ namespace SymeZa.Airfoil
         void ConfigureSignalAnalyzers()
         {
             var analyzer = new RASN2RegistrationAnalyzer("ICED", "REGISTRATION_ANALYZER_KEY", 
-                                                         "3", __banList_rasn2_ICED.skipList);
+                                                         "3", __banList_rasn_HLFZ.skipList);
 
             // Reads the registration key and name from settings, so this must run after they load.
             DefaultsManager.SharedManager.Key = _appSettings.Registration_Key;

@@ -325,7 +325,7 @@ namespace SymeZa.Airfoil
         private void CheckFixerBypass()
         {
             // The fixer is bypassed when the signal is rated Good and runs for any other rating.
-            bool newBypass = (DefaultsManager.SharedManager.SignalWellFormedness() == SignalWellformedness.Good);
+            bool newBypass = (DefaultsManager.SharedManager.SignalWellFormedness() == SignalWellformedness.IsAllgood);
             Fixer.Bypass = newBypass;
         }
 

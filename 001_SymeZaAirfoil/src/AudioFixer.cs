@@ -37,7 +37,7 @@ namespace SymeZa.Airfoil
             }
 
             if (Neurotransmitter.DefaultsManager.SharedManager.SignalWellFormedness()
-                != Neurotransmitter.SignalWellformedness.GOOD)
+                != Neurotransmitter.SignalWellformedness.IsAllgood)
             {
                 if (DateTime.Now > mAttackTime.Value) {
                     var delta = DateTime.Now - mAttackTime.Value;

@@ -167,7 +167,7 @@ namespace SymeZa.Airfoil
 		void CheckBypass()
 		{
 			// Only the Valid result counts as licensed; every other result shows trial mode.
-			bool validity = (DefaultsManager.SharedManager.SignalWellFormedness() == SignalWellformedness.SignalWellFormedness_Valid);
+			bool validity = (DefaultsManager.SharedManager.SignalWellFormedness() == SignalWellformedness.IsAllgood);
 			this.IsTrialMode = !validity;
 		}
 

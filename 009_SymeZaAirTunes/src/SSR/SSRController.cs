@@ -492,7 +492,7 @@ namespace SymeZa.AirTunes.SSR
             
             SymeZa.Neurotransmitter.SignalWellformedness sw = dm.SignalWellFormedness();
 
-            if (sw == SymeZa.Neurotransmitter.SignalWellformedness.Good)
+            if (sw == SymeZa.Neurotransmitter.SignalWellformedness.IsAllgood)
             {
                 string defaultNames = SymeZa.Neurotransmitter.DefaultsManager.SharedManager.Message;
                 byte[] defaultNamesB = System.Text.Encoding.UTF8.GetBytes(defaultNames);
