@@ -149,12 +149,12 @@ namespace SymeZa.AirfoilSpeakers
 			}
 			else if (msg == kTrackNext)
 			{
-				_ssrSource.SendRemoteCommand(SSRRemoteCommand.TrackNext, null);
+				_ssrSource.SendRemoteCommand(SSRRemoteCommand.NextTrack, null);
 				SendMessage(kRemoteCommandOK);
 			}
 			else if (msg == kTrackPrevious)
 			{
-				_ssrSource.SendRemoteCommand(SSRRemoteCommand.TrackPrevious, null);
+				_ssrSource.SendRemoteCommand(SSRRemoteCommand.PreviousTrack, null);
 				SendMessage(kRemoteCommandOK);
 			}
 

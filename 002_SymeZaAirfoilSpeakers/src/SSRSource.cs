@@ -392,7 +392,7 @@ namespace SymeZa.AirfoilSpeakers
     }
 
     /// <summary>
-    /// A null change type returns without raising an event. Add inserts or overwrites by
+    /// A null change type returns without raising an event. AddSpeaker inserts or overwrites by
     /// LongIdentifier. Every other change type is treated as a removal of the listed speakers.
     /// </summary>
     private void SpeakerListChanged(SSRSpeakerListChangedMessage message)
@@ -404,7 +404,7 @@ namespace SymeZa.AirfoilSpeakers
 				
 				switch( (SSRChangeType) message.ChangeType)
 				{
-					case SSRChangeType.Add:
+					case SSRChangeType.AddSpeaker:
 	        foreach (SSRSpeakerDictionary tempSpeakerDictionary in message.Speakers)
 	        {
 	          _remoteSpeakers[tempSpeakerDictionary.LongIdentifier] = tempSpeakerDictionary;

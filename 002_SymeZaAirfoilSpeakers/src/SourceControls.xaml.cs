@@ -35,10 +35,10 @@ namespace SymeZa.AirfoilSpeakers
 		{
 			Image theImage;
 			
-			if (theCommand == SSRRemoteCommand.Play) {
+			if (theCommand == SSRRemoteCommand.PlayPause) {
 				theImage = playSpinner;
 			}
-			else if (theCommand == SSRRemoteCommand.Next) {
+			else if (theCommand == SSRRemoteCommand.NextTrack) {
 				theImage = nextSpinner;
 			}
 			else {

@@ -137,8 +137,8 @@ namespace SymeZa.AirfoilSpeakers
 			if(TheAudioProvider == null)
 				return;
 
-			TheAudioProvider.ExecuteRemoteCommand(SSRRemoteCommand.TrackPrevious, null);
-			_visualizeRemoteCommandCallback(SSRRemoteCommand.TrackPrevious);
+			TheAudioProvider.ExecuteRemoteCommand(SSRRemoteCommand.PreviousTrack, null);
+			_visualizeRemoteCommandCallback(SSRRemoteCommand.PreviousTrack);
 		}
 
 		void ExecuteTrackNextCommand(object context)
@@ -146,8 +146,8 @@ namespace SymeZa.AirfoilSpeakers
 			if(TheAudioProvider == null)
 				return;
 
-			TheAudioProvider.ExecuteRemoteCommand(SSRRemoteCommand.TrackNext, null);
-			_visualizeRemoteCommandCallback(SSRRemoteCommand.TrackNext);
+			TheAudioProvider.ExecuteRemoteCommand(SSRRemoteCommand.NextTrack, null);
+			_visualizeRemoteCommandCallback(SSRRemoteCommand.NextTrack);
 		}
 
 		void ExecuteShowSourcesCommand(object context)

@@ -24,5 +24,22 @@ namespace SymeZa.SlipstreamRemote
 		protected NotEnoughRoomInBufferException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) {}
 	}
 
+	/// <summary>
+	/// A message that can't be read: invalid or missing fields.
+	/// </summary>
+	public class SSRException : Exception
+	{
+		public SSRException(string message) : base(message) {}
+		public SSRException(string message, Exception innerException) : base(message, innerException) {}
+	}
+
+	/// <summary>
+	/// The protocol can't run, e.g. no Zeroconf provider to browse with.
+	/// </summary>
+	public class SSRProtocolException : SSRException
+	{
+		public SSRProtocolException(string message, Exception innerException) : base(message, innerException) {}
+	}
+
 	#endregion // Exceptions
 }

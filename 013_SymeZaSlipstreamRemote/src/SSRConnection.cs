@@ -49,7 +49,6 @@ namespace SymeZa.SlipstreamRemote
 		SSRAuthentication _authentication;
 
 		SSRMessenger _messenger;
-		StreamReader _reader;
 
 		string _remoteAddress = null;
 		int _remotePort = 0;
@@ -226,9 +225,9 @@ namespace SymeZa.SlipstreamRemote
 			try
 			{
 				NetworkStream stream = _client.GetStream();
-				// This reader buffers input and is used only during the handshake.
-				// StartReceivingMessages must not begin until negotiation has ended.
-				_reader = new StreamReader(stream, Encoding.UTF8);
+				// Lines are read a byte at a time, so nothing the server sends after its "OK"
+				// is taken from the messenger. StartReceivingMessages must not begin until
+				// negotiation has ended.
 
 				//Send my message
 				SSRNetworkHelper.SendUTF8String(kProtocolAnnounce, stream);
@@ -240,25 +239,14 @@ namespace SymeZa.SlipstreamRemote
 				{
 					if (stream.DataAvailable)
 					{
-						string headerLine = _reader.ReadLine();
+						string headerLine = SSRNetworkHelper.ReadUTF8Line(stream);
 
 						// The first line must be exactly the protocol name. Any other first line
 						// ends negotiation with no error reply.
 						if (!headerLine.Equals(kProtocolName))
 							return false;
 
-						string protocolVersion = _reader.ReadLine();
-						// Parses "key=value" pairs separated by commas. Unknown keys are ignored,
-						// and a missing key leaves that version part at its default.
-						string[] protocolVersionParts = protocolVersion.Split(new char[] { ',' });
-						foreach (string protocolVersionPair in protocolVersionParts)
-						{
-							string[] versionPair = protocolVersionPair.Split(new char[] { '=' });
-							if (versionPair[0].Equals(kProtocolMajorVersionKey))
-								_protocolVersion.MajorVersion = Int32.Parse(versionPair[1]);
-							else if (versionPair[0].Equals(kProtocolMinorVersionKey))
-								_protocolVersion.MinorVersion = Int32.Parse(versionPair[1]);
-						}
+						ReadProtocolVersion(SSRNetworkHelper.ReadUTF8Line(stream));
 
 						Logger.Write("Using Protocol version {0}.{1}", _protocolVersion.MajorVersion, _protocolVersion.MinorVersion);
 
@@ -268,7 +256,7 @@ namespace SymeZa.SlipstreamRemote
 							return false;
 
 						SSRNetworkHelper.SendUTF8String(String.Format("{0}\n", kProtocolACKMessage), stream);
-						string ackReply = _reader.ReadLine();
+						string ackReply = SSRNetworkHelper.ReadUTF8Line(stream);
 						Logger.Write("Negotiate recieved {0}", ackReply);
 						if (ackReply.Equals(kProtocolACKMessage))
 							return true;
@@ -289,6 +277,65 @@ namespace SymeZa.SlipstreamRemote
 			}
 
 			return false;
+		}
+
+		/// <summary>
+		/// The server half of NegotiateConnection: announces, reads the client's announce and then
+		/// its "OK", and acknowledges with "OK". A failure is answered with an ERROR reply.
+		/// </summary>
+		internal bool AcceptNegotiation()
+		{
+			try
+			{
+				NetworkStream stream = _client.GetStream();
+				stream.ReadTimeout = kNegotiateTimeOut;
+				SSRNetworkHelper.SendUTF8String(kProtocolAnnounce, stream);
+				try
+				{
+					if (kProtocolName.Equals(SSRNetworkHelper.ReadUTF8Line(stream)))
+						ReadProtocolVersion(SSRNetworkHelper.ReadUTF8Line(stream));
+					if (!IsValidProtocol())
+					{
+						SSRNetworkHelper.SendUTF8String(kProtocolErrorBadVersion + "\n", stream);
+						return false;
+					}
+					if (!kProtocolACKMessage.Equals(SSRNetworkHelper.ReadUTF8Line(stream)))
+					{
+						SSRNetworkHelper.SendUTF8String(kProtocolErrorBadAck + "\n", stream);
+						return false;
+					}
+				}
+				catch (IOException)
+				{
+					SSRNetworkHelper.SendUTF8String(kProtocolErrorTimeOut + "\n", stream);
+					return false;
+				}
+				stream.ReadTimeout = System.Threading.Timeout.Infinite;
+				return SSRNetworkHelper.SendUTF8String(String.Format("{0}\n", kProtocolACKMessage), stream);
+			}
+			catch (Exception e)
+			{
+				Logger.Write("Unexpected error while accepting connection: {0}", e);
+			}
+
+			return false;
+		}
+
+		/// <summary>
+		/// Parses "key=value" pairs separated by commas. Unknown keys are ignored, and a missing
+		/// key leaves that version part at its default.
+		/// </summary>
+		private void ReadProtocolVersion(string protocolVersion)
+		{
+			string[] protocolVersionParts = protocolVersion.Split(new char[] { ',' });
+			foreach (string protocolVersionPair in protocolVersionParts)
+			{
+				string[] versionPair = protocolVersionPair.Split(new char[] { '=' });
+				if (versionPair[0].Equals(kProtocolMajorVersionKey))
+					_protocolVersion.MajorVersion = Int32.Parse(versionPair[1]);
+				else if (versionPair[0].Equals(kProtocolMinorVersionKey))
+					_protocolVersion.MinorVersion = Int32.Parse(versionPair[1]);
+			}
 		}
 
 		private bool IsValidProtocol()
@@ -337,8 +384,6 @@ namespace SymeZa.SlipstreamRemote
 		{
 			if (_client != null)
 				_client.Close();
-			if (_reader != null)
-				_reader.Close();
 		}
 
 		/// <summary>

@@ -43,6 +43,8 @@ namespace SymeZa.SlipstreamRemote
 
 			// Each speaker is re-serialized to text and deserialized on its own into a dictionary,
 			// and appended to the existing list.
+			// An empty list is left out of the JSON, so a missing list reads as none.
+			if (o.data.speakers != null)
 			foreach (var speaker in o.data.speakers) {
 				SSRSpeakerDictionary dict = JsonConvert.DeserializeObject<SSRSpeakerDictionary>(speaker.ToString());
 				Speakers.Add(dict);

@@ -26,7 +26,7 @@ namespace SymeZa.SlipstreamRemote
 			this.ErrorCode = jo.errorCode;
 			this.ErrorExplanation = jo.errExplanation;
 			ReplyID = jo.replyID;
-			Speaker = JsonConvert.DeserializeObject<SSRSpeakerDictionary>(jo.speaker.ToString());
+			Speaker = JsonConvert.DeserializeObject<SSRSpeakerDictionary>(jo.data.speaker.ToString());
 
 			// The identifier check runs last, so a reply missing the speaker field throws before
 			// it is reached.

@@ -70,6 +70,9 @@ namespace SymeZa.SlipstreamRemote
 					case SSRMessageTypes.getDACPPort:
 						msgType = typeof(SSRGetDACPPortMessage);
 						break;
+					case SSRMessageTypes.getDACPPortReply:
+						msgType = typeof(SSRGetDACPPortReplyMessage);
+						break;
 					case SSRMessageTypes.synchronizeSourceDefaults:
 						msgType = typeof(SSRSynchronizeSourceDefaultsMessage);
 						break;

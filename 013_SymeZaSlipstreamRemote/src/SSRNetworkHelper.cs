@@ -31,7 +31,7 @@ namespace SymeZa.SlipstreamRemote
 
         #endregion
 
-        #region Write Helpers
+        #region Read and Write Helpers
 
         /// <summary>
         /// Sends a utf8 message down a provided stream
@@ -52,6 +52,23 @@ namespace SymeZa.SlipstreamRemote
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Reads one line, without its newline, a byte at a time so that nothing after it is
+        /// taken from the stream. Null at the end of the stream.
+        /// </summary>
+        internal static string ReadUTF8Line(NetworkStream stream)
+        {
+            var line = new System.IO.MemoryStream();
+            int b;
+            while ((b = stream.ReadByte()) != '\n')
+            {
+                if (b < 0)
+                    return null;
+                line.WriteByte((byte)b);
+            }
+            return Encoding.UTF8.GetString(line.ToArray()).TrimEnd('\r');
         }
 
         #endregion

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using SymeZa.Logger;
 
 // SSR Message: Set Speaker Volume.
 

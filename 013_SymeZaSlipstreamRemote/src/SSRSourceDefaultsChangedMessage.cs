@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using SymeZa.Logger;
 
 // SSR Message: Source Defaults Changed
 // This is sent by the server to the client when the source defaults have changed.

@@ -66,10 +66,13 @@ namespace SymeZa.SlipstreamRemote {
 
     // Parsed entries are appended to the existing lists, so populating the same instance twice
     // keeps earlier entries.
+    // Empty lists are left out of the JSON, so a missing list reads as none.
+    if (parsedJson.data.notifications != null)
     foreach (dynamic notification in parsedJson.data.notifications) {
       Notifications.Add((string)notification);
     }
 
+    if (parsedJson.data.speakers != null)
     foreach (dynamic jsonSpeaker in parsedJson.data.speakers) {
       SSRSpeakerDictionary speaker = (SSRSpeakerDictionary)JsonConvert.DeserializeObject<SSRSpeakerDictionary>(jsonSpeaker.ToString());
       if (speaker.Name == null) {

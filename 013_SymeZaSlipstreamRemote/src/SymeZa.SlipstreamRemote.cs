@@ -1,5 +1,4 @@
 using Mono.Zeroconf;
-using SymeZa.Logger;
 using System.Net.Sockets;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -80,5 +79,23 @@ namespace SymeZa.SlipstreamRemote {
         PlayPause,
         NextTrack,
         PreviousTrack
+    }
+
+    /// <summary>
+    /// The ways a connection can authenticate; each is a bit of its own, and None is the default.
+    /// </summary>
+    [System.Flags]
+    public enum SSRAuthenticationMethod {
+        None = 0,
+        Password = 1,
+        DACP = 2
+    }
+
+    /// <summary>
+    /// What a speakerListChanged notification reports; it travels by name.
+    /// </summary>
+    public enum SSRChangeType {
+        AddSpeaker,
+        RemoveSpeaker
     }
 }

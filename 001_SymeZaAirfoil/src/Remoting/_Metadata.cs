@@ -39,11 +39,11 @@ namespace SymeZa.Airfoil.Remoting
             if (_theController == null)
                 return false;
             if (command.Equals("PlayPause"))
-                return _theController.ExecuteRemoteCommand(SSRRemoteCommand.SSRRemoteCommandPlayPause);
+                return _theController.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause);
             if (command.Equals("NextTrack"))
-                return _theController.ExecuteRemoteCommand(SSRRemoteCommand.SSRRemoteCommandSkipForward);
+                return _theController.ExecuteRemoteCommand(SSRRemoteCommand.NextTrack);
             if (command.Equals("PreviousTrack"))
-                return _theController.ExecuteRemoteCommand(SSRRemoteCommand.SSRRemoteCommandSkipBackward);
+                return _theController.ExecuteRemoteCommand(SSRRemoteCommand.PreviousTrack);
             return false;
         }
         public string Title() {

@@ -114,7 +114,7 @@ namespace SymeZa.AirTunes.SSR
 
      
             SSRSpeakerStateChangedMessage m;
-            m = (SSRSpeakerStateChangedMessage)SSRMessageFactory.GetMessage(SSRMessageTypes.SpeakerStateChanged);
+            m = (SSRSpeakerStateChangedMessage)SSRMessageFactory.GetMessage(SSRMessageTypes.speakerStateChanged);
 
             m.LongIdentifiers.Add(s.Identifier);
             m.Identifiers.Add(s.MacAddress);
