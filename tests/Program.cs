@@ -12,6 +12,8 @@ namespace SymeZa.Tests {
             switch(args[0]) {
                 case "logger":
                     return LoggerTests.WriteLines(args[1]);
+                case "updates":
+                    return UpdatesTests.Check(args);
             }
             return 2;
         }

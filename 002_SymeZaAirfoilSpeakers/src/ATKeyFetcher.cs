@@ -46,7 +46,7 @@ namespace SymeZa.AirfoilSpeakers
 					// Enables TLS 1.0 through 1.2 process-wide before the HTTPS request; this
 					// setting affects every later request in the process.
 					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://keys.example/ping/airtunesKey.plist");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(SymeZa.Neurotransmitter.UpdateSystem.Site + "/airtunesKey.plist");
 					RequestSate state = new RequestSate();
 					state.req = req;
 					req.BeginGetResponse(KeyFetchResponse, state);
