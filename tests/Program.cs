@@ -14,6 +14,8 @@ namespace SymeZa.Tests {
                     return LoggerTests.WriteLines(args[1]);
                 case "slipstream":
                     return SlipstreamTests.Run(args[1]);
+                case "updates":
+                    return UpdatesTests.Check(args);
             }
             return 2;
         }
