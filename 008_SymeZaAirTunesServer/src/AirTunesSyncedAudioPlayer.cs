@@ -1,6 +1,5 @@
 using SymeZa.AirTunes.Server;
 using SymeZa;
-using SymeZa.AudioLib;
 
 using SymeZa.AirTunes.Server;
 namespace SymeZa.AirTunes.Server {

@@ -8,7 +8,6 @@ using SymeZa.AirTunes.Server;
 using SymeZa.AirTunes.Server.Rtsp;
 using SymeZa.AirTunes.Server.Rtp;
 using SymeZa.AirTunes.Server.IPNetworking;
-using System.Drawing;
 
 namespace SymeZa.AirTunes.Server
 {
@@ -53,6 +52,13 @@ namespace SymeZa.AirTunes.Server
             public Dictionary<string, string> RSAKey {
                 get { return mRTSPConnection.RSAKey; }
                 set { mRTSPConnection.RSAKey = value; }
+            }
+
+            /// <summary>
+            /// The sender's RTSP User-Agent header; null until its first request.
+            /// </summary>
+            public string UserAgent {
+                get { return mRTSPConnection.UserAgent; }
             }
 
             #endregion
@@ -637,14 +643,19 @@ namespace SymeZa.AirTunes.Server
                 mRTPAudioConnection.Flush();
             }
 
-            void RtspConnectionDelegate.SetMetadata(Dictionary<string, string> metadata)
+            void RtspConnectionDelegate.SetMetadata(IDictionary<string, string> metadata)
             {
-                this.OnMetadataChanged(new MetadataEventArgs(metadata));
+                this.OnMetadataChanged(new MetadataEventArgs(new Dictionary<string, string>(metadata)));
             }
 
-            void RtspConnectionDelegate.SetMetadataImage(Image img)
+            void RtspConnectionDelegate.SetMetadataImage(string base64, string mimeType)
             {
-                this.OnMetadataImageChanged(new MetadataImageEventArgs(img));
+                this.OnMetadataImageChanged(new MetadataImageEventArgs(base64, mimeType));
+            }
+
+            float RtspConnectionDelegate.GetPlaybackVolume()
+            {
+                return PlaybackVolume;
             }
 
             #endregion
@@ -771,27 +782,35 @@ namespace SymeZa.AirTunes.Server
     #region MetadataImageEventArgs Class
 
     /// <summary>
-    /// This carries the artwork image reference as received; no copy is made here.
+    /// This carries the artwork as received: base-64 text and its MIME type.
     /// </summary>
     public class MetadataImageEventArgs : EventArgs
     {
-        public MetadataImageEventArgs(Image img)
+        public MetadataImageEventArgs(string base64ImageData, string mimeType)
         {
-            this.img = img;
+            this.base64ImageData = base64ImageData;
+            this.mimeType = mimeType;
         }
 
         #region Private Variables
 
-        private Image img;
+        private string base64ImageData;
+        private string mimeType;
 
         #endregion
 
         #region Properties
 
-        public Image Image
+        public string Base64ImageData
         {
-            get { return img; }
-            set { img = value; }
+            get { return base64ImageData; }
+            set { base64ImageData = value; }
+        }
+
+        public string MimeType
+        {
+            get { return mimeType; }
+            set { mimeType = value; }
         }
 
         #endregion

@@ -2,7 +2,6 @@ using System;
 using System.Security;
 using System.Threading;
 using System.Windows.Forms;
-using SymeZa.Logger;
 
 namespace SymeZa.AirTunes.Server
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using SymeZa.AirTunesClientLib;
 namespace SymeZa.AirTunes.Server {
     /// <summary>
     /// Thrown by SyncCloseSignaler waits when close is signaled, not when the awaited operation

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using SymeZa.Logger;
 using SymeZa.AirTunes.Server.IPNetworking;
 using System.Security.Cryptography;
 

@@ -6,8 +6,6 @@ using System.Net;
 
 namespace SymeZa.AirTunes.Server.Rtp
 {
-    public delegate void PlayTimestampTimeEventHandler(Object sender, ulong timestamp, TimeSpan atTime);
-
     internal class RtpControlConnection : RtpConnection
     {
         public RtpControlConnection(IPNetworking.SyncCloseSignaler closeSignaler, AddressFamily family)

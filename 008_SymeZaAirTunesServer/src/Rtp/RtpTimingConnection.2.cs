@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using SymeZa.Logger;
 using SymeZa.AirTunes.Server.IPNetworking;
 
 namespace SymeZa.AirTunes.Server.Rtp {
