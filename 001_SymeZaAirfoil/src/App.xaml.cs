@@ -262,7 +262,7 @@ namespace SymeZa.Airfoil
 
             // And give the answer...
             return ( result != null )
-                   && ( result.ButtonClicked == Epidermis.AlertBoxButton.Primary );
+                   && ( result.ButtonClicked == Epidermis.AlertBoxButton.Default );
         }
 
 
@@ -318,7 +318,7 @@ namespace SymeZa.Airfoil
                 var title = "Missing Zeroconf";
                 var message = "Airfoil was unable to connect to the Zeroconf (Bonjour) service.\r\nPlease start this service manually " +
                               "and then retry Airfoil, or contact support for more information.";
-                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Error);
+                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Critical);
 
                 Application.Current.Shutdown();
             }
@@ -360,7 +360,7 @@ namespace SymeZa.Airfoil
                 // because the check above then returns early.
                 _appSettings.Suppress_Bluetooth_Question = result.ShouldSuppress;
 
-                if( result.ButtonClicked == Epidermis.AlertBoxButton.Primary )
+                if( result.ButtonClicked == Epidermis.AlertBoxButton.Default )
                 {
                     // When Settings raises PropertyChanged for this, OnSetingsChanged passes the
                     // value on to _speakers.BluetoothEnabled.
@@ -469,11 +469,11 @@ namespace SymeZa.Airfoil
                                   @"Click ""OK"" to have Airfoil automatically re-activate Zeroconf so " +
                                   "it can find remote outputs.";
 
-                    var result = Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Error,
+                    var result = Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Critical,
                                                                false, "OK", "Cancel");
 
                     // Reactivate Zeroconf, or bail...
-                    if( result.ButtonClicked == Epidermis.AlertBoxButton.Primary )
+                    if( result.ButtonClicked == Epidermis.AlertBoxButton.Default )
                     {
                         bonjour.Start();
                     }
@@ -492,7 +492,7 @@ namespace SymeZa.Airfoil
                 var message = "Airfoil was unable to start the Zeroconf (Bonjour) service.\r\nPlease start this service manually " +
                               "and then retry Airfoil, or contact support for more information.";
 
-                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Error);
+                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Critical);
                 Application.Current.Shutdown();
             }
         }
@@ -514,11 +514,11 @@ namespace SymeZa.Airfoil
                                   "it does not appear to be running properly.\r\n\r\n" +
                                   @"Click ""OK"" to have Airfoil automatically re-activate the WMI service.";
 
-                    var result = Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Error,
+                    var result = Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Critical,
                                                                false, "OK", "Cancel");
 
                     // Reactivate WMI, or bail...
-                    if( result.ButtonClicked == Epidermis.AlertBoxButton.Primary )
+                    if( result.ButtonClicked == Epidermis.AlertBoxButton.Default )
                     {
                         wmi.Start();
                     }
@@ -537,7 +537,7 @@ namespace SymeZa.Airfoil
                 var message = "Airfoil was unable to start the Windows Managment Instrumentation (WMI) service.\r\n" +
                               "Please start this service manually and then retry Airfoil, or contact support for more information.";
 
-                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Error);
+                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Critical);
                 Application.Current.Shutdown();
             }
         }

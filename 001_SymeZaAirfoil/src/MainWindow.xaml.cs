@@ -120,7 +120,7 @@ namespace SymeZa.Airfoil
                 var result = AlertBox.ShowModalPrompt(title, message, AlertBoxType.Question, false,
                                                       "OK", "Cancel");
 
-                if( result.ButtonClicked == AlertBoxButton.Primary )
+                if( result.ButtonClicked == AlertBoxButton.Default )
                     password = result.PromptText;
                 else
                     password = null;

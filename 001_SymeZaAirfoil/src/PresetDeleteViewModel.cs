@@ -387,8 +387,8 @@ namespace SymeZa.Airfoil
         void SavePreset()
         {
             string presetName = null;
-            Epidermis.AlertBoxResult result = Epidermis.AlertBox.ShowModalPrompt("Save Preset", "Enter a name for your custom preset.", Epidermis.AlertBoxType.TextEntry, false, "OK", "Cancel", null);
-            if (result.ButtonClicked == Epidermis.AlertBoxButton.OK)
+            Epidermis.AlertBoxResult result = Epidermis.AlertBox.ShowModalPrompt("Save Preset", "Enter a name for your custom preset.", Epidermis.AlertBoxType.Question, false, "OK", "Cancel", null);
+            if (result.ButtonClicked == Epidermis.AlertBoxButton.Default)
             {
                 presetName = result.PromptText;
             }

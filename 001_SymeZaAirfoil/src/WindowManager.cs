@@ -61,11 +61,11 @@ namespace SymeZa.Airfoil
 		{
 			if (status.result == InterceptSourceResult.FatalError) {
 				string msgContent = "Airfoil was unable to intercept audio from the selected source. Please try again. If you continue to have trouble, please contact Support.";
-				AlertBox.ShowAlert("Unable to Intercept Audio", msgContent, AlertBoxType.Error);
+				AlertBox.ShowAlert("Unable to Intercept Audio", msgContent, AlertBoxType.Critical);
 			}
 			else if (status.result == InterceptSourceResult.NoMMFLibs) {
 				string msgContent = "In order to capture system audio, your system needs to have the Microsoft Media Framework components installed.\r\n\r\nPlease install these components and try again.";
-				AlertBox.ShowAlert("Unable to Capture System Audio", msgContent, AlertBoxType.Error, false, (r) => {
+				AlertBox.ShowAlert("Unable to Capture System Audio", msgContent, AlertBoxType.Critical, false, (r) => {
 					LocalSystem.OSVersion ver = LocalSystem.LocalOSVersion();
 
 					if (ver == LocalSystem.OSVersion.OSVersionWin7)
@@ -82,7 +82,7 @@ namespace SymeZa.Airfoil
 				// The app name is inserted as given; a null name leaves an empty gap in the
 				// sentence.
 				string msgContent = string.Format("Microsoft prevents Airfoil from launching Windows Store apps like {0}.\r\n\r\nPlease launch the app manually first, then try to capture it with Airfoil again.", status.appName);
-				AlertBox.ShowAlert("Can’t Launch Windows Store App", msgContent, AlertBoxType.Error);
+				AlertBox.ShowAlert("Can’t Launch Windows Store App", msgContent, AlertBoxType.Critical);
 			}
 		}
 
@@ -190,11 +190,11 @@ namespace SymeZa.Airfoil
 
 		bool SaveDuplicateConfirmation()
 		{
-			// Only the left ("Yes") button confirms the overwrite; any other outcome returns
+			// Only the default ("Yes") button confirms the overwrite; any other outcome returns
 			// false.
 			AlertBoxResult result = AlertBox.ShowModal("Overwrite Preset?", "There is already a preset with this name. Do you want to replace it?", AlertBoxType.Question, false, "Yes", "No", null);
 
-			if (result.ButtonClicked == AlertBoxButton.Left)
+			if (result.ButtonClicked == AlertBoxButton.Default)
 				return true;
 
 			return false;

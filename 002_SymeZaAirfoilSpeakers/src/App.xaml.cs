@@ -292,9 +292,9 @@ namespace SymeZa.AirfoilSpeakers
 					
 					// OK tries to start the service; Cancel shuts the app down since senders
 					// cannot be found without it.
-					AlertBox.ShowAlert (title, message, AlertBoxType.Alert, false, delegate(AlertBoxResult r) {
+					AlertBox.ShowAlert (title, message, AlertBoxType.Warning, false, delegate(AlertBoxResult r) {
 
-						if(r.ButtonClicked == AlertBoxButton.First)
+						if(r.ButtonClicked == AlertBoxButton.Default)
 						{
 							bonjourService.Start();
 						}
@@ -313,7 +313,7 @@ namespace SymeZa.AirfoilSpeakers
 				string m = "Airfoil was unable to start the Zeroconf (Bonjour) service.\r\nPlease start this service manually"
 									+ " and then retry Airfoil, or contact support for more information.";
 				
-				AlertBox.ShowAlert(t, m, AlertBoxType.Alert);
+				AlertBox.ShowAlert(t, m, AlertBoxType.Warning);
 				
 				// Failure to query or start the service is fatal for the same reason.
 				Application.Current.Shutdown();

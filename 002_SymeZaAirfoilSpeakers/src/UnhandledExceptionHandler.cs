@@ -68,7 +68,7 @@ namespace SymeZa.AirfoilSpeakers
 					message = String.Format("Oh no! {0} crashed! We're terribly sorry about this. We were unable to generate a crash debug file, please contact the developers with the following information:" + Environment.NewLine + Environment.NewLine + type + Environment.NewLine + ((ex == null) ? "no info" : ex.Message + ex.StackTrace), Assembly.GetExecutingAssembly().GetName().Name);
 				}
 
-				AlertBox.ShowAlert("Fatal Error", message, AlertBoxType.Error);
+				AlertBox.ShowAlert("Fatal Error", message, AlertBoxType.Critical);
 
 				Application.Exit();
 			}

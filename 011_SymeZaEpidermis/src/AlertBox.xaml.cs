@@ -27,8 +27,8 @@ namespace SymeZa.Epidermis
 
         /// <summary>
         /// Blocks until the window closes. There is no callback, so a button press closes the
-        /// window through alert.Close. If the window is closed without a button, Result is never
-        /// assigned.
+        /// window through alert.Close. A window closed without a button answers as the alternate
+        /// (cancel) button, as Esc does.
         /// </summary>
         public static AlertBoxResult ShowModal(string title, string message, AlertBoxType type, bool showSuppressionCheckbox, string defaultButtonTitle, string alternateButtonTitle = null, string otherButtonTitle = null)
         {
@@ -38,7 +38,7 @@ namespace SymeZa.Epidermis
             alert.DataContext = viewModel;
 
             alert.ShowDialog();
-            return viewModel.Result;
+            return ResultOrCancel(viewModel);
         }
 
         public static AlertBoxResult ShowModalPrompt(string title, string message, AlertBoxType type, bool showSuppressionCheckbox, string defaultButtonTitle, string alternateButtonTitle = null, string otherButtonTitle = null)
@@ -53,7 +53,12 @@ namespace SymeZa.Epidermis
             // window has closed.
             alert.txtPrompt.Focus();
             alert.ShowDialog();
-            return viewModel.Result;
+            return ResultOrCancel(viewModel);
+        }
+
+        private static AlertBoxResult ResultOrCancel(AlertBoxViewModel viewModel)
+        {
+            return viewModel.Result ?? new AlertBoxResult(AlertBoxButton.Alternate, viewModel.PromptText, viewModel.ShouldSuppress);
         }
 
         /// <summary>

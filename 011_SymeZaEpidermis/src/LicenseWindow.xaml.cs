@@ -21,9 +21,10 @@ namespace SymeZa.Epidermis
 
             this.DataContext = _vm;
 
-            // CanUpgrade was set inside the view model constructor before this handler was
-            // attached, so the images are applied once here.
+            // CanUpgrade and ErrorMessage were set inside the view model constructor before this
+            // handler was attached, so they are applied once here.
             UpdatePurchaseButton();
+            UpdateErrorMessage();
         }
 
 
@@ -33,6 +34,23 @@ namespace SymeZa.Epidermis
             if(e.PropertyName == "CanUpgrade")
             {
                 UpdatePurchaseButton();
+            }
+            else if(e.PropertyName == "ErrorMessage")
+            {
+                UpdateErrorMessage();
+            }
+        }
+
+
+        /// <summary>
+        /// ErrorMessage is a list of inlines, which a TextBlock takes only through its Inlines.
+        /// </summary>
+        private void UpdateErrorMessage()
+        {
+            txtError.Inlines.Clear();
+            if(_vm.ErrorMessage != null)
+            {
+                txtError.Inlines.AddRange(_vm.ErrorMessage);
             }
         }
 

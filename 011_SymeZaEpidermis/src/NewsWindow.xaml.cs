@@ -11,7 +11,7 @@ namespace SymeZa.Epidermis
         {
             InitializeComponent();
 
-
+            Title = title;
             _url = url;
             _htmlSize = windowSize;
 
