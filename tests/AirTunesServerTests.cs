@@ -48,7 +48,8 @@ namespace SymeZa.Tests {
         public double Adjustment = double.NaN;
         public volatile bool Stopped;
         public void Flush() { }
-        public void Play(byte[] data, double time) { }
+        public readonly ConcurrentQueue<byte[]> Played = new ConcurrentQueue<byte[]>();
+        public void Play(byte[] data, double time) => Played.Enqueue(data);
         public float PlaybackVolume { get => Volume; set => Volume = value; }
         public void StartPlay() { }
         public void StopPlay() { }
@@ -143,7 +144,7 @@ namespace SymeZa.Tests {
     }
 
     public class AirTunesServerTests : IClassFixture<AirTunesServerFixture> {
-        const string Sdp = "v=0\r\no=iTunes 1 0 IN IP4 127.0.0.1\r\ns=iTunes\r\ni=Test Sender\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\n" +
+        internal const string Sdp = "v=0\r\no=iTunes 1 0 IN IP4 127.0.0.1\r\ns=iTunes\r\ni=Test Sender\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\n" +
                            "m=audio 0 RTP/AVP 96\r\na=rtpmap:96 AppleLossless\r\na=fmtp:96 352 0 16 40 10 14 2 255 0 0 44100\r\n";
         readonly AirTunesServerFixture _fixture;
 
@@ -151,7 +152,7 @@ namespace SymeZa.Tests {
             _fixture = fixture;
         }
 
-        static void WaitFor(Func<bool> condition) {
+        internal static void WaitFor(Func<bool> condition) {
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while(!condition()) {
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
@@ -160,7 +161,7 @@ namespace SymeZa.Tests {
         }
 
         // SETUP with the sender's control and timing sockets; returns this end's ports by name.
-        static Dictionary<string, int> Setup(RtspTestClient client, UdpClient control, UdpClient timing) {
+        internal static Dictionary<string, int> Setup(RtspTestClient client, UdpClient control, UdpClient timing) {
             var transport = $"RTP/AVP/UDP;unicast;interleaved=0-1;mode=record;control_port={((IPEndPoint)control.Client.LocalEndPoint).Port};timing_port={((IPEndPoint)timing.Client.LocalEndPoint).Port}";
             Assert.Equal(200, client.Send("SETUP", "rtsp://127.0.0.1/1", out var headers, null, null, "Transport", transport));
             var ports = new Dictionary<string, int>();

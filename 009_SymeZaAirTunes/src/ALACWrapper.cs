@@ -48,9 +48,7 @@ namespace SymeZa.AirTunes
                     {
                         IntPtr outputData = new IntPtr(ptr);
                         ret = NativeMethods.encode_frame(data, outputBytes, ref outSize);
-                        // Copies outSize*4 bytes from the buffer onto itself, so any outSize above
-                        // 880 overruns 3521 bytes and throws.
-                        Marshal.Copy(outputData, output, 0, outSize * 4);
+                        Marshal.Copy(outputData, output, 0, outSize);
                     }
                 }
 

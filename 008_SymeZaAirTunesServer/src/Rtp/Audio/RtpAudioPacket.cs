@@ -59,7 +59,7 @@ namespace SymeZa.AirTunes.Server.Rtp.Audio
 			}
 			else
 			{
-				return Decrypter.Decrypt(mAudioData, kAESKeyData, kAESIVData);				
+				return mAudioData;
 			}			
 		}
 
