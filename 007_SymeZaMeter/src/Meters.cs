@@ -416,19 +416,3 @@ namespace SymeZa.Meter
         }
     }
 }
-
-namespace Exocortex.DSP
-{
-    public enum FourierDirection
-    {
-        /// <summary>
-        /// The forward signal direction (i.e. the time domain signal (input) to frequency domain signal (output) direction).
-        /// </summary>
-        Forward = 1,
-
-        /// <summary>
-        /// The backward signal direction (i.e. the frequency domain signal (input) to time domain signal (output) direction).
-        /// </summary>
-        Backward = -1
-    }
-}
