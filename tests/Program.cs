@@ -16,6 +16,8 @@ namespace SymeZa.Tests {
                     return SlipstreamTests.Run(args[1]);
                 case "updates":
                     return UpdatesTests.Check(args);
+                case "hijacker":
+                    return HijackerTests.Run(args[1], args[2]);
             }
             return 2;
         }

@@ -10,6 +10,7 @@ namespace iTunesLib
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("D0A6C1F8-BF3D-4CD8-AC47-FE32BDD17257")]
     [TypeIdentifier()]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface IITArtwork
     {
         /// <summary>
@@ -26,6 +27,7 @@ namespace iTunesLib
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("BF2742D7-418C-4858-9AF9-2981B062D23E")]
     [TypeIdentifier()]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface IITArtworkCollection : System.Collections.IEnumerable
     {
         
@@ -55,6 +57,7 @@ namespace iTunesLib
     [System.Runtime.InteropServices.ComImportAttribute()]
     [System.Runtime.InteropServices.GuidAttribute("4CB0915D-1E54-4727-BAF3-CE6CC9A225A1")]
     [TypeIdentifier()]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface IITTrack : IITObject
     {
         
@@ -111,6 +114,84 @@ namespace iTunesLib
             get;
         }
     }
+
+    /// <summary>
+    /// Dispinterface IITObject, the base of every iTunes object.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("9FAB0E27-70D7-4E3A-9965-B0C8B8869BB6")]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IITObject
+    {
+    }
+
+    /// <summary>
+    /// Dispinterface IiTunes, the application, created through its coclass (which starts iTunes
+    /// if it isn't running). Members without a DispId are called by name.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("9DD6680B-3EDC-40DB-A771-E6FE4832E34A")]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
+    [System.Runtime.InteropServices.CoClassAttribute(typeof(iTunesAppClass))]
+    public interface iTunesApp
+    {
+        void PlayPause();
+        void NextTrack();
+        void PreviousTrack();
+
+        IITTrack CurrentTrack
+        {
+            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
+            get;
+        }
+
+        /// <summary>
+        /// Null unless a stream is playing.
+        /// </summary>
+        string CurrentStreamTitle
+        {
+            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
+            get;
+        }
+    }
+
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("DC0C2640-1415-4644-875C-6F4D769839BA")]
+    public class iTunesAppClass
+    {
+    }
+
+    /// <summary>
+    /// Dispinterface _IiTunesEvents, the events iTunes raises (the ones used here).
+    /// </summary>
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("5846EB78-317E-4B6F-B0C3-11EE8C8FEEF2")]
+    [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
+    public interface _IiTunesEvents
+    {
+        [System.Runtime.InteropServices.DispIdAttribute(4)]
+        void OnPlayerPlayingTrackChangedEvent([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)] object iTrack);
+
+        [System.Runtime.InteropServices.DispIdAttribute(8)]
+        void OnQuittingEvent();
+
+        [System.Runtime.InteropServices.DispIdAttribute(9)]
+        void OnAboutToPromptUserToQuitEvent();
+    }
+
+    /// <summary>
+    /// The events of _IiTunesEvents, for System.Runtime.InteropServices.ComAwareEventInfo, which
+    /// connects a handler to the application's connection point (so no event provider is named).
+    /// </summary>
+    [System.Runtime.InteropServices.ComEventInterfaceAttribute(typeof(_IiTunesEvents), typeof(object))]
+    internal interface _IiTunesEvents_Event
+    {
+        event SymeZa.Hijacker.Source.Scripting.iTunesScriptInterface.iTunesTrackChangedHandler OnPlayerPlayingTrackChangedEvent;
+        event _IiTunesEvents_OnQuittingEventEventHandler OnQuittingEvent;
+        event _IiTunesEvents_OnAboutToPromptUserToQuitEventEventHandler OnAboutToPromptUserToQuitEvent;
+    }
+
+    public delegate void _IiTunesEvents_OnQuittingEventEventHandler();
 
     /// <summary>
     /// OnAboutToPromptUserToQuitEventEventHandler delegate

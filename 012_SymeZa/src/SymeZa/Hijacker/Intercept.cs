@@ -1,7 +1,5 @@
 using System.Management;
 using System.Runtime.InteropServices;
-using Epidermis;
-using Neurotransmitter;
 using SymeZa.Hijacker.Source.Scripting;
 
 namespace SymeZa.Hijacker
@@ -25,6 +23,15 @@ namespace SymeZa.Hijacker
 
         /// <summary> result not used now, is reserved for an updated SysAudio. </summary>
         SysAudioNotInstalled,
+
+        /// <summary> Capture needs the Media Foundation components, which this Windows lacks. </summary>
+        NoMMFLibs,
+
+        /// <summary> Failure, under the name the sender's window manager alerts on. </summary>
+        FatalError = Failure,
+
+        /// <summary> MetroNeedsStart, under the name the sender's window manager alerts on. </summary>
+        StoreAppInterceptFail = MetroNeedsStart,
     }
 
     /// <summary>

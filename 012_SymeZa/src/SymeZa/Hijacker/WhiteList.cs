@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Microsoft.Win32;
-using SymeZa.Logger;
+using static SymeZa.Logger;
 
 namespace SymeZa.Hijacker
 {

@@ -38,8 +38,8 @@ namespace SymeZa.Hijacker.Source.Scripting
                 if (_session.error != null)
                     throw new Exception(String.Format("Spotify returned a error {0} (0x{1})", _session.error.message, _session.error.type));
                 var status = _spotifyAPI.Status;
-                if (_session.error != null)
-                    throw new Exception(String.Format("Spotify returned a error {0} (0x{1})", _session.error.message, _session.error.type));
+                if (status.error != null)
+                    throw new Exception(String.Format("Spotify returned a error {0} (0x{1})", status.error.message, status.error.type));
 
                 _metaCheckTimer = new Timer(5000);
                 _metaCheckTimer.Elapsed += _metaCheckTimer_Elapsed;

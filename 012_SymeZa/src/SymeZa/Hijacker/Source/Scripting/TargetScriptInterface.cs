@@ -32,7 +32,8 @@ namespace SymeZa.Hijacker.Source.Scripting
         #region Static methods
 
         /// <summary>
-        /// The name match ignores case. Only iTunes is created here, and any other player gives
+        /// The name match ignores case. iTunes and Spotify have interfaces of their own; any other
+        /// player may answer on the metadata pipe of its main process, and one that doesn't gives
         /// null, so callers must handle a null result.
         /// </summary>
         public static TargetScriptInterface ScriptInterfaceForApplication(string friendlyName, string executablePath, int mainProcessID)
@@ -40,6 +41,16 @@ namespace SymeZa.Hijacker.Source.Scripting
             if (friendlyName.ToLower() == "itunes")
                 return new iTunesScriptInterface();
 
+            if (friendlyName.ToLower() == "spotify")
+                return new SpotifyScriptInterface();
+
+            if (mainProcessID != 0)
+            {
+                var piped = new PipedScriptInterface(mainProcessID);
+                if (piped.IsConnected())
+                    return piped;
+                piped.Dispose();
+            }
             return null;
         }
         #endregion

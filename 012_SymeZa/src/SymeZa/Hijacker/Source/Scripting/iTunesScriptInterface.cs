@@ -27,6 +27,33 @@ namespace SymeZa.Hijacker.Source.Scripting
         private string _currentTrackTitle;
 
         public delegate void iTunesTrackChangedHandler(object iTrack);
+
+        /// <summary>
+        /// Connects to iTunes (starting it if need be) and to its quit and track events, and
+        /// polls the title. A failure is logged and leaves every getter and command failing.
+        /// </summary>
+        internal iTunesScriptInterface()
+        {
+            try
+            {
+                _iTunesApp = new iTunesApp();
+                AddEventHandler("OnAboutToPromptUserToQuitEvent", new _IiTunesEvents_OnAboutToPromptUserToQuitEventEventHandler(iTunesAboutToPromptUserToQuitEvent));
+                AddEventHandler("OnQuittingEvent", new _IiTunesEvents_OnQuittingEventEventHandler(iTunesQuitting));
+                AddEventHandler("OnPlayerPlayingTrackChangedEvent", new iTunesTrackChangedHandler(iTunesTrackChanged));
+                _metaCheckTimer = new Timer(5000);
+                _metaCheckTimer.Elapsed += _metaCheckTimer_Elapsed;
+                _metaCheckTimer.Start();
+            }
+            catch (Exception e)
+            {
+                Logger.Write("Unable to start iTunes scripting: {0}", e);
+            }
+        }
+
+        private void AddEventHandler(string eventName, Delegate handler)
+        {
+            new ComAwareEventInfo(typeof(_IiTunesEvents_Event), eventName).AddEventHandler(_iTunesApp, handler);
+        }
         #region Event Handlers
 
         /// <summary>
