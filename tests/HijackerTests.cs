@@ -20,11 +20,12 @@ namespace SymeZa.Tests {
 
         const int Timeout = 10000;
 
-        static void RunCase(string name, out string folder) {
-            folder = NewFolder();
+        static void RunCase(string name) {
+            var folder = NewFolder();
             var code = Program.Run(new[] { "hijacker", name, folder }, out var output,
                 "HOME", folder, "XDG_DATA_HOME", folder, "SYMEZA_HOOK_DIR", folder, "SYMEZA_HOOK_WAV", Path.Combine(folder, "played.wav"));
             Assert.True(code == 0, output);
+            Directory.Delete(folder, true);
         }
 
         static string NewFolder() {
@@ -41,18 +42,18 @@ namespace SymeZa.Tests {
 
         [Fact]
         public void ApplicationSourceReceivesWhatTheHookWritesWithItsProcessAndStopsWhenItEnds() {
-            RunCase("capture", out var folder);
-            Assert.Empty(Directory.GetFiles(folder, "*.block"));
+            RunCase("capture");
         }
 
         [Fact]
         public void BlacklistedApplicationIsRefused() {
-            RunCase("blacklisted", out var folder);
+            RunCase("blacklisted");
         }
 
         [Fact]
         public void PipedScriptingAnswersTitleArtistAndPlayPauseFromThePlayersPipe() {
-            var target = StartTarget(NewFolder(), out var path);
+            var folder = NewFolder();
+            var target = StartTarget(folder, out var path);
             try {
                 var requests = new List<string>();
                 using(var pipe = new NamedPipeServerStream(target.Id + "_airfoil_metadata", PipeDirection.InOut)) {
@@ -73,6 +74,8 @@ namespace SymeZa.Tests {
                 }
             } finally {
                 target.Kill();
+                target.WaitForExit();
+                Directory.Delete(folder, true);
             }
         }
 
@@ -139,10 +142,12 @@ namespace SymeZa.Tests {
                 target.Kill();
                 Assert.True(stopped.Wait(Timeout), "the source didn't stop");
                 Assert.False(source.IsActive);
+                Assert.Empty(Directory.GetFiles(folder, "*.block"));
                 return 0;
             } finally {
                 if(!target.HasExited)
                     target.Kill();
+                target.WaitForExit();
             }
         }
 
