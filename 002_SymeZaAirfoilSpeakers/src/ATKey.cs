@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SymeZa.Injector;
 using SymeZa.Neurotransmitter.PList;
 using SymeZa.Epidermis;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using SymeZa.Epidermis;
-using SymeZa.Injector;
 using SymeZa.Neurotransmitter.PList;
 
 namespace SymeZa.AirfoilSpeakers

@@ -96,7 +96,7 @@ namespace SymeZa.AirfoilSpeakers
 			_airtunesServer.ConnectionReady += OnConnectionMade;
 			_airtunesServer.ConnectionHealthChanged += OnConnectionHealthChanged;
 			_airtunesServer.ConnectionDidStop += OnConnectionStopped;
-			_airtunesServer.Run();
+			_airtunesServer.Run(new ContextInvoker());
 		}
 
 		void OnConnectionStopped(object sender, ConnectionEventArgs e)
@@ -112,7 +112,7 @@ namespace SymeZa.AirfoilSpeakers
 
 		private void OnConnectionHealthChanged(object sender, ConnectionEventArgs e)
 		{
-			if (e.Connection != null && e.Connection.Health == ConnectionHealth.Unhealthy)
+			if (e.Connection != null && e.Connection.Health == ConnectionHealth.Dead)
 			{ 
 				e.Connection.Stop(); 
 			}

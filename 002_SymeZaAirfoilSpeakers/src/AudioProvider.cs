@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using SymeZa.AirTunes.Server;
 using SymeZa.Epidermis;
-using SymeZa.Logger;
 using SymeZa.SlipstreamRemote;
 using System.Windows;
 using System.Windows.Controls;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using SymeZa.AirTunes.Server;
-using SymeZa.Logger;
 using SymeZa.SlipstreamRemote;
 
 using System.Windows;

@@ -5,7 +5,6 @@ using System.Threading;
 
 using SymeZa.AirTunes.Server;
 using SymeZa.AirTunes.Server.Rtp;
-using SymeZa.Injector;
 using SymeZa.Transduction;
 
 using Microsoft.DirectX.DirectSound;

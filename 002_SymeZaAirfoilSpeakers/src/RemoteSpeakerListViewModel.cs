@@ -9,7 +9,6 @@ using System.Windows.Data;
 using SymeZa.Neurotransmitter;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
-using SymeZa.Logger;
 
 namespace SymeZa.AirfoilSpeakers
 {

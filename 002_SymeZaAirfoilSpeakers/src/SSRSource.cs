@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Sockets;
 using SymeZa.AirfoilSpeakers;
 using SymeZa.SlipstreamRemote;
-using SymeZa.AirTunesServer;
 using SymeZa;
 using System.Windows;
 using Microsoft.Practices.Prism.PubSubEvents;
