@@ -14,15 +14,24 @@ namespace SymeZa.AirfoilSpeakers
 	internal class ContextInvoker : ISynchronizeInvoke
 	{
 		readonly SynchronizationContext _context;
+		readonly Thread _thread;
 
 		internal ContextInvoker()
 		{
-			_context = SynchronizationContext.Current ?? new SynchronizationContext();
+			_context = SynchronizationContext.Current;
+			_thread = Thread.CurrentThread;
+			if (_context == null) {
+				_context = new SynchronizationContext();
+				_thread = null;
+			}
 		}
 
+		/// <summary>
+		/// True off the thread that made it (the UI thread in the app); never without a context.
+		/// </summary>
 		public bool InvokeRequired
 		{
-			get { return SynchronizationContext.Current != _context; }
+			get { return _thread != null && Thread.CurrentThread != _thread; }
 		}
 
 		public IAsyncResult BeginInvoke(Delegate method, object[] args)
