@@ -16,6 +16,8 @@ namespace SymeZa.Tests {
                     return SlipstreamTests.Run(args[1]);
                 case "updates":
                     return UpdatesTests.Check(args);
+                case "timing":
+                    return AirTunesClientTests.Timing();
             }
             return 2;
         }

@@ -190,9 +190,7 @@ namespace SymeZa.AirTunes
             Buffer.BlockCopy(t1, 0, digested, 0, t1.Length);
             Buffer.BlockCopy(t2, 0, digested, t1.Length, t2.Length);
 
-            // Signed constructor, so when t1 starts with a byte of 0x80 or more the Key is
-            // negative, and ToByteArrayUnsigned on it is not the 128 bytes that were hashed.
-            this.Key = new BigInteger(digested);
+            this.Key = new BigInteger(1, digested);
             return this.Key;
         }
 

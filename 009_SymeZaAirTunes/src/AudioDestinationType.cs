@@ -9,6 +9,11 @@ namespace SymeZa.AirTunes
         Remote,
         Group,
         Bluetooth,
-        Chromecast
+        Chromecast,
+        Airfoil,
+        AirReceiver,
+        AirPlay,
+        RemoteMic,
+        PCSpeakers
     }
 }

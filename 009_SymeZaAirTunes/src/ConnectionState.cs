@@ -9,6 +9,11 @@ namespace SymeZa.AirTunes
         WaitingForDisconnect,
         Connected,
         WaitingForConnect,
-        BypassConnected  // open after connect failure
+        BypassConnected,  // open after connect failure
+        Disabled,
+        _ReverseConnectPending,
+        Connecting = WaitingForConnect,
+        _Connecting = WaitingForConnect,
+        Disconnecting = WaitingForDisconnect
     }
 }

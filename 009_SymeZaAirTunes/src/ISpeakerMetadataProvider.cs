@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using SymeZa.Logger;
 using SymeZa.SlipstreamRemote;
 
 namespace SymeZa.AirTunes

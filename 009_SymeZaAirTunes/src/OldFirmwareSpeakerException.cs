@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using SymeZa.Logger;
 using System.Globalization;
 
 namespace SymeZa.AirTunes

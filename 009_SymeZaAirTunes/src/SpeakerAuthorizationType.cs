@@ -8,6 +8,7 @@ namespace SymeZa.AirTunes
         Unknown,
         None,
         Password,
-        Passcode
+        Passcode,
+        Pin
     }
 }

@@ -10,8 +10,6 @@ using SymeZa.AirTunes.Net;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Utilities;
-using Mono.Zeroconf;
-using NAudio.Wave;
 
 namespace SymeZa.AirTunes
 {
@@ -98,7 +96,7 @@ namespace SymeZa.AirTunes
             }
         }
 
-        public override ImageSource Icon
+        protected override object IconImage
         {
             get
             {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Windows.Resources;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -50,6 +51,23 @@ namespace SymeZa.AirTunes
 			
 			// End
 			writer.WriteEndObject();
+		}
+
+		/// <summary>
+		/// Reads what WriteJson writes; the members come back offline, until the cabinet finds them.
+		/// </summary>
+		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+		{
+			JObject json = JObject.Load(reader);
+
+			SpeakerGroup group = new SpeakerGroup((string)json["name"]);
+			group.Identifier = (string)json["id"];
+			foreach (JToken member in json["members"])
+			{
+				group.AddOfflineSpeaker((string)member["id"], (string)member["name"]);
+			}
+
+			return group;
 		}
 
 		public override bool CanConvert(Type objectType)

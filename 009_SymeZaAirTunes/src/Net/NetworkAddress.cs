@@ -95,7 +95,7 @@ namespace SymeZa.AirTunes.Net
                 string addrStr = addr.ToString();
 
                 if (addrStr.StartsWith("192.168.", StringComparison.OrdinalIgnoreCase) ||
-                    addrStr.StartsWith("172.16.", StringComparison.OrdinalIgnoreCase) ||
+                    (addr.GetAddressBytes()[0] == 172 && (addr.GetAddressBytes()[1] & 0xF0) == 16) ||
                     addrStr.StartsWith("10.", StringComparison.OrdinalIgnoreCase) ||
                     addrStr.StartsWith("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
                     addrStr.StartsWith("LOCALHOST", StringComparison.OrdinalIgnoreCase))

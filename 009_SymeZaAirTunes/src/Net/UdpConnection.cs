@@ -1,8 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Logging;
 
 namespace SymeZa.AirTunes.Net
 {
@@ -14,18 +14,17 @@ namespace SymeZa.AirTunes.Net
     {
         #region Members
 
-        SyncCloseSignaler mCloseSignaler;
-
         UdpClient _udpClient4;
         UdpClient _udpClient6;
 
         UdpClient _currentConnection;
-        
-        RASocketEvent mSignalStopEvent;
 
         #endregion
 
-        private EventWaitHandle mStopEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+        /// <summary>
+        /// One receive loop for each bound socket, IPv4 and (where there is one) IPv6.
+        /// </summary>
+        private List<Thread> mRecThreads = new List<Thread>();
         private Object sendLock = new Object();
         private Boolean mRecThreadRunning;
 
@@ -34,10 +33,6 @@ namespace SymeZa.AirTunes.Net
 
         protected UdpConnection()
         {
-            // All connections share one signaler, so a SignalClose from any user reaches every
-            // connection's handler.
-            mCloseSignaler = SyncCloseSignaler.SharedSignaler;
-            mSignalStopEvent = new RASocketEvent();
             // PreferredPort is read from the base constructor before the derived constructor body
             // runs. An override must not depend on fields set there.
             this.BindSocketsToPort(PreferredPort);
@@ -146,10 +141,16 @@ namespace SymeZa.AirTunes.Net
         {
             Logger.Write("Ready to start run thread on port {0}", Port);
             mRecThreadRunning = true;
-            var th = new Thread(new ThreadStart(RunThread));
-            // A background thread, so it does not keep the process alive on exit.
-            th.IsBackground = true;
-            th.Start();
+            foreach (UdpClient client in new UdpClient[] { _udpClient4, _udpClient6 })
+            {
+                if (client == null)
+                    continue;
+                var th = new Thread(() => RunThread(client));
+                // A background thread, so it does not keep the process alive on exit.
+                th.IsBackground = true;
+                th.Start();
+                mRecThreads.Add(th);
+            }
             Logger.Write("Started run thread on port {0}", Port);
         }
 
@@ -157,36 +158,35 @@ namespace SymeZa.AirTunes.Net
         public virtual void Stop()
         {
             Logger.Write("{0} - Stop()", this.GetType());
-            if (mRecThreadRunning)
-            {
-                // Blocks until the receive loop has ended and set mStopEvent. The sockets are
-                // closed only after that, so the loop must first exit through one of its caught
-                // exceptions.
-                mStopEvent.WaitOne();
-            }
-            mRecThreadRunning = false;
-
+            // Closing the sockets ends the receive loops, which block in Receive until then.
             if (_udpClient4 != null)
                 _udpClient4.Close();
             if (_udpClient6 != null)
                 _udpClient6.Close();
+
+            if (mRecThreadRunning)
+            {
+                // Blocks until the receive loops have ended.
+                foreach (Thread th in mRecThreads)
+                    th.Join();
+            }
+            mRecThreadRunning = false;
         }
 
 
-        private void RunThread()
+        private void RunThread(UdpClient client)
         {
             Logger.Write("In run thread on port {0}", Port);
             Boolean keepRunning = true;
-            mCloseSignaler.WasSignalled += mCloseSignaler_WasSignalled;
             while (keepRunning)
             {
                 // A placeholder that Receive overwrites with the sender's address.
                 IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                // Only the four exception types caught below end the loop. Anything else thrown by
+                // Only the exception types caught below end the loop. Anything else thrown by
                 // HandlePacket or by event handlers escapes the thread.
                 try
                 {
-                    byte[] pckt = _udpClient4.Receive(ref remoteEndPoint);
+                    byte[] pckt = client.Receive(ref remoteEndPoint);
                     // Empty datagrams are ignored and do not raise ReceivedPacket.
                     if (pckt != null && pckt.Length > 0)
                     {
@@ -211,6 +211,10 @@ namespace SymeZa.AirTunes.Net
                     Logger.Write("Got SocketException: {0}", e);
                     keepRunning = false;
                 }
+                catch (ObjectDisposedException)
+                {
+                    keepRunning = false;
+                }
                 catch (ConnectionClosedException e)
                 {
                     Logger.Write("Got ConnectionClosedException {0}", e);
@@ -218,18 +222,7 @@ namespace SymeZa.AirTunes.Net
                 }
             }
 
-            // Releases a Stop call that is waiting.
-            mStopEvent.Set();
-            mSignalStopEvent.Reset();
-            // Unsubscribes so the shared signaler does not keep this instance reachable after the
-            // loop ends.
-            mCloseSignaler.WasSignalled -= mCloseSignaler_WasSignalled;
-            Logger.Write("Exiting run thread on port {0}", Port);
-        }
-
-        private void mCloseSignaler_WasSignalled(object sender, EventArgs e)
-        {
-            mSignalStopEvent.Set();
+            Logger.Write("Exiting run thread");
         }
 
         protected int Send(byte[] dgram, IPEndPoint endPoint)
@@ -377,8 +370,7 @@ namespace SymeZa.AirTunes.Net
             GC.SuppressFinalize(this);
         }
         /// <summary>
-        /// The finalizer path releases nothing, because the sockets and events have their own
-        /// finalization.
+        /// The finalizer path releases nothing, because the sockets have their own finalization.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -390,9 +382,6 @@ namespace SymeZa.AirTunes.Net
                 
                 if (_udpClient6 != null)
                     _udpClient6.Dispose();
-                
-                ((IDisposable) mStopEvent).Dispose();
-                mSignalStopEvent.Dispose();
             }
         }
 

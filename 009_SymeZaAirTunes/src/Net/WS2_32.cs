@@ -63,6 +63,14 @@ namespace SymeZa.AirTunes.Net
         internal static extern Int32 WSAWaitForMultipleEvents(UInt32 cEvent, IntPtr[] lphEvents, Boolean fWaitAll, UInt32 dwTimeout, Boolean fAlertable);
 
         /// <summary>
+        /// WSAWaitForMultipleEvents' answer when the wait ran out.
+        /// </summary>
+        internal enum Constants : uint
+        {
+            WSA_WAIT_TIMEOUT = 0x102
+        }
+
+        /// <summary>
         /// Bit values match the Winsock FD_ event masks passed to WSAEventSelect.
         /// </summary>
         [Flags]

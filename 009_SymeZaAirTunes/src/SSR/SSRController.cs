@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Imaging;
-using SymeZa.Cytokinesis;
 using SymeZa.Epidermis;
 using SymeZa.Neurotransmitter;
 using SymeZa.SlipstreamRemote;
@@ -104,11 +103,11 @@ namespace SymeZa.AirTunes.SSR
         {
             Speaker s = (Speaker)sender;
 
-            if ((e.State == SymeZa.Cytokinesis.ConnectionState.Connected) | (e.State == SymeZa.Cytokinesis.ConnectionState.Disconnected))
+            if ((e.State == ConnectionState.Connected) | (e.State == ConnectionState.Disconnected))
             {
                 SSRSpeakerConnectedChangedMessage msg = new SSRSpeakerConnectedChangedMessage();
                 msg.LongIdentifier = s.Identifier;
-                msg.Connected = (e.State == SymeZa.Cytokinesis.ConnectionState.Connected ? true : false);
+                msg.Connected = (e.State == ConnectionState.Connected ? true : false);
                 _ssrServer.SendMessageToSubscribedConnections(msg);
             }
 
@@ -263,7 +262,7 @@ namespace SymeZa.AirTunes.SSR
         private SSRSpeakerDictionary BuildSpeakerListEntry(Speaker s)
         {
             SSRSpeakerDictionary d = new SSRSpeakerDictionary();
-            if (s.SpeakerType == SymeZa.Cytokinesis.AudioDestinationType.Local)
+            if (s.SpeakerType == AudioDestinationType.Local)
             {
                 d.LongIdentifier = "com.symeza.airfoil.LocalSpeaker";
             }
@@ -277,16 +276,16 @@ namespace SymeZa.AirTunes.SSR
             d.Password = (s.AuthorizationType == SpeakerAuthorizationType.Password ? true : false);
             switch (s.SpeakerType)
             {
-                case SymeZa.Cytokinesis.AudioDestinationType.Local:
+                case AudioDestinationType.Local:
                     d.Type = "local";
                     break;
-                case SymeZa.Cytokinesis.AudioDestinationType.Group:
+                case AudioDestinationType.Group:
                     d.Type = "group";
                     break;
-                case SymeZa.Cytokinesis.AudioDestinationType.Bluetooth:
+                case AudioDestinationType.Bluetooth:
                     d.Type = "bluetooth";
                     break;
-                case SymeZa.Cytokinesis.AudioDestinationType.Chromecast:
+                case AudioDestinationType.Chromecast:
                     d.Type = "chromecast";
                     break;
                 default:
@@ -317,7 +316,7 @@ namespace SymeZa.AirTunes.SSR
                 try
                 {
                     string tempname = "";
-                    if (s.SpeakerType == SymeZa.Cytokinesis.AudioDestinationType.Local)
+                    if (s.SpeakerType == AudioDestinationType.Local)
                     {
                         tempname = "com.symeza.airfoil.LocalSpeaker";
                     }
@@ -374,7 +373,7 @@ namespace SymeZa.AirTunes.SSR
             {
                 
                 string tempname = "";
-                if (s.SpeakerType == SymeZa.Cytokinesis.AudioDestinationType.Local)
+                if (s.SpeakerType == AudioDestinationType.Local)
                 {
                     tempname = "com.symeza.airfoil.LocalSpeaker";
                 }
@@ -577,7 +576,7 @@ namespace SymeZa.AirTunes.SSR
                 changeHandler =
                     (s, e) =>
                     {
-                        if (e.State == SymeZa.Cytokinesis.ConnectionState.Connected)
+                        if (e.State == ConnectionState.Connected)
                         {
                             SSRConnectToSpeakerReplyMessage smsg = new SSRConnectToSpeakerReplyMessage();
                             smsg.ReplyID = requestID;
@@ -648,7 +647,7 @@ namespace SymeZa.AirTunes.SSR
             changeHandler =
                 (s, e) =>
                 {
-                    if (e.State == SymeZa.Cytokinesis.ConnectionState.Disconnected)
+                    if (e.State == ConnectionState.Disconnected)
                     {
                         SSRDisconnectSpeakerReplyMessage smsg = new SSRDisconnectSpeakerReplyMessage();
                         smsg.ReplyID = requestID;
@@ -881,7 +880,7 @@ namespace SymeZa.AirTunes.SSR
             {
                 try
                 {
-                    if (s.SpeakerType != SymeZa.Cytokinesis.AudioDestinationType.Local)
+                    if (s.SpeakerType != AudioDestinationType.Local)
                     {
                         macaddrs.Add(s.MacAddress);
                         identifiers.Add(s.Identifier);

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests drive the internal connections, pairing and metadata encoding.
+[assembly: InternalsVisibleTo("SymeZa.Tests")]
