@@ -20,6 +20,8 @@ namespace SymeZa.Tests {
                     return HijackerTests.Run(args[1], args[2]);
                 case "installer":
                     return InstallerTests.RunAsWindows(args[1]);
+                case "timing":
+                    return AirTunesClientTests.Timing();
             }
             return 2;
         }
