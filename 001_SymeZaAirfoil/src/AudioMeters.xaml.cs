@@ -1,4 +1,3 @@
-using SymeZa.AirTunes.Sources;
 using System;
 using System.Windows;
 using System.Windows.Controls;

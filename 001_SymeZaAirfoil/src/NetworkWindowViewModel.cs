@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using System.Collections.ObjectModel;
 using Microsoft.Practices.Prism.PubSubEvents;
 using SymeZa.AirTunes;
+using SymeZa.Epidermis;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

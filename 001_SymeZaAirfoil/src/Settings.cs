@@ -6,9 +6,7 @@ using System;
 
 using SymeZa.AirTunes;
 using SymeZa.Hijacker;
-using SymeZa.Logger;
 using SymeZa.Neurotransmitter;
-using SymeZa.Neurotransmitter.WPF;
 
 namespace SymeZa.Airfoil
 {

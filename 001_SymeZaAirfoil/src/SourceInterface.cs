@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using SymeZa.Logger;
 using SymeZa.Hijacker;
 using SymeZa.SlipstreamRemote;
 using Microsoft.Practices.Prism.PubSubEvents;

@@ -98,7 +98,7 @@ namespace SymeZa.Airfoil
 
 		public string Name { get { return this.TheSpeaker.Name; } }
 
-		public ImageSource Icon { get { return this.TheSpeaker.Icon; } }
+		public ImageSource Icon { get { return (ImageSource)this.TheSpeaker.Icon; } }
 
 		public Brush Color { get; private set; }
 

@@ -5,7 +5,6 @@ using System.Reflection;
 using Neurotransmitter = SymeZa.Neurotransmitter;
 using SymeZa.Epidermis;
 
-using SymeZa.Logger;
 using System.IO;
 using SymeZa.Hijacker;
 

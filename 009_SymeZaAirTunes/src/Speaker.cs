@@ -38,12 +38,14 @@ namespace SymeZa.AirTunes
         }
 
         /// <summary>
-        /// Not virtual, being typed with WPF: Mono, which has no WPF, can load no class derived from
-        /// one whose virtual members are. Speakers give their icon through IconImage.
+        /// An ImageSource, typed object and not virtual: Mono, which has no WPF, can load no class
+        /// derived from one whose virtual members are WPF-typed, nor reflect over a WPF-typed member
+        /// (as Json.NET does when the sender saves its speaker groups). Speakers give their icon
+        /// through IconImage.
         /// </summary>
-        public ImageSource Icon
+        public object Icon
         {
-            get { return (ImageSource)IconImage; }
+            get { return IconImage; }
         }
 
         /// <summary>

@@ -27,7 +27,8 @@ namespace SymeZa.AirTunes
         /// </summary>
         Dictionary<String, Speaker> _groupMemberIDToSpeaker;
         object _speakerLock = new object();
-        ImageSource _icon = null;
+        // An ImageSource, held as object so that Mono (no WPF) can load the class (and the sender's Settings, which hold groups).
+        object _icon = null;
         bool _isMuted = false;
         string _groupName;
         private Guid _groupGuid;

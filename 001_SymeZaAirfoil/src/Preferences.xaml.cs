@@ -1,0 +1,21 @@
+using SymeZa.AirTunes;
+using SymeZa.Epidermis;
+
+namespace SymeZa.Airfoil
+{
+    /// <summary>
+    /// The preferences: general settings, speaker groups and the speakers transmitted to at once,
+    /// each page over its own view model.
+    /// </summary>
+    public partial class Preferences : SingletonWindow
+    {
+        internal Preferences(SpeakerCabinet cab, Settings appSettings)
+        {
+            InitializeComponent();
+
+            generalTab.DataContext = new GeneralPrefsViewModel(appSettings, cab);
+            groupsTab.DataContext = new GroupPrefsViewModel(appSettings, cab);
+            transmissionTab.DataContext = new TransmissionPrefsViewModel(appSettings, cab);
+        }
+    }
+}
