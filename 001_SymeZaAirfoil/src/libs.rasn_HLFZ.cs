@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Security.Cryptography;
 using System.Windows.Threading;
-using SymeZa.Logger;
 using System.Diagnostics;
 
 namespace SymeZa.Airfoil {
