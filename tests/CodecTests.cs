@@ -17,7 +17,7 @@ namespace SymeZa.Tests {
         }
 
         // One packet of 352 frames of 16-bit stereo: a tone (440 Hz left, 660 Hz right), or noise that ALAC can't compress.
-        static byte[] Packet(bool noise) {
+        internal static byte[] Packet(bool noise) {
             var pcm = new byte[352 * 4];
             var random = new Random(1);
             for(int i = 0; i < 352; i++) {
@@ -30,7 +30,7 @@ namespace SymeZa.Tests {
             return pcm;
         }
 
-        static byte[] Encode(ALACWrapper encoder, byte[] pcm) {
+        internal static byte[] Encode(ALACWrapper encoder, byte[] pcm) {
             int size = 0;
             var output = encoder.EncodeFrame(pcm, ref size);
             Array.Resize(ref output, size);

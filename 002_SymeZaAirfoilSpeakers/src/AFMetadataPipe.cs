@@ -101,11 +101,14 @@ namespace SymeZa.AirfoilSpeakers
 							string message = ReadMessage();
 							HandleMessage(message);
 						}
+						_pipe.Disconnect();
 					}
 					catch (Exception e)
 					{
+						// Also how Close ends a wait for a client: the closed pipe serves no more.
 						Logger.Write("Exception in metadata pipe: {0}", e);
 						_pipe.Close();
+						_listen = false;
 					}
 				}
 			}
@@ -188,22 +191,21 @@ namespace SymeZa.AirfoilSpeakers
 		}
 
 		/// <summary>
-		/// Writes one framed message, then blocks until the peer sends a framed reply, and returns
-		/// that reply. Returns null on any exception. The prefix counts bytes, not chars: "OK" goes
-		/// out as "2;OK", and "é" as "2;é".
+		/// Writes one framed message, the reply to the client's request; the client's next request
+		/// is read by HandleConnections. Returns null. The prefix counts bytes, not chars: "OK"
+		/// goes out as "2;OK", and "é" as "2;é".
 		/// </summary>
 		public string SendMessage(string message)
 		{
 			try
 			{
+				message					= message ?? "";	// a field the sender left out goes as empty
 				int    messageLength	= Encoding.UTF8.GetByteCount(message);
 				string prefixMessage	= String.Format("{0}{1}{2}", messageLength, kMessageDelimeter, message);
 
 				byte[] messageAsByteArray = Encoding.UTF8.GetBytes(prefixMessage);
 				_pipe.Write(messageAsByteArray, 0, messageAsByteArray.Length);
 				_pipe.Flush();
-
-				return ReadMessage();
 			}
 			catch (Exception e)
 			{

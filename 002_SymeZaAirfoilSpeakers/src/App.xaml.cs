@@ -203,6 +203,7 @@ namespace SymeZa.AirfoilSpeakers
 		{
 			_appSettings.Main_Position_Left = Application.Current.MainWindow.Left;
 			_appSettings.Main_Position_Top = Application.Current.MainWindow.Top;
+			_appSettings.Save();
 			
 			_notificationIcon.Visibility = Visibility.Collapsed;
 			

@@ -160,11 +160,11 @@ namespace SymeZa.AirfoilSpeakers
 					break;
 
 				case "OutputDevice":
-					// Only the first connection gets a new player. This calls back into
-					// CreateSyncedAudioPlayer, which opens the newly chosen device.
+					// The newest connection, the one that has the player, gets a new one. This calls
+					// back into CreateSyncedAudioPlayer, which opens the newly chosen device.
 					if (_airtunesServer != null && _airtunesServer.Connections.Count > 0)
 					{
-						_airtunesServer.Connections[0].ResetAudioPlayer(this);
+						_airtunesServer.Connections[_airtunesServer.Connections.Count - 1].ResetAudioPlayer(this);
 					}
 					break;
 			}
@@ -184,16 +184,42 @@ namespace SymeZa.AirfoilSpeakers
 			_currentProvider = audioProvider;
 			_currentProvider.IsReceivingAudio = true;
 			_audioProviderManager.CurrentProvider = _currentProvider;
+			e.Connection.PlaybackVolumeChanged += OnConnectionVolumeChanged;
+			e.Connection.ClientIDChanged += OnConnectionClientIDChanged;
 		}
 
 		/// <summary>
-		/// Keeps only one player alive: the previous one is stopped before the new one is created
-		/// with the current device and volume.
+		/// A volume the sender sets reaches the window's slider and LastVolume.
+		/// </summary>
+		void OnConnectionVolumeChanged(object sender, EventArgs e)
+		{
+			Volume = ((Connection)sender).PlaybackVolume;
+		}
+
+		/// <summary>
+		/// An SSR client ID that arrives after the connection is ready matches it again; the
+		/// connection-only provider made for it meanwhile gives way.
+		/// </summary>
+		void OnConnectionClientIDChanged(object sender, ConnectionEventArgs e)
+		{
+			if (_currentProvider != null && _currentProvider.IsAirPlaySender && _currentProvider.AirTunesConnection == e.Connection)
+			{
+				_audioProviderManager.RemoveAirPlaySender(_currentProvider);
+			}
+			e.Connection.PlaybackVolumeChanged -= OnConnectionVolumeChanged;
+			e.Connection.ClientIDChanged -= OnConnectionClientIDChanged;
+			OnConnectionMade(sender, e);
+		}
+
+		/// <summary>
+		/// Keeps only one player alive: the previous one is reset and stopped before the new one is
+		/// created with the current device and volume.
 		/// </summary>
 		public ISyncedAudioPlayer CreateSyncedAudioPlayer(ICloseSignaler closeSignaler)
 		{
 			if (_audioPlayer != null)
 			{
+				_audioPlayer.Reset();
 				_audioPlayer.Stop();
 				_audioPlayer = null;
 			}

@@ -150,11 +150,11 @@ namespace SymeZa.AirfoilSpeakers
 			}
 		}
 		
-		private System.Windows.Media.ImageSource _sourceIcon;
+		private object _sourceIcon; // object, so the class loads without WPF
 		public System.Windows.Media.ImageSource SourceIcon
 		{
 			get {
-				return _sourceIcon;
+				return (System.Windows.Media.ImageSource)_sourceIcon;
 			}
 			set {
 				_sourceIcon = value;
@@ -162,11 +162,11 @@ namespace SymeZa.AirfoilSpeakers
 			}
 		}
 		
-		private System.Windows.Media.ImageSource _albumArt;
+		private object _albumArt;
 		public System.Windows.Media.ImageSource AlbumArt
 		{
 			get {
-				return _albumArt;
+				return (System.Windows.Media.ImageSource)_albumArt;
 			}
 			set {
 				_albumArt = value;
@@ -256,16 +256,23 @@ namespace SymeZa.AirfoilSpeakers
 		
 		IEventAggregator _eventAggregator;
 		/// <summary>
+		/// Images are made and HasInitialMetadata set on the UI thread.
+		/// </summary>
+		ISynchronizeInvoke _uiThread;
+		/// <summary>
 		/// Builds a connection-only provider; metadata and images arrive through the connection's
 		/// events.
 		/// </summary>
-		public AudioProvider(IEventAggregator eventAggregator, AirTunes.Server.Connection airtunesConnection)
+		public AudioProvider(IEventAggregator eventAggregator, AirTunes.Server.Connection airtunesConnection, ISynchronizeInvoke uiThread)
 		{
 			_eventAggregator = eventAggregator;
+			_uiThread = uiThread;
 			AirTunesConnection = airtunesConnection;
 			
 			AirTunesConnection.MetadataChanged += OnConnectionMetadataChanged;
 			AirTunesConnection.MetadataImageChanged += OnConnectionImageChanged;
+			AirTunesConnection.ResolvedRemoteComputerName += OnConnectionNameResolved;
+			ProviderName = AirTunesConnection.HumanReadablePeerName;
 			
 		}
 		
@@ -273,9 +280,10 @@ namespace SymeZa.AirfoilSpeakers
 		/// Handlers are attached before Subscribe and the two requests, so any reply they trigger
 		/// finds them in place.
 		/// </summary>
-		public AudioProvider(IEventAggregator eventAggregator, SSRSource ssrSource)
+		public AudioProvider(IEventAggregator eventAggregator, SSRSource ssrSource, ISynchronizeInvoke uiThread)
 		{
 			_eventAggregator = eventAggregator;
+			_uiThread = uiThread;
 			AirTunesConnection = null;
 			TheSSRSource = ssrSource;
 			
@@ -300,6 +308,13 @@ namespace SymeZa.AirfoilSpeakers
 			}
 		}
 
+		/// <summary>
+		/// The sender's name, once the connection has it (from the session or a lookup).
+		/// </summary>
+		void OnConnectionNameResolved (object sender, EventArgs e) {
+			ProviderName = AirTunesConnection.HumanReadablePeerName;
+		}
+
 		void OnConnectabilityChanged (object sender, EventArgs e) {
 			SupportsReverseConnect = TheSSRSource.CanReverseConnect;
 
@@ -318,7 +333,7 @@ namespace SymeZa.AirfoilSpeakers
 		private void OnConnectionImageChanged(object sender, MetadataImageEventArgs e)
 		{
 			
-			App.Current.Dispatcher.Invoke(delegate {
+			_uiThread.Invoke((Action)delegate {
 			                              	System.Windows.Media.ImageSource albumImage = ImageConverter.ImageSourceFromData(e.Base64ImageData, e.MimeType);
 			                              	if (albumImage != null) {
 			                              		this.AlbumArt = albumImage;
@@ -327,7 +342,7 @@ namespace SymeZa.AirfoilSpeakers
 			                              	}
 			                              	
 			                              	
-			                              });
+			                              }, null);
 		}
 		
 		/// <summary>
@@ -348,7 +363,7 @@ namespace SymeZa.AirfoilSpeakers
 			this.TrackArtist = e.Metadata.GetValueOrDefault("Artist");
 			this.TrackTitle = e.Metadata.GetValueOrDefault("Title");
 
-			App.Current.Dispatcher.Invoke(delegate {
+			_uiThread.Invoke((Action)delegate {
 			                              	if (this.IsiTunes) {
 			                              		this.SourceIcon = new BitmapImage(new Uri("pack://application:,,,/AirfoilSatellite;component/Resources/Images/iTunes.png"));				
 			                              	} else {
@@ -356,7 +371,7 @@ namespace SymeZa.AirfoilSpeakers
 			                              	}
 			                              	HasInitialMetadata = true;
 			                              	
-			                              });
+			                              }, null);
 		}
 
 
@@ -419,7 +434,7 @@ namespace SymeZa.AirfoilSpeakers
 			this.TrackTitle = TheSSRSource.Metadata.Title;
 			this.SourceSupportsRemoteControl = (bool)TheSSRSource.Metadata.RemoteControlAvailable;
 			
-			App.Current.Dispatcher.Invoke(delegate {
+			_uiThread.Invoke((Action)delegate {
 			                              	string base64Icon = TheSSRSource.Metadata.Icon;
 			                              	this.SourceIcon = ImageConverter.ImageSourceFromData(base64Icon, "image/png");
 			                              	base64Icon = TheSSRSource.Metadata.AlbumArt;
@@ -431,7 +446,7 @@ namespace SymeZa.AirfoilSpeakers
 			                              	this.AlbumArt = ImageConverter.ImageSourceFromData(base64Icon, "image/png");
 			                              	HasInitialMetadata = true;
 			                              	
-			                              });
+			                              }, null);
 		}
 		
 		#region INotifyPropertyChanged Members

@@ -27,8 +27,8 @@ namespace SymeZa.AirfoilSpeakers
 			get {
 				return _currentProvider;
 			}
-			// Every assignment, even null or the same provider, closes the metadata pipe and
-			// publishes AudioProviderChangedEvent. Only SSR providers are stored as the preferred
+			// Every assignment, even null or the same provider, closes the metadata pipe (opening
+			// one for an SSR provider) and publishes AudioProviderChangedEvent. Only SSR providers are stored as the preferred
 			// provider.
 			set {
 				_currentProvider = value;
@@ -36,6 +36,9 @@ namespace SymeZa.AirfoilSpeakers
 				if (_afMetadataPipe != null) {
 					_afMetadataPipe.Close();
 				}
+				// The pipe serves the new provider's metadata and remote control to a sender that
+				// captures this app.
+				_afMetadataPipe = _currentProvider != null && _currentProvider.TheSSRSource != null ? new AFMetadataPipe(System.Diagnostics.Process.GetCurrentProcess().Id, _currentProvider.TheSSRSource) : null;
 				if (_currentProvider != null && !_currentProvider.IsAirPlaySender) {
 					_appSettings.PreferredProvider = _currentProvider.ProviderName;
 				}
@@ -46,6 +49,10 @@ namespace SymeZa.AirfoilSpeakers
 		SSRClient _SSRClient;
 		Settings _appSettings;
 		AFMetadataPipe _afMetadataPipe;
+		/// <summary>
+		/// The thread that makes the manager (the UI thread in the app) changes the collection.
+		/// </summary>
+		readonly ContextInvoker _uiThread = new ContextInvoker();
 		
 		object _providersLock = new object();
 		IEventAggregator _eventAggregator;
@@ -70,6 +77,10 @@ namespace SymeZa.AirfoilSpeakers
 		/// </summary>
 		void AutoLinkTimerElapsed (object context) {
 			lock (_providersLock) {
+				// A sender that left within the half second leaves nothing to take.
+				if (AudioProviders.Count == 0) {
+					return;
+				}
 				// no preference, just take the first one...
 				if (_appSettings.PreferredProvider == null || _appSettings.PreferredProvider == "") {
 					this.CurrentProvider = AudioProviders[0];
@@ -102,7 +113,7 @@ namespace SymeZa.AirfoilSpeakers
 		void OnProviderRemoved(SSRClient sender, SSRServiceEventArgs e)
 		{
 			
-			App.Current.Dispatcher.Invoke(delegate {
+			_uiThread.Invoke((Action)delegate {
 			lock (_providersLock) {
 			                              	for(int count = 0; count < AudioProviders.Count; count++) {
 			                              		if (AudioProviders[count].RemoteNetworkID == e.Service.Name) {
@@ -111,7 +122,7 @@ namespace SymeZa.AirfoilSpeakers
 			                              		}
 			                              	}
 			}
-			                              });
+			                              }, null);
 		}
 
 		/// <summary>
@@ -129,7 +140,7 @@ namespace SymeZa.AirfoilSpeakers
 			
 			
 			// wait for the metadata to appear
-			AudioProvider ap = new AudioProvider(_eventAggregator, source);
+			AudioProvider ap = new AudioProvider(_eventAggregator, source, _uiThread);
 			DateTime startTime = DateTime.Now;
 			while (!ap.HasInitialMetadata && startTime.AddSeconds(5) > DateTime.Now) {
 				Thread.Sleep(250);
@@ -139,7 +150,7 @@ namespace SymeZa.AirfoilSpeakers
 		}
 		
 		void DoAddProvider(AudioProvider provider) {
-			App.Current.Dispatcher.Invoke(delegate {
+			_uiThread.Invoke((Action)delegate {
 			                              
 			                              lock (_providersLock) {
 			                              	AudioProviders.Add(provider);
@@ -151,7 +162,7 @@ namespace SymeZa.AirfoilSpeakers
 			                              		
 			                              	}
 			                              }
-			                              });
+			                              }, null);
 		}
 		
 		/// <summary>
@@ -159,7 +170,7 @@ namespace SymeZa.AirfoilSpeakers
 		/// be ap itself.
 		/// </summary>
 		public void RemoveAirPlaySender (AudioProvider ap) {
-			App.Current.Dispatcher.Invoke(delegate {
+			_uiThread.Invoke((Action)delegate {
 			                              lock (_providersLock) {
 			                              	for (int count = 0; count < this.AudioProviders.Count; count++) {
 			                              		if (AudioProviders[count].ProviderName == ap.ProviderName) {
@@ -169,7 +180,7 @@ namespace SymeZa.AirfoilSpeakers
 			                              	}
 			                              
 			                              }
-			                              });
+			                              }, null);
 		}
 		
 		
@@ -188,8 +199,11 @@ namespace SymeZa.AirfoilSpeakers
 			lock (_providersLock) {
 				foreach(AudioProvider ap in AudioProviders) {
 					if (ap.TheSSRSource != null) {
-						if (ap.TheSSRSource.SSRClientID.Equals(theConnection.SSRClientID)) {
+						// A connection without a client ID matches no SSR provider.
+						if (theConnection.SSRClientID != Guid.Empty && ap.TheSSRSource.SSRClientID.Equals(theConnection.SSRClientID)) {
 							ap.AirTunesConnection = theConnection;
+							// The sender's DACP ID authenticates its remote control.
+							ap.TheSSRSource.DACPID = theConnection.DACPID;
 
 							return ap;
 						}
@@ -197,7 +211,7 @@ namespace SymeZa.AirfoilSpeakers
 
 				}
 			}
-			AudioProvider newProvider = new AudioProvider(_eventAggregator, theConnection);
+			AudioProvider newProvider = new AudioProvider(_eventAggregator, theConnection, _uiThread);
 			DoAddProvider(newProvider);
 			return newProvider;
 		}

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace SymeZa.AirfoilSpeakers
 {
 	/// <summary>
-	/// The ISynchronizeInvoke that the AirTunes server marshals its events through: the
+	/// The ISynchronizeInvoke that the AirTunes server and the provider manager marshal through: the
 	/// SynchronizationContext current where it is made, which on the app's UI thread is the
 	/// Dispatcher's. Without one, Invoke runs on the caller's thread and BeginInvoke on the thread
 	/// pool. No WPF type, so the engine classes that make it load without WPF.

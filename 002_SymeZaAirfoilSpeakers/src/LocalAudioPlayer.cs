@@ -117,7 +117,8 @@ namespace SymeZa.AirfoilSpeakers
 			mCloseSignaler = closeSignaler;
 			dsoundDevice = GetDSoundDevice();
 
-			IntPtr handle = NativeMethods.GetDesktopWindow();
+			// The desktop window owns the device on Windows; elsewhere there is no user32.
+			IntPtr handle = Environment.OSVersion.Platform == PlatformID.Win32NT ? NativeMethods.GetDesktopWindow() : IntPtr.Zero;
 			dsoundDevice.SetCooperativeLevel(handle, CooperativeLevel.Priority);
 
 			WaveFormat fmt = new WaveFormat();
@@ -624,8 +625,8 @@ namespace SymeZa.AirfoilSpeakers
         }
 
         /// <summary>
-        /// A reset ends the loop without signaling the stop event, so Stop keeps waiting; only a
-        /// closed connection releases it.
+        /// A reset or a closed connection ends the loop and signals the stop event that Stop waits
+        /// on.
         /// </summary>
         private void AudioRunThread()
         {
@@ -653,8 +654,7 @@ namespace SymeZa.AirfoilSpeakers
 
                 dsoundBuffer.Stop();
 
-                if (!mShouldReset)
-                    mStopEvent.Set();
+                mStopEvent.Set();
             }
             catch (ThreadAbortException)
             {

@@ -22,6 +22,9 @@ namespace SymeZa.AirfoilSpeakers
         /// </summary>
         public static double GetScaleFactor()
         {
+            // Without gdi32 (off Windows) the display counts as the standard DPI.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return 1;
             int nSysDPI = GetDeviceCaps(System.Drawing.Graphics.FromHwnd(IntPtr.Zero).GetHdc(), (int)DeviceCap.LOGPIXELSX);
             const double cnStandardDPI = 96d; // the DPI where no scaling is required
 

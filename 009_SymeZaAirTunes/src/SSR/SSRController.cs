@@ -513,7 +513,7 @@ namespace SymeZa.AirTunes.SSR
         {
             bool result = false;
 
-            if (!sender.IsAuthenticatedWithMethod(SSRAuthenticationMethod.Password))
+            if (!sender.IsAuthenticatedWithMethod(SSRAuthenticationMethod.Password) && !sender.IsAuthenticatedWithMethod(SSRAuthenticationMethod.DACP))
             {
                 SSRErrorReplyMessage resultmsg = new SSRErrorReplyMessage();
                 resultmsg.ReplyID = msg.RequestID;
@@ -635,7 +635,7 @@ namespace SymeZa.AirTunes.SSR
                 return;
             }
 
-            if (!sender.IsAuthenticatedWithMethod(SSRAuthenticationMethod.Password))
+            if (!sender.IsAuthenticatedWithMethod(SSRAuthenticationMethod.Password) && !sender.IsAuthenticatedWithMethod(SSRAuthenticationMethod.DACP))
             {
                 SSRErrorReplyMessage resultmsg = new SSRErrorReplyMessage();
                 resultmsg.ReplyID = requestID;
