@@ -3,12 +3,13 @@ using System;
 namespace SymeZa.Transduction
 {
 	/// <summary>
-	/// Converts byte blocks between wave formats through Media Foundation.
+	/// Converts byte blocks between wave formats through Media Foundation (Windows); elsewhere,
+	/// 16-bit blocks between sample rates through NAudio's managed WDL resampler.
 	/// </summary>
-	public class Resampler
+	public class Resampler : IDisposable
 	{
 		private NAudio.Wave.BufferedWaveProvider _waveProvider;
-		private NAudio.Wave.MediaFoundationResampler _resampler;
+		private NAudio.Wave.IWaveProvider _resampler;
 
 		private NAudio.Wave.WaveFormat _inFormat;
 		private NAudio.Wave.WaveFormat _outFormat;
@@ -22,7 +23,7 @@ namespace SymeZa.Transduction
 			_outFormat = new NAudio.Wave.WaveFormat( rateOut, bitsOut, channelsOut );
 
 			_waveProvider = new NAudio.Wave.BufferedWaveProvider( _inFormat );
-			_resampler = new NAudio.Wave.MediaFoundationResampler( _waveProvider, _outFormat );
+			_resampler = CreateResampler();
 		}
 
 		public Resampler( NAudio.Wave.WaveFormat inFormat, NAudio.Wave.WaveFormat outFormat )
@@ -31,7 +32,21 @@ namespace SymeZa.Transduction
 			_outFormat = outFormat;
 
 			_waveProvider = new NAudio.Wave.BufferedWaveProvider( _inFormat );
-			_resampler = new NAudio.Wave.MediaFoundationResampler( _waveProvider, _outFormat );
+			_resampler = CreateResampler();
+		}
+
+		private NAudio.Wave.IWaveProvider CreateResampler()
+		{
+			if ( Environment.OSVersion.Platform == PlatformID.Win32NT )
+				return new NAudio.Wave.MediaFoundationResampler( _waveProvider, _outFormat );
+			var samples = NAudio.Wave.WaveExtensionMethods.ToSampleProvider( _waveProvider );
+			var resampled = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider( samples, _outFormat.SampleRate );
+			return new NAudio.Wave.SampleProviders.SampleToWaveProvider16( resampled );
+		}
+
+		public void Dispose()
+		{
+			( _resampler as IDisposable )?.Dispose();
 		}
 
 		/// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using SymeZa.Logger;
 
 namespace SymeZa.Cytokine
 {
@@ -27,7 +26,7 @@ namespace SymeZa.Cytokine
 		public void SetPayload (byte[] data) {
 			// Rounds up to a multiple of 4, so 10 bytes get 2 zero bytes.
 			_payLoadPadding = getPaddingLength(data.Length);
-			Logger.Logger.Write("CCPadding: {0}", _payLoadPadding);
+			Logger.Write("CCPadding: {0}", _payLoadPadding);
 
 			_payload = new byte[data.Length + _payLoadPadding];
 			Array.Copy(data, _payload, data.Length);

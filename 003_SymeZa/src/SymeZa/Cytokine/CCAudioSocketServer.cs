@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using NAudio.Wave;
 using Fleck;
 using SymeZa.Transduction;
-using SymeZa.Logger;
 
 namespace SymeZa.Cytokine
 {
@@ -83,7 +82,7 @@ namespace SymeZa.Cytokine
 
 			// Incoming audio is taken as 44.1 kHz 16-bit stereo and resampled to kSampleRate.
 			WaveFormat fmt = new WaveFormat(44100, 16, 2);
-			_resampler = new Resampler(fmt, kSampleRate);
+			_resampler = new Resampler(fmt, new WaveFormat(kSampleRate, 16, 2));
 
 			string sock_url = string.Format("ws://{0}:{1}/", Server, Port);
 			_server = new WebSocketServer(sock_url);
@@ -159,7 +158,7 @@ namespace SymeZa.Cytokine
 				}
 			}catch(Exception ex)
 			{
-				SymeZa.Logger.Logger.Write("Exception deserializing audio message: {0} \"{1}\"", ex, data);
+				Logger.Write("Exception deserializing audio message: {0} \"{1}\"", ex, data);
 			}
 		}
 		void HandleTimeStamp(IDictionary<string, dynamic> msg)
@@ -237,7 +236,9 @@ namespace SymeZa.Cytokine
         {
             Logger.Write("CC Server Received {0} bytes of audio data.", data.Length);
 
-			byte[] converted = _resampler.ConvertSamples(data);
+			byte[] samples = new byte[data.Length * 2];
+			Buffer.BlockCopy(data, 0, samples, 0, samples.Length);
+			byte[] converted = _resampler.ConvertSamples(samples, 0, samples.Length);
 
 			//blunt byteswap to make sure it's big endian
 			converted = Int16ArrayToBigEndianByteArray(converted);

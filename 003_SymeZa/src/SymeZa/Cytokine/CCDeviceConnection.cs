@@ -23,7 +23,7 @@ namespace SymeZa.Cytokine
     public event MessageReceivedHandler MessageReceived;
 
     //represents an SSL connection to a CC device.
-    public CCDeviceConnection(IPAddress address, short port)
+    public CCDeviceConnection(IPAddress address, int port)
     {
       _client = new System.Net.Sockets.TcpClient();
       _client.Connect(address.ToString(), port);
