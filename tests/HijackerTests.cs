@@ -20,21 +20,23 @@ namespace SymeZa.Tests {
 
         const int Timeout = 10000;
 
-        static void RunCase(string name) {
+        // Also for the sender's cases (program "sender"), whose speakers register and play in the folder too.
+        internal static void RunCase(string name, string program = "hijacker") {
             var folder = NewFolder();
-            var code = Program.Run(new[] { "hijacker", name, folder }, out var output,
-                "HOME", folder, "XDG_DATA_HOME", folder, "SYMEZA_HOOK_DIR", folder, "SYMEZA_HOOK_WAV", Path.Combine(folder, "played.wav"));
+            var code = Program.Run(new[] { program, name, folder }, out var output,
+                "HOME", folder, "XDG_DATA_HOME", folder, "SYMEZA_HOOK_DIR", folder, "SYMEZA_HOOK_WAV", Path.Combine(folder, "played.wav"),
+                "SYMEZA_ZEROCONF_DIR", folder, "SYMEZA_DSOUND_WAV", Path.Combine(folder, "local.wav"));
             Assert.True(code == 0, output);
             Directory.Delete(folder, true);
         }
 
-        static string NewFolder() {
+        internal static string NewFolder() {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
 
-        static Process StartTarget(string folder, out string path) {
+        internal static Process StartTarget(string folder, out string path) {
             path = Path.Combine(folder, "hook" + Guid.NewGuid().ToString("N").Substring(0, 8));
             File.Copy("/bin/sleep", path);
             return Process.Start(new ProcessStartInfo(path, "60") { UseShellExecute = false });
@@ -80,7 +82,7 @@ namespace SymeZa.Tests {
         }
 
         // A player's side of the metadata pipe: "<byte count>;<text>" each way.
-        static void AnswerAsPlayer(NamedPipeServerStream pipe, List<string> requests) {
+        internal static void AnswerAsPlayer(NamedPipeServerStream pipe, List<string> requests) {
             var answers = new Dictionary<string, string> {
                 { "supportsRemoteControl", "true" }, { "providesTrackData", "true" },
                 { "requestTrackTitle", "Song" }, { "requestTrackArtist", "Singer" }, { "remotePlayPause", "OK" },
@@ -151,10 +153,10 @@ namespace SymeZa.Tests {
             }
         }
 
-        // A quarter second of 16-bit stereo at 44.1 kHz, each sample different from its neighbours.
-        static byte[] WriteWav(string path) {
+        // A quarter second of 16-bit stereo at 44.1 kHz, each sample different from its neighbours (or silence).
+        internal static byte[] WriteWav(string path, bool silent = false) {
             var pcm = new byte[44100];
-            for(int i = 0; i < pcm.Length; i++)
+            for(int i = 0; i < pcm.Length && !silent; i++)
                 pcm[i] = (byte)(i * 7 + i / 256);
             using(var writer = new BinaryWriter(File.Create(path))) {
                 writer.Write(Encoding.ASCII.GetBytes("RIFF"));

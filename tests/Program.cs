@@ -18,6 +18,8 @@ namespace SymeZa.Tests {
                     return UpdatesTests.Check(args);
                 case "hijacker":
                     return HijackerTests.Run(args[1], args[2]);
+                case "sender":
+                    return SenderTests.Run(args[1], args[2]);
                 case "installer":
                     return InstallerTests.RunAsWindows(args[1]);
                 case "timing":

@@ -55,7 +55,8 @@ namespace SymeZa.Airfoil
                                        "out of an account, Airfoil is not supported for use when " +
                                        "switching between users.\r\n\r\nPlease quit Airfoil " +
                                        "under other users, then re-launch it here.";
-                    Epidermis.AlertBox.ShowAlert(short_message, long_message);
+                    // Modal, so that it is read before the exit below.
+                    Epidermis.AlertBox.ShowModal(short_message, long_message, Epidermis.AlertBoxType.Information, false, "OK");
 
                     // Ensure the proper Airfoil is being shown...
                     BringExistingWindowsOfOtherProcessToFront();
@@ -131,13 +132,19 @@ namespace SymeZa.Airfoil
             ConfigureLogging();
             ConfigureSignalAnalyzers();
             // Both checks run before ConfigureAudio, which needs Bonjour to build the speaker
-            // cabinet. Calling Shutdown inside them does not end this method; the steps below
-            // still run.
-            CheckBonjourConfiguration();
-            CheckWMIConfiguration();
+            // cabinet. Shutdown does not end this method, so a check that shut the app down, or a
+            // cabinet that could not be built, ends startup here.
+            if( !CheckBonjourConfiguration() || !CheckWMIConfiguration() )
+            {
+                return;
+            }
 
             // Our key controllers.
             ConfigureAudio();
+            if( _audioChain == null )
+            {
+                return;
+            }
 
             // Configure our Taskbar Icon.
             ConfigureNotificationIcon(_appSettings, _eventAggregator, _speakers);
@@ -258,7 +265,7 @@ namespace SymeZa.Airfoil
                                                       true, "Yes", "No");
 
             // Update this so it's only asked once if desired...
-            _appSettings.Suppress_Quit_Confirmation = result.ShouldSuppress;
+            _appSettings.Suppress_Quit_Confirmation = ( result != null ) && result.ShouldSuppress;
 
             // And give the answer...
             return ( result != null )
@@ -318,7 +325,7 @@ namespace SymeZa.Airfoil
                 var title = "Missing Zeroconf";
                 var message = "Airfoil was unable to connect to the Zeroconf (Bonjour) service.\r\nPlease start this service manually " +
                               "and then retry Airfoil, or contact support for more information.";
-                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Critical);
+                Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Critical, false, "OK");
 
                 Application.Current.Shutdown();
             }
@@ -452,9 +459,9 @@ namespace SymeZa.Airfoil
 
         /// <summary>
         /// The service name must be exactly "Bonjour Service". Cancel, or any exception (including
-        /// one from Start), ends in Shutdown.
+        /// one from Start), ends in Shutdown and returns false.
         /// </summary>
-        void CheckBonjourConfiguration()
+        bool CheckBonjourConfiguration()
         {
             try
             {
@@ -481,6 +488,7 @@ namespace SymeZa.Airfoil
                     {
                         // User said they don't want to enable, so just quit...
                         Application.Current.Shutdown();
+                        return false;
                     }
                 }
             }
@@ -492,15 +500,17 @@ namespace SymeZa.Airfoil
                 var message = "Airfoil was unable to start the Zeroconf (Bonjour) service.\r\nPlease start this service manually " +
                               "and then retry Airfoil, or contact support for more information.";
 
-                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Critical);
+                Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Critical, false, "OK");
                 Application.Current.Shutdown();
+                return false;
             }
+            return true;
         }
 
         /// <summary>
         /// Same flow as CheckBonjourConfiguration, for Winmgmt, the WMI service name.
         /// </summary>
-        void CheckWMIConfiguration()
+        bool CheckWMIConfiguration()
         {
             try
             {
@@ -526,6 +536,7 @@ namespace SymeZa.Airfoil
                     {
                         // User said they don't want to enable, so just quit...
                         Application.Current.Shutdown();
+                        return false;
                     }
                 }
             }
@@ -537,9 +548,11 @@ namespace SymeZa.Airfoil
                 var message = "Airfoil was unable to start the Windows Managment Instrumentation (WMI) service.\r\n" +
                               "Please start this service manually and then retry Airfoil, or contact support for more information.";
 
-                Epidermis.AlertBox.ShowAlert(title, message, Epidermis.AlertBoxType.Critical);
+                Epidermis.AlertBox.ShowModal(title, message, Epidermis.AlertBoxType.Critical, false, "OK");
                 Application.Current.Shutdown();
+                return false;
             }
+            return true;
         }
 
 

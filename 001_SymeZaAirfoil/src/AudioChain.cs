@@ -111,7 +111,7 @@ namespace SymeZa.Airfoil
             Balance = _appSettings.Effects_Balance;
 
             Fixer = new AudioFixerNode();
-            Fixer.TimeLimit = 10.0f; // 10 seconds
+            Fixer.TimeLimit = 10.0f; // 10 minutes
             Fixer.PropertyChanged += OnAudioFixerChanged;
             CheckFixerBypass();
 

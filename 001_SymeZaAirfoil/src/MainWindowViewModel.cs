@@ -94,6 +94,8 @@ namespace SymeZa.Airfoil
 
 		public DelegateCommand CheckForUpdatesCommand { get; private set; }
 
+		public DelegateCommand CheckDevNewsCommand { get; private set; }
+
 		public DelegateCommand ShowAboutWindowCommand { get; private set; }
 
 		public DelegateCommand PurchaseAirfoilCommand { get; private set; }
@@ -145,6 +147,7 @@ namespace SymeZa.Airfoil
 			ContactSupportCommand = new DelegateCommand(x => _eventAggregator.GetEvent<ShowSupportFormEvent>().Publish(null));
 			OpenRAHomePageCommand = new DelegateCommand(x => _eventAggregator.GetEvent<OpenRAHomePageEvent>().Publish(null));
 			CheckForUpdatesCommand  = new DelegateCommand(x => _eventAggregator.GetEvent<CheckForUpdatesEvent>().Publish(false));
+			CheckDevNewsCommand = new DelegateCommand(x => _eventAggregator.GetEvent<CheckDevNewsEvent>().Publish(null));
 			ShowAboutWindowCommand = new DelegateCommand(x => _eventAggregator.GetEvent<ShowAboutWindowEvent>().Publish(null));
 			PurchaseAirfoilCommand = new DelegateCommand(x => _eventAggregator.GetEvent<PurchaseAirfoilEvent>().Publish(null));
 			QuitApplicationCommand = new DelegateCommand(x => _eventAggregator.GetEvent<QuitApplicationEvent>().Publish(null));

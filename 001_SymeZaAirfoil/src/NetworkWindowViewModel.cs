@@ -122,7 +122,7 @@ namespace SymeZa.Airfoil
 				if (e.PropertyName == "SpeakerBuffer") {
 					_appSettings.Speaker_SyncSettings[viewModel.TheSpeaker.Identifier] = viewModel.SpeakerBuffer;
 					_appSettings.Save();
-					_appSettings.DidChangeCollection("SpeakerBuffer");
+					_appSettings.DidChangeCollection("Speaker_SyncSettings");
 
 				} else if (e.PropertyName == "ShouldShowSpeaker") {
 

@@ -1,3 +1,4 @@
+using Microsoft.Practices.Prism.PubSubEvents;
 using SymeZa.AirTunes;
 using SymeZa.Epidermis;
 
@@ -9,11 +10,11 @@ namespace SymeZa.Airfoil
     /// </summary>
     public partial class Preferences : SingletonWindow
     {
-        internal Preferences(SpeakerCabinet cab, Settings appSettings)
+        internal Preferences(SpeakerCabinet cab, Settings appSettings, IEventAggregator eventAggregator)
         {
             InitializeComponent();
 
-            generalTab.DataContext = new GeneralPrefsViewModel(appSettings, cab);
+            generalTab.DataContext = new GeneralPrefsViewModel(appSettings, cab, eventAggregator);
             groupsTab.DataContext = new GroupPrefsViewModel(appSettings, cab);
             transmissionTab.DataContext = new TransmissionPrefsViewModel(appSettings, cab);
         }

@@ -102,7 +102,7 @@ namespace SymeZa.Airfoil {
           btnTransmit.SetValue(ImageButtonExtensions.DisabledImageSourceProperty,     FindResource("TransmitButtonDisabled"));
           return;
         }
-        if (_viewModel.SpeakerState == ConnectionState.Disabled) {
+        if (_viewModel.SpeakerState == ConnectionState.Disconnected || _viewModel.SpeakerState == ConnectionState.Disabled) {
           btnTransmit.SetValue(ImageButtonExtensions.NormalImageSourceProperty,       FindResource("TransmitButton"));
           btnTransmit.SetValue(ImageButtonExtensions.PressedImageSourceProperty,      FindResource("TransmitButtonPressed"));
           btnTransmit.SetValue(ImageButtonExtensions.HoverImageSourceProperty,        FindResource("TransmitButton"));

@@ -76,12 +76,11 @@ namespace SymeZa.Airfoil
 
             AudioDestinationType sectionType;
 
-            // Airfoil and AirReceiver speakers get their own sections. Every other type shares the
-            // AirPlay section.
-            if(type == AudioDestinationType.Airfoil)
-                sectionType = AudioDestinationType.Airfoil;
-            else if(type == AudioDestinationType.AirReceiver)
-                sectionType = AudioDestinationType.AirReceiver;
+            // The types SpeakerSectionViewModel names get their own sections (Local without a
+            // header). Network speakers of every other type share the AirPlay section.
+            if(type == AudioDestinationType.Local || type == AudioDestinationType.Group ||
+               type == AudioDestinationType.Bluetooth || type == AudioDestinationType.Chromecast)
+                sectionType = type;
             else
                 sectionType = AudioDestinationType.AirPlay;
 

@@ -96,6 +96,8 @@ namespace SymeZa.Airfoil
                     AppSettings.AutoTransmit_Speakers.Add(vm.ID, vm.Name);
                 else
                     AppSettings.AutoTransmit_Speakers.Remove(vm.ID);
+                AppSettings.Save();
+                AppSettings.DidChangeCollection("AutoTransmit_Speakers");
 
                 // An unticked offline speaker has no other source, so rebuilding drops its row.
                 if(!vm.IsOnline)

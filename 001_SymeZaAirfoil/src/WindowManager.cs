@@ -66,6 +66,9 @@ namespace SymeZa.Airfoil
 			else if (status.result == InterceptSourceResult.NoMMFLibs) {
 				string msgContent = "In order to capture system audio, your system needs to have the Microsoft Media Framework components installed.\r\n\r\nPlease install these components and try again.";
 				AlertBox.ShowAlert("Unable to Capture System Audio", msgContent, AlertBoxType.Critical, false, (r) => {
+					// Only "More Info..." opens the page.
+					if (r.ButtonClicked != AlertBoxButton.Default)
+						return;
 					LocalSystem.OSVersion ver = LocalSystem.LocalOSVersion();
 
 					if (ver == LocalSystem.OSVersion.OSVersionWin7)
@@ -121,7 +124,7 @@ namespace SymeZa.Airfoil
 			if (SingletonWindow.IsOpen)
 				return;
 
-			Window window = new Preferences(_speakers, _appSettings);
+			Window window = new Preferences(_speakers, _appSettings, _eventAggregator);
 			window.Owner = _mainWindow;
 			window.Show();
 		}
