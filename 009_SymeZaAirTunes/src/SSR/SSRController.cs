@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Windows.Media.Imaging;
 using SymeZa.Epidermis;
 using SymeZa.Neurotransmitter;
@@ -28,6 +29,11 @@ namespace SymeZa.AirTunes.SSR
         private int _lastMessageID;
 
         private string _ssrInstanceID;
+
+        /// <summary>
+        /// The address the remote-control server listens on: any (tests set the loopback one).
+        /// </summary>
+        internal static IPAddress ListenAddress = IPAddress.Any;
 
         public bool SSREnabled
         {
@@ -57,6 +63,7 @@ namespace SymeZa.AirTunes.SSR
             _sourceInterface = sourceInterface;
             _ssrServer = new SSRServer(System.Environment.MachineName);
             _ssrServer.MessageReceived += _ssrServer_MessageReceived;
+            _ssrServer.ListenAddress = ListenAddress;
             _ssrServer.StartServer();
             _ssrInstanceID = _ssrServer.SSRInstanceID;
         }
