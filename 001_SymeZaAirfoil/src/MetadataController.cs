@@ -132,16 +132,7 @@ namespace SymeZa.Airfoil
                 {
                     try
                     {
-                        var iconURI = new Uri("pack://application:,,,/Airfoil;component/Resources/Images/af_icon.png");
-                        var iconImage = new System.Windows.Media.Imaging.BitmapImage(iconURI);
-                        if (iconImage == null)
-                        {
-                            _mainAppIcon = new Byte[] { };
-                        }
-                        else
-                        {
-                            _mainAppIcon = ImageConverter.ImageDataFromBitmap(iconImage);
-                        }
+                        _mainAppIcon = PackedMainAppIcon();
                     }
                     catch (Exception e)
                     {
@@ -150,6 +141,23 @@ namespace SymeZa.Airfoil
                     }
                 }
                 return _mainAppIcon;
+            }
+        }
+
+        /// <summary>
+        /// Apart from MainAppIcon, whose catch then also holds where WPF can't be loaded (Mono).
+        /// </summary>
+        static byte[] PackedMainAppIcon()
+        {
+            var iconURI = new Uri("pack://application:,,,/Airfoil;component/Resources/Images/af_icon.png");
+            var iconImage = new System.Windows.Media.Imaging.BitmapImage(iconURI);
+            if (iconImage == null)
+            {
+                return new Byte[] { };
+            }
+            else
+            {
+                return ImageConverter.ImageDataFromBitmap(iconImage);
             }
         }
 

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Security.Cryptography;
 using Mono.Zeroconf;
 using SymeZa.AirTunes.Net;
 using SymeZa.AirTunes.SSR;
+using SymeZa.Cytokine;
 using SymeZa.SlipstreamRemote;
 
 namespace SymeZa.AirTunes
@@ -30,8 +32,10 @@ namespace SymeZa.AirTunes
         static readonly TimeSpan kTimelineGap = TimeSpan.FromSeconds(1);
 
         readonly List<Speaker> mSpeakers = new List<Speaker>();
-        readonly Dictionary<string, RemoteSpeaker> mServices = new Dictionary<string, RemoteSpeaker>();
+        readonly Dictionary<string, Speaker> mServices = new Dictionary<string, Speaker>();
         readonly List<ServiceBrowser> mBrowsers = new List<ServiceBrowser>();
+        readonly CCBrowser mCastBrowser;
+        readonly int mBufferMs;
         readonly Dictionary<string, Dictionary<string, object>> mPairVerifyTokens;
         readonly SSRController mSSRController;
         readonly LocalSpeaker mLocalSpeaker;
@@ -74,7 +78,9 @@ namespace SymeZa.AirTunes
             mTimestamp = BitConverter.ToUInt32(random, 8) % 0x7FFFFFFF + 2 * 44100;
             mSeqNum = BitConverter.ToUInt16(random, 8);
 
+            mBufferMs = bufferMs;
             mLocalSpeaker = new LocalSpeaker(outputDevice, bufferMs);
+            mCastBrowser = new CCBrowser(metadataProvider.MainAppLabel, metadataProvider.MainAppIcon);
             try
             {
                 mBrowsers.Add(new ServiceBrowser());
@@ -164,6 +170,8 @@ namespace SymeZa.AirTunes
             AnnounceGroups();
             Browse(mBrowsers[0], kRaopServiceString);
             Browse(mBrowsers[1], kAirfoilSpeakerServiceString);
+            mCastBrowser.PropertyChanged += OnCastDevicesChanged;
+            mCastBrowser.StartBrowsing();
         }
 
         /// <summary>
@@ -175,6 +183,7 @@ namespace SymeZa.AirTunes
             {
                 browser.Dispose();
             }
+            mCastBrowser.StopBrowsing();
             mSSRController.Stop();
         }
 
@@ -360,14 +369,45 @@ namespace SymeZa.AirTunes
         /// </summary>
         void OnServiceRemoved(object sender, ServiceBrowseEventArgs e)
         {
-            RemoteSpeaker speaker;
+            RemoveSpeaker(e.Service.FullName);
+        }
+
+        /// <summary>
+        /// A speaker for each cast device found, and those of the devices lost go.
+        /// </summary>
+        void OnCastDevicesChanged(object sender, PropertyChangedEventArgs e)
+        {
+            CCDevice[] devices;
+            lock (mCastBrowser.Devices)
+            {
+                devices = mCastBrowser.Devices.ToArray();
+            }
+            CCDevice[] found;
+            string[] lost;
             lock (mSpeakers)
             {
-                if (!mServices.TryGetValue(e.Service.FullName, out speaker))
+                found = devices.Where(device => !mServices.ContainsKey(device.FullName)).ToArray();
+                lost = mServices.Where(known => known.Value is ChromecastSpeaker && devices.All(device => device.FullName != known.Key)).Select(known => known.Key).ToArray();
+            }
+            foreach (CCDevice device in found)
+            {
+                var speaker = new ChromecastSpeaker(device, mBufferMs);
+                SetMetadata(speaker);
+                AddSpeaker(speaker, device.FullName);
+            }
+            Array.ForEach(lost, RemoveSpeaker);
+        }
+
+        void RemoveSpeaker(string serviceName)
+        {
+            Speaker speaker;
+            lock (mSpeakers)
+            {
+                if (!mServices.TryGetValue(serviceName, out speaker))
                 {
                     return;
                 }
-                mServices.Remove(e.Service.FullName);
+                mServices.Remove(serviceName);
                 mSpeakers.Remove(speaker);
             }
             speaker.Disconnect();
@@ -389,7 +429,7 @@ namespace SymeZa.AirTunes
                 }
                 if (serviceName != null)
                 {
-                    mServices[serviceName] = (RemoteSpeaker)speaker;
+                    mServices[serviceName] = speaker;
                 }
                 mSpeakers.Add(speaker);
             }
@@ -456,22 +496,24 @@ namespace SymeZa.AirTunes
 
         void OnMetadataDidUpdate(object sender, EventArgs e)
         {
-            ForEach(speaker =>
-            {
-                if (speaker is RemoteSpeaker)
-                {
-                    SetMetadata((RemoteSpeaker)speaker);
-                }
-            });
+            ForEach(SetMetadata);
         }
 
         /// <summary>
-        /// The track playing and its artwork (none when the provider has none).
+        /// The track playing and its artwork (none when the provider has none), to a network speaker.
         /// </summary>
-        void SetMetadata(RemoteSpeaker speaker)
+        void SetMetadata(Speaker speaker)
         {
             byte[] art = MetadataProvider.AlbumArt;
-            speaker.SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art != null && art.Length > 0 ? art : null);
+            art = art != null && art.Length > 0 ? art : null;
+            if (speaker is RemoteSpeaker)
+            {
+                ((RemoteSpeaker)speaker).SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
+            }
+            else if (speaker is ChromecastSpeaker)
+            {
+                ((ChromecastSpeaker)speaker).SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
+            }
         }
 
         #region Groups

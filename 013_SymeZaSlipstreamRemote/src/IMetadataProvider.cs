@@ -21,5 +21,11 @@ namespace SymeZa.SlipstreamRemote
 		string SourceName { get; }
 		bool SupportsRemoteControl { get; }
 		bool ProvidesTrackMetadata { get; }
+
+		/// <summary>
+		/// The sender's name and icon (PNG), which cast devices show while they play its audio.
+		/// </summary>
+		string MainAppLabel { get; }
+		byte[] MainAppIcon { get; }
 	}
 }

@@ -42,6 +42,7 @@ namespace SymeZa.Cytokine
 
             public void StopBrowsing()
             {
+                if (_browser == null) return;
                 _browser.Dispose();
                 // Clearing the field lets StartBrowsing begin a new session.
                 _browser = null;
