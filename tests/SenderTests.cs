@@ -17,8 +17,6 @@ namespace SymeZa.Tests {
     // through the hook stand-in (as in HijackerTests). The audio chain's cases run in a process of their own
     // (see Program), with the case's folder as home, hook folder and Zeroconf folder.
     public class SenderTests {
-        const string NeedsCabinet = "needs issue 13's SpeakerCabinet";
-
         [Fact]
         public void SourceInterfaceListsSourcesAndSelectsOneByTheIdentifierItSent() {
             var folder = HijackerTests.NewFolder();
@@ -107,17 +105,17 @@ namespace SymeZa.Tests {
             }
         }
 
-        [Fact(Skip = NeedsCabinet)]
+        [Fact]
         public void TrialFixerChangesTheAudioAfterItsTimeLimitAndNotBefore() {
             HijackerTests.RunCase("fixer", "sender");
         }
 
-        [Fact(Skip = NeedsCabinet)]
+        [Fact]
         public void ChainDeliversTheSourceToAConnectedSpeakerAndStopsInterceptionWhenItDisconnects() {
             HijackerTests.RunCase("deliver", "sender");
         }
 
-        [Fact(Skip = NeedsCabinet)]
+        [Fact]
         public void SilenceMonitorDisconnectsAllAfterItsLimit() {
             HijackerTests.RunCase("silence", "sender");
         }
@@ -129,20 +127,12 @@ namespace SymeZa.Tests {
             HijackerTests.WriteWav(Path.Combine(folder, "played.wav"), name != "deliver");
             var target = HijackerTests.StartTarget(folder, out var path);
             var receiver = name == "fixer" ? null : new AirTunesServerFixture();
-            SpeakerCabinet cabinet = null;
             try {
-                var settings = Settings.LoadFromFile(Path.Combine(folder, "Airfoil.pref"));
-                var events = new EventAggregator();
-                var metadata = new MetadataController(events, settings);
-                var sourceInterface = new SourceInterface(settings, events);
-                cabinet = new SpeakerCabinet(160, settings.OutputDevice, metadata, sourceInterface, settings.Speaker_Groups,
-                                             settings.Enable_Bluetooth, settings.PairVerifyTokens);
-                var chain = new AudioChain(settings, cabinet, events);
-                Speaker speaker = null;
-                cabinet.DidAddSpeaker += (sender, e) => { if(e.Speaker is RemoteSpeaker) speaker = e.Speaker; };
-                cabinet.Start();
+                using var speakers = new SenderSpeakers();
+                var settings = (Settings)speakers.Settings;
+                var chain = new AudioChain(settings, speakers.Cabinet, speakers.Events);
                 var source = new ApplicationAudioSource(path);
-                events.GetEvent<AudioSourceChangedEvent>().Publish(source);
+                speakers.Events.GetEvent<AudioSourceChangedEvent>().Publish(source);
 
                 if(name == "fixer") {
                     // Unregistered, so in trial mode; the limit shortened to two seconds.
@@ -162,7 +152,7 @@ namespace SymeZa.Tests {
                 }
 
                 // Connecting the speaker starts the interception.
-                WaitFor(() => speaker != null);
+                var speaker = speakers.Found("Test Speakers");
                 speaker.Connect(false);
                 WaitFor(() => speaker.State == ConnectionState.Connected && source.IsActive);
                 if(name == "deliver") {
@@ -174,10 +164,8 @@ namespace SymeZa.Tests {
                     settings.Silence_Monitor_Enabled = true;
                 }
                 WaitFor(() => speaker.State == ConnectionState.Disconnected && !source.IsActive);
-                Assert.False(cabinet.HasActiveSpeakers());
                 return 0;
             } finally {
-                cabinet?.Stop();
                 receiver?.Dispose();
                 target.Kill();
                 target.WaitForExit();

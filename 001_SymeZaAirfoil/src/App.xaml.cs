@@ -117,7 +117,7 @@ namespace SymeZa.Airfoil
             // Settings come first because nearly every step below reads them.
             _appSettings = Settings.LoadFromFile(app_settings_path);
             // OnSetingsChanged uses _speakers, which stays null until ConfigureAudio runs, so
-            // Enable_Bluetooth must not change before then.
+            // Enable_Bluetooth and OutputDevice must not change before then.
             _appSettings.PropertyChanged += OnSetingsChanged;
 
             // Configure our event aggregator (our global "tell everyone something happened" store)
@@ -184,6 +184,11 @@ namespace SymeZa.Airfoil
             if( e.PropertyName == "Enable_Bluetooth" )
             {
                 _speakers.BluetoothEnabled = _appSettings.Enable_Bluetooth;
+            }
+            else if( e.PropertyName == "OutputDevice" )
+            {
+                // A new output device takes effect at once.
+                _speakers.TheLocalSpeaker.ResetAudioPlayer(_appSettings.OutputDevice);
             }
         }
 

@@ -68,9 +68,9 @@ namespace SymeZa.Airfoil
 					sortedSpeakers.Sort();
 
 					foreach (Speaker speaker in sortedSpeakers) {
-						// Remote mics and PC speakers are never listed; Airfoil-type speakers are
-						// listed but left out of the syncable set.
-						if (speaker.SpeakerType == AudioDestinationType.RemoteMic || speaker.SpeakerType == AudioDestinationType.PCSpeakers)
+						// Remote mics and the PC's own speakers (the local speaker) are never listed;
+						// Airfoil-type speakers are listed but left out of the syncable set.
+						if (speaker.SpeakerType == AudioDestinationType.RemoteMic || speaker.SpeakerType == AudioDestinationType.Local)
 							continue;
 
 						NetworkedSpeakerViewModel remote = new NetworkedSpeakerViewModel(speaker, _appSettings);
