@@ -72,19 +72,12 @@ namespace SymeZa.Tests {
             Properties.HostName = "Test Speakers";
             Server = new Server(this, 64);
             Server.Run(Invoker);
-            Port = FindServer();
-        }
-
-        // The port of the receiver's server, from its registration in the Zeroconf folder in force.
-        internal static int FindServer() {
-            int port = 0;
             using(var found = new ManualResetEvent(false))
             using(var browser = new ServiceBrowser()) {
-                browser.ServiceAdded += (s, e) => { e.Service.Resolve(); port = e.Service.UPort; found.Set(); };
+                browser.ServiceAdded += (s, e) => { e.Service.Resolve(); Port = e.Service.UPort; found.Set(); };
                 browser.Browse(AddressProtocol.Any, "_airfoilspeaker._tcp.", "local.");
                 Assert.True(found.WaitOne(10000), "the server was not published");
             }
-            return port;
         }
 
         public ISyncedAudioPlayer CreateSyncedAudioPlayer(ICloseSignaler closeSignaler) {

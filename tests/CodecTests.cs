@@ -30,7 +30,7 @@ namespace SymeZa.Tests {
             return pcm;
         }
 
-        internal static byte[] Encode(ALACWrapper encoder, byte[] pcm) {
+        static byte[] Encode(ALACWrapper encoder, byte[] pcm) {
             int size = 0;
             var output = encoder.EncodeFrame(pcm, ref size);
             Array.Resize(ref output, size);

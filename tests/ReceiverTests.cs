@@ -1,122 +1,40 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
+using System.IO.Pipes;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Practices.Prism.PubSubEvents;
 using SymeZa.AirfoilSpeakers;
 using SymeZa.AirTunes;
+using SymeZa.AirTunes.Net;
 using SymeZa.AirTunes.Server;
+using SymeZa.Hijacker;
 using SymeZa.SlipstreamRemote;
 using Xunit;
+using static SymeZa.Tests.AirTunesServerTests;
 
 namespace SymeZa.Tests {
 
-    // The sending end of the receiver tests: an RTSP session (RtspTestClient) whose audio is a tone encoded by 009's
-    // ALAC encoder, with sync packets and answers to the receiver's timing requests. 009's SpeakerCabinet is to take
-    // its place (Play, SetVolume and Dispose are what the tests ask of a sender).
-    internal sealed class ToneSender : IDisposable {
-        readonly RtspTestClient _client;
-        readonly UdpClient _control = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        readonly UdpClient _timing = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        readonly UdpClient _audio = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        readonly Dictionary<string, int> _ports;
-        readonly Stopwatch _clock = Stopwatch.StartNew();
-        readonly Thread _timingThread;
-        volatile bool _closed;
-        uint _timestamp = 44100;
-        ushort _sequence;
-
-        public ToneSender(int port) {
-            _client = new RtspTestClient(port);
-            Assert.Equal(200, _client.Send("ANNOUNCE", contentType: "application/sdp", body: AirTunesServerTests.Sdp));
-            _ports = AirTunesServerTests.Setup(_client, _control, _timing);
-            _timingThread = new Thread(AnswerTiming) { IsBackground = true };
-            _timingThread.Start();
-            Assert.Equal(200, _client.Send("RECORD"));
-        }
-
-        // The sender's clock as NTP (seconds from 1900, 32.32 fixed point), big-endian.
-        byte[] Now() {
-            double seconds = _clock.Elapsed.TotalSeconds;
-            var ntp = new byte[8];
-            BigEndian((uint)(2208988800 + (long)seconds), ntp, 0);
-            BigEndian((uint)((seconds - Math.Floor(seconds)) * 4294967296.0), ntp, 4);
-            return ntp;
-        }
-
-        static void BigEndian(uint value, byte[] to, int at) {
-            for(int i = 0; i < 4; i++) to[at + i] = (byte)(value >> (24 - 8 * i));
-        }
-
-        // A timing request (payload type 82) gets its send time back as the reference, with this clock's time.
-        void AnswerTiming() {
-            _timing.Client.ReceiveTimeout = 200;
-            while(!_closed) {
-                var from = new IPEndPoint(IPAddress.Any, 0);
-                byte[] request;
-                try { request = _timing.Receive(ref from); } catch(SocketException) { continue; }
-                var reply = new byte[32];
-                new byte[] { 0x80, 0xD3, request[2], request[3] }.CopyTo(reply, 0);
-                Array.Copy(request, 24, reply, 8, 8);
-                var now = Now();
-                now.CopyTo(reply, 16);
-                now.CopyTo(reply, 24);
-                _timing.Send(reply, reply.Length, from);
-            }
-        }
-
-        // Sends this many seconds of the tone at once, said (by a sync packet) to start playing now.
-        public void Play(double seconds) {
-            var sync = new byte[20];
-            sync[0] = 0x80; sync[1] = 0xD4; sync[3] = 7;
-            BigEndian(_timestamp, sync, 4);
-            Now().CopyTo(sync, 8);
-            BigEndian(_timestamp + 352, sync, 16);
-            _control.Send(sync, sync.Length, new IPEndPoint(IPAddress.Loopback, _ports["control_port"]));
-            using(var encoder = new ALACWrapper()) {
-                var payload = CodecTests.Encode(encoder, CodecTests.Packet(false));
-                for(int i = 0; i < seconds * 44100 / 352; i++, _timestamp += 352) {
-                    var packet = new byte[12 + payload.Length];
-                    packet[0] = 0x80; packet[1] = (byte)(i == 0 ? 0xE0 : 0x60);
-                    packet[2] = (byte)(++_sequence >> 8); packet[3] = (byte)_sequence;
-                    BigEndian(_timestamp, packet, 4);
-                    payload.CopyTo(packet, 12);
-                    _audio.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, _ports["server_port"]));
-                    if(i % 8 == 7) Thread.Sleep(2);
-                }
-            }
-        }
-
-        public void SetVolume(double decibels) =>
-            Assert.Equal(200, _client.Send("SET_PARAMETER", contentType: "text/parameters", body: string.Format(CultureInfo.InvariantCulture, "volume: {0:0.000000}\r\n", decibels)));
-
-        public void Dispose() {
-            _client.Send("TEARDOWN");
-            _closed = true;
-            _timingThread.Join();
-            _client.Dispose();
-            _control.Close();
-            _timing.Close();
-            _audio.Close();
-        }
-    }
-
-    // The receiver (002) as App joins it: an AudioProviderManager and the AudioController that runs the AirTunes
-    // server, playing each connection through a LocalAudioPlayer on the DirectSound stand-in.
+    // The receiver (002) as App joins it: an AudioProviderManager browsing for the senders' remote controls, and the
+    // AudioController that runs the AirTunes server, playing each connection through a LocalAudioPlayer on the
+    // DirectSound stand-in. Its sender: a 009 speaker cabinet as 001 makes it (SenderSpeakers), which has found the
+    // receiver as a speaker, and whose remote control the receiver has found.
     public sealed class ReceiverFixture : IDisposable {
         readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         readonly string _zeroconf = Environment.GetEnvironmentVariable("SYMEZA_ZEROCONF_DIR");
+        readonly EventAggregator _events = new EventAggregator();
+        readonly SSRClient _client = new SSRClient("00:00:00:00:00:00@Test Receiver");
         internal readonly Settings Settings;
         internal readonly AudioProviderManager Providers;
         internal readonly AudioController Controller;
         internal readonly AudioControlsViewModel Controls;
-        internal readonly int Port;
+        internal readonly SenderSpeakers Sender;
+        internal readonly Speaker Speaker;
+        internal readonly AudioProvider Provider;
 
         public ReceiverFixture() {
             Directory.CreateDirectory(_folder);
@@ -124,11 +42,32 @@ namespace SymeZa.Tests {
             Settings = Settings.LoadFromFile(Path.Combine(_folder, "AirfoilSpeakers.pref"));
             Settings.HostName = "Test Receiver";
             Settings.AirTunesKeyLastUpdate = DateTime.Now; // the stored key, no download
-            var events = new EventAggregator();
-            Providers = new AudioProviderManager(Settings, new SSRClient("00:00:00:00:00:00@Test Receiver"), events);
-            Controller = new AudioController(events, Settings, Providers);
+            Providers = new AudioProviderManager(Settings, _client, _events);
+            Controller = new AudioController(_events, Settings, Providers);
             Controls = new AudioControlsViewModel(Controller);
-            Port = AirTunesServerFixture.FindServer();
+            _client.BrowseForServices();
+            Sender = new SenderSpeakers();
+            Speaker = Sender.Found("Test Receiver");
+            // Under Mono the sender's metadata reply fails (it makes a WPF image): the manager adds the provider
+            // after its five seconds' wait for metadata, and takes it half a second later.
+            WaitFor(() => Providers.CurrentProvider != null);
+            Provider = Providers.CurrentProvider;
+        }
+
+        // Runs the test while the sender's speaker for this receiver is connected, once the connection is matched
+        // to the sender's provider (which then has the sender's DACP ID).
+        internal void WhileConnected(Action test) {
+            // No sync of another cabinet's timeline: the app has one cabinet, this process one per test, and they share
+            // the control connection.
+            ControlConnection.SharedListener().Reset();
+            Speaker.Connect(false);
+            try {
+                WaitFor(() => Speaker.State == ConnectionState.Connected && Controller.CurrentProvider == Provider && Provider.IsReceivingAudio && Provider.TheSSRSource.DACPID == Sender.Cabinet.DACPID);
+                test();
+            } finally {
+                Speaker.Disconnect();
+                WaitFor(() => !Provider.IsReceivingAudio);
+            }
         }
 
         // A new WAV file for what the output device plays from now on.
@@ -156,6 +95,10 @@ namespace SymeZa.Tests {
         }
 
         public void Dispose() {
+            // Quit, as the app's menu sends it: the manager disconnects from the senders' remote controls.
+            _events.GetEvent<QuitApplicationEvent>().Publish(null);
+            _client.Dispose();
+            Sender.Dispose();
             // 002 never stops its server; this one goes, so that no other test finds it.
             ((Server)typeof(AudioController).GetField("_airtunesServer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Controller)).Stop();
             Environment.SetEnvironmentVariable("SYMEZA_DSOUND_WAV", null);
@@ -172,48 +115,113 @@ namespace SymeZa.Tests {
         }
 
         [Fact]
-        public void SendersToneIsPlayedAtTheWindowsVolume() {
-            _receiver.Controls.Volume = 0.25f;
+        public void SendersVolumeReachesTheSettingsAndItsToneIsPlayedAtTheWindowsVolume() {
+            _receiver.Controls.Volume = 1;
+            _receiver.Speaker.Volume = 0.5f; // sent when connected
             var wav = _receiver.NewWav();
-            using(var sender = new ToneSender(_receiver.Port)) {
-                sender.Play(1);
-                AirTunesServerTests.WaitFor(() => ReceiverFixture.Heard(wav, 0.25));
-            }
-        }
-
-        [Fact]
-        public void VolumeTheSenderSetsReachesTheSliderAndTheSettings() {
-            _receiver.Controls.Volume = 0.25f;
-            using(var sender = new ToneSender(_receiver.Port)) {
-                sender.SetVolume(-6);
-                Assert.Equal(0.8, _receiver.Settings.LastVolume, 2);
-                Assert.Equal(0.8, _receiver.Controls.Volume, 2);
-            }
-        }
-
-        [Fact]
-        public void SenderThatDisconnectsLeavesItsProviderNotReceiving() {
-            AudioProvider provider;
-            using(var sender = new ToneSender(_receiver.Port)) {
-                provider = _receiver.Controller.CurrentProvider;
-                Assert.True(provider.IsReceivingAudio);
-                Assert.Equal("Test Sender", provider.ProviderName);
-                Assert.Contains(provider, _receiver.Providers.AudioProviders);
-            }
-            AirTunesServerTests.WaitFor(() => !provider.IsReceivingAudio);
-            Assert.DoesNotContain(provider, _receiver.Providers.AudioProviders);
+            _receiver.WhileConnected(() => {
+                WaitFor(() => Math.Abs(_receiver.Settings.LastVolume - 0.5) < 0.01 && Math.Abs(_receiver.Controls.Volume - 0.5) < 0.01);
+                _receiver.Controls.Volume = 0.25f;
+                _receiver.Sender.Cabinet.ProcessAudio(1, SpeakerCabinetTests.Tone(100));
+                WaitFor(() => ReceiverFixture.Heard(wav, 0.25));
+            });
         }
 
         [Fact]
         public void SecondSenderAndAnOutputDeviceChangeTakeThePlayerWithoutBlocking() {
-            _receiver.Controls.Volume = 0.5f;
             var wav = _receiver.NewWav();
-            using(var first = new ToneSender(_receiver.Port))
-            using(var second = new ToneSender(_receiver.Port)) {
-                // A device that isn't there: the new player falls back to the one there is.
-                Assert.True(Task.Run(() => _receiver.Settings.OutputDevice = Guid.NewGuid()).Wait(5000), "the device change blocked");
-                second.Play(1);
-                AirTunesServerTests.WaitFor(() => ReceiverFixture.Heard(wav, 0.5));
+            using(var second = new SenderSpeakers()) {
+                // A sender whose remote control the receiver doesn't follow (one per machine name): its provider is the
+                // connection's. It sends no track data, from which that provider makes WPF images, which Mono hasn't.
+                var speaker = (RemoteSpeaker)second.Found("Test Receiver");
+                speaker.SetMetadata(null, null, null, null);
+                speaker.Volume = _receiver.Speaker.Volume = 0.5f;
+                _receiver.WhileConnected(() => {
+                    speaker.Connect(false);
+                    WaitFor(() => speaker.State == ConnectionState.Connected && _receiver.Controller.CurrentProvider != _receiver.Provider && _receiver.Controller.CurrentProvider.IsReceivingAudio);
+                    // A device that isn't there: the new player falls back to the one there is.
+                    Assert.True(Task.Run(() => _receiver.Settings.OutputDevice = Guid.NewGuid()).Wait(5000), "the device change blocked");
+                    second.Cabinet.ProcessAudio(1, SpeakerCabinetTests.Tone(100));
+                    WaitFor(() => ReceiverFixture.Heard(wav, 0.5));
+                });
+                // The first sender's leaving leaves the second's provider receiving; the second's leaving removes it.
+                var current = _receiver.Controller.CurrentProvider;
+                Assert.True(current.IsReceivingAudio && current.IsAirPlaySender);
+                Assert.Contains(current, _receiver.Providers.AudioProviders);
+                speaker.Disconnect();
+                WaitFor(() => !current.IsReceivingAudio && !_receiver.Providers.AudioProviders.Contains(current));
+            }
+        }
+
+        // The sender's speakers as the receiver's window shows them (RemoteSpeakerControlViewModel): the one for this
+        // receiver connected, its volume set and disconnected from here, through the sender's remote control.
+        [Fact]
+        public void SendersSpeakerIsConnectedTurnedDownAndDisconnectedFromTheReceiver() {
+            var source = _receiver.Provider.TheSSRSource;
+            SSRSpeakerDictionary entry = null;
+            WaitFor(() => (entry = source.RemoteSpeakers.FirstOrDefault(s => s.Name == "Test Receiver")) != null);
+            var control = new RemoteSpeakerControlViewModel(entry, source);
+            control.TransmitCommand.Execute(null);
+            WaitFor(() => control.IsConnected && _receiver.Provider.IsReceivingAudio && _receiver.Providers.AudioProviders.All(provider => !provider.IsAirPlaySender));
+            Assert.Same(_receiver.Provider, _receiver.Controller.CurrentProvider);
+
+            control.Volume = 0.8f;
+            WaitFor(() => Math.Abs(_receiver.Settings.LastVolume - 0.8) < 0.01);
+            Assert.Equal(0.8f, _receiver.Speaker.Volume);
+
+            // Disconnecting asks for authentication: the sender's DACP ID, which its connection brought.
+            control.TransmitCommand.Execute(null);
+            WaitFor(() => !control.IsConnected && !_receiver.Provider.IsReceivingAudio);
+            Assert.Contains(_receiver.Provider, _receiver.Providers.AudioProviders);
+            control.Dispose();
+        }
+
+        // The sender's sources listed and one selected from the receiver; play/pause reaches the player of the
+        // selected application (a copy of sleep whose metadata pipe the test answers), from the receiver's source
+        // controls, and from a capture of the receiver through the receiver's metadata pipe (012's piped scripting).
+        [Fact]
+        public void ReceiverSelectsTheSendersSourceAndPlayPausesItFromItsControlsAndItsMetadataPipe() {
+            var folder = HijackerTests.NewFolder();
+            var target = HijackerTests.StartTarget(folder, out var path);
+            try {
+                var requests = new List<string>();
+                using(var pipe = new NamedPipeServerStream(target.Id + "_airfoil_metadata", PipeDirection.InOut)) {
+                    var player = new Thread(() => HijackerTests.AnswerAsPlayer(pipe, requests));
+                    player.Start();
+                    ((Airfoil.Settings)_receiver.Sender.Settings).Recent_Sources.Add(new ApplicationAudioSource(path));
+                    AudioSource selected = null;
+                    _receiver.Sender.Events.GetEvent<Airfoil.AudioSourceChangedEvent>().Subscribe(source => selected = source);
+
+                    // The list again: the provider had it when the sender had no recent source.
+                    var provider = _receiver.Provider;
+                    provider.TheSSRSource.GetSourceList();
+                    WaitFor(() => provider.GetRemoteSources(RemoteSourceType.RecentApplication)?.Length == 1);
+                    Assert.Single(provider.GetRemoteSources(RemoteSourceType.SystemAudio));
+                    provider.SetRemoteSource(provider.GetRemoteSources(RemoteSourceType.RecentApplication)[0]);
+                    WaitFor(() => selected != null);
+                    Assert.Equal(path, ((ApplicationAudioSource)selected).FileName);
+                    // The sender's source controller starts the player's scripting with the selection.
+                    selected.ActivateScripting();
+                    WaitFor(() => selected.SupportsRemoteControl);
+
+                    // Remote commands want the sender's DACP ID, which its connection brings.
+                    _receiver.WhileConnected(() => {
+                        bool? done = null;
+                        provider.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause, result => done = result);
+                        WaitFor(() => done == true);
+                        var scripting = typeof(AudioSource).Assembly.GetType("SymeZa.Hijacker.Source.Scripting.PipedScriptInterface");
+                        using(var capture = (IDisposable)Activator.CreateInstance(scripting, Process.GetCurrentProcess().Id)) {
+                            Assert.True((bool)scripting.GetMethod("TogglePlay").Invoke(capture, null));
+                        }
+                        WaitFor(() => { lock(requests) return requests.Count(request => request == "remotePlayPause") == 2; });
+                    });
+                    selected.DeactivateScripting();
+                    Assert.True(player.Join(10000));
+                }
+            } finally {
+                target.Kill();
+                target.WaitForExit();
+                Directory.Delete(folder, true);
             }
         }
     }

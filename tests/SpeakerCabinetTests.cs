@@ -23,13 +23,15 @@ namespace SymeZa.Tests {
         static readonly Assembly Airfoil = Assembly.Load("Airfoil");
         internal readonly SpeakerCabinet Cabinet;
         internal readonly IMetadataProvider Metadata;
+        internal readonly object Settings;
+        internal readonly EventAggregator Events = new EventAggregator();
         readonly BlockingCollection<Speaker> _added = new BlockingCollection<Speaker>();
 
         public SenderSpeakers() {
             SSRController.ListenAddress = IPAddress.Loopback;
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pref");
-            var settings = Airfoil.GetType("SymeZa.Airfoil.Settings").GetMethod("LoadFromFile", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { path });
-            var events = new EventAggregator();
+            var settings = Settings = Airfoil.GetType("SymeZa.Airfoil.Settings").GetMethod("LoadFromFile", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { path });
+            var events = Events;
             Metadata = (IMetadataProvider)New("MetadataController", events, settings);
             Cabinet = new SpeakerCabinet(160, Get<Guid>(settings, "OutputDevice"), Metadata, (ISourceInterface)New("SourceInterface", settings, events),
                 Get<ObservableCollection<SpeakerGroup>>(settings, "Speaker_Groups"), Get<bool>(settings, "Enable_Bluetooth"),
@@ -72,7 +74,7 @@ namespace SymeZa.Tests {
             }
         }
 
-        static short[] Tone(int blocks) {
+        internal static short[] Tone(int blocks) {
             var packet = CodecTests.Packet(false);
             var tone = new short[blocks * packet.Length / 2];
             for(int i = 0; i < blocks; i++) Buffer.BlockCopy(packet, 0, tone, i * packet.Length, packet.Length);

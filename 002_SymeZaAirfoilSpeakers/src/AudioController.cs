@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 using Microsoft.Practices.Prism.PubSubEvents;
@@ -101,12 +102,14 @@ namespace SymeZa.AirfoilSpeakers
 
 		void OnConnectionStopped(object sender, ConnectionEventArgs e)
 		{
-			if (_currentProvider != null)
-				_currentProvider.IsReceivingAudio = false;
+			// The provider of the connection that stopped, which a second sender may have made no longer current.
+			AudioProvider provider = _audioProviderManager.AudioProviders.FirstOrDefault(p => p.AirTunesConnection == e.Connection);
+			if (provider != null)
+				provider.IsReceivingAudio = false;
 
-			if (_currentProvider != null && _currentProvider.IsAirPlaySender)
+			if (provider != null && provider.IsAirPlaySender)
 			{ 
-				_audioProviderManager.RemoveAirPlaySender(_currentProvider); 
+				_audioProviderManager.RemoveAirPlaySender(provider); 
 			}
 		}
 

@@ -339,6 +339,12 @@ namespace SymeZa.AirTunes
                     "RTP/AVP/UDP;unicast;interleaved=0-1;mode=record;control_port={0};timing_port={1}",
                     ControlConnection.SharedListener().Port, TimingListener.SharedListener().Port));
                 ReadSetup(Exchange(signaler, setup));
+                // Before RECORD, so that a receiver has them when the connection is ready: it matches the
+                // connection to this sender's remote control by them. A speaker that refuses them still plays.
+                if (DACPID != null || ClientInstanceIdentifier != null)
+                {
+                    SendRequest(signaler, IdentifiersRequest());
+                }
 
                 Request record = SessionRequest("RECORD", true);
                 record.SetHeaderValue("Range", "npt=0-");
@@ -359,10 +365,6 @@ namespace SymeZa.AirTunes
                 OnSpeakerStateDidChange();
 
                 SendLater(VolumeRequest);
-                if (DACPID != null || ClientInstanceIdentifier != null)
-                {
-                    SendLater(IdentifiersRequest);
-                }
                 SendMetadata();
             }
             catch (Exception ex)

@@ -35,11 +35,15 @@ namespace SymeZa.AirTunes
 				// subclass constructor body and must not rely on its fields.
 				if (PreferredPort >= 0) {
 					try {
-						mUdpClient = new UdpClient (PreferredPort, family);
+						// Not shared (Mono shares a port by default), so that a second connection
+						// falls back to another port, not into the first one's packets.
+						mUdpClient = new UdpClient (family) { ExclusiveAddressUse = true };
+						mUdpClient.Client.Bind (new IPEndPoint (family == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, PreferredPort));
 					} catch (SocketException ex) {
 						// A busy port falls back to a system-chosen one; other socket errors
 						// propagate.
 						if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse) {
+							mUdpClient.Close ();
 							mUdpClient = null;
 						} else {
 							throw;
