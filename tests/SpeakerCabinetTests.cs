@@ -74,7 +74,7 @@ namespace SymeZa.Tests {
             }
         }
 
-        static short[] Tone(int blocks) {
+        internal static short[] Tone(int blocks) {
             var packet = CodecTests.Packet(false);
             var tone = new short[blocks * packet.Length / 2];
             for(int i = 0; i < blocks; i++) Buffer.BlockCopy(packet, 0, tone, i * packet.Length, packet.Length);
