@@ -1,5 +1,3 @@
-using System;
-
 namespace SymeZa.Neurotransmitter
 {
 	/// <summary>
@@ -37,7 +35,7 @@ namespace SymeZa.Neurotransmitter
 
 		public override SignalWellformedness Analyze(string message, string key)
 		{
-			return String.IsNullOrEmpty(key) ? SignalWellformedness.NewInvalid : SignalWellformedness.Invalid;
+			return SignalWellformedness.Invalid;
 		}
 	}
 }
