@@ -26,14 +26,12 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using SymeZa.Cytokine;
 
 namespace CastDevice
 {
 	public class Device : IDisposable
 	{
-		const string Heartbeat = "urn:x-cast:com.google.cast.tp.heartbeat";
-		const string Receiver = "urn:x-cast:com.google.cast.receiver";
-		const string CastPlay = "urn:x-cast:com.symeza.CastPlay";
 		const int SampleRate = 48000;
 
 		readonly string _name;
@@ -157,7 +155,7 @@ namespace CastDevice
 					reply["status"] = Status();
 					break;
 				case "CONNECT":
-					if (message.Namespace == CastPlay)
+					if (message.Namespace == CCMessage.NAMESPACE_RACASTPLAY)
 						OpenSocket((string)payload["url"]);
 					return;
 				default:
@@ -185,7 +183,7 @@ namespace CastDevice
 					["displayName"] = "CastPlay",
 					["sessionId"] = _sessionID,
 					["transportId"] = "web-" + _sessionID,
-					["namespaces"] = new JArray(new JObject { ["name"] = CastPlay })
+					["namespaces"] = new JArray(new JObject { ["name"] = CCMessage.NAMESPACE_RACASTPLAY })
 				});
 			return new JObject { ["applications"] = applications };
 		}
