@@ -158,21 +158,8 @@ namespace SymeZa.Tests {
             var pcm = new byte[44100];
             for(int i = 0; i < pcm.Length && !silent; i++)
                 pcm[i] = (byte)(i * 7 + i / 256);
-            using(var writer = new BinaryWriter(File.Create(path))) {
-                writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-                writer.Write(36 + pcm.Length);
-                writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-                writer.Write(16);
-                writer.Write((short)1);
-                writer.Write((short)2);
-                writer.Write(44100);
-                writer.Write(44100 * 4);
-                writer.Write((short)4);
-                writer.Write((short)16);
-                writer.Write(Encoding.ASCII.GetBytes("data"));
-                writer.Write(pcm.Length);
-                writer.Write(pcm);
-            }
+            using(var writer = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(44100, 16, 2)))
+                writer.Write(pcm, 0, pcm.Length);
             return pcm;
         }
     }
