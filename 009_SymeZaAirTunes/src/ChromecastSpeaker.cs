@@ -168,7 +168,7 @@ namespace SymeZa.AirTunes
         /// <summary>
         /// The track playing and its artwork (null for none); kept for the connections to come.
         /// </summary>
-        public void SetMetadata(string title, string artist, string album, byte[] artwork)
+        public override void SetMetadata(string title, string artist, string album, byte[] artwork)
         {
             mTitle = title;
             mArtist = artist;

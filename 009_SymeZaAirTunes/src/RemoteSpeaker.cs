@@ -262,7 +262,7 @@ namespace SymeZa.AirTunes
         /// The track playing (DAAP) and its artwork (JPEG or PNG, null for none); kept for the
         /// sessions to come.
         /// </summary>
-        public void SetMetadata(string title, string artist, string album, byte[] artwork)
+        public override void SetMetadata(string title, string artist, string album, byte[] artwork)
         {
             mTitle = title;
             mArtist = artist;

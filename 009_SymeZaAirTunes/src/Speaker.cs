@@ -77,6 +77,14 @@ namespace SymeZa.AirTunes
         public abstract void Flush();
         internal abstract void ProcessAudio(short[] data, IList<RtpPacket> packetList, ulong timestamp, UInt16 seqNum);
 
+        /// <summary>
+        /// The track playing and its artwork (null for none), for speakers that show them; the
+        /// others ignore it.
+        /// </summary>
+        public virtual void SetMetadata(string title, string artist, string album, byte[] artwork)
+        {
+        }
+
         public virtual void SetState(ConnectionState state)
         {
             mState = state;

@@ -500,20 +500,13 @@ namespace SymeZa.AirTunes
         }
 
         /// <summary>
-        /// The track playing and its artwork (none when the provider has none), to a network speaker.
+        /// The track playing and its artwork (none when the provider has none), to a speaker.
         /// </summary>
         void SetMetadata(Speaker speaker)
         {
             byte[] art = MetadataProvider.AlbumArt;
             art = art != null && art.Length > 0 ? art : null;
-            if (speaker is RemoteSpeaker)
-            {
-                ((RemoteSpeaker)speaker).SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
-            }
-            else if (speaker is ChromecastSpeaker)
-            {
-                ((ChromecastSpeaker)speaker).SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
-            }
+            speaker.SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
         }
 
         #region Groups
