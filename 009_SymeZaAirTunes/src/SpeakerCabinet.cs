@@ -360,7 +360,7 @@ namespace SymeZa.AirTunes
                 speaker.PairVerifyTokens = tokens;
             }
             speaker.SpeakerAuthenticated += OnSpeakerAuthenticated;
-            SetMetadata(speaker);
+            SetMetadata(new[] { speaker });
             AddSpeaker(speaker, e.Service.FullName);
         }
 
@@ -392,7 +392,7 @@ namespace SymeZa.AirTunes
             foreach (CCDevice device in found)
             {
                 var speaker = new ChromecastSpeaker(device, mBufferMs);
-                SetMetadata(speaker);
+                SetMetadata(new[] { speaker });
                 AddSpeaker(speaker, device.FullName);
             }
             Array.ForEach(lost, RemoveSpeaker);
@@ -496,17 +496,22 @@ namespace SymeZa.AirTunes
 
         void OnMetadataDidUpdate(object sender, EventArgs e)
         {
-            ForEach(SetMetadata);
+            SetMetadata(AllSpeakers);
         }
 
         /// <summary>
-        /// The track playing and its artwork (none when the provider has none), to a speaker.
+        /// The track playing and its artwork (none when the provider has none), read once, to the
+        /// speakers.
         /// </summary>
-        void SetMetadata(Speaker speaker)
+        void SetMetadata(IEnumerable<Speaker> speakers)
         {
             byte[] art = MetadataProvider.AlbumArt;
             art = art != null && art.Length > 0 ? art : null;
-            speaker.SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
+            string title = MetadataProvider.Title, artist = MetadataProvider.Artist, album = MetadataProvider.Album;
+            foreach (Speaker speaker in speakers)
+            {
+                speaker.SetMetadata(title, artist, album, art);
+            }
         }
 
         #region Groups
