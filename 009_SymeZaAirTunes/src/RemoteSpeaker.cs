@@ -274,8 +274,8 @@ namespace SymeZa.AirTunes
         /// <summary>
         /// Sends data, whole blocks of 352 stereo frames (the last one padded with silence), from
         /// timestamp and seqNum on, one packet each. The first speaker handed a block's (empty)
-        /// packet list fills it with the ALAC packets and caches them for resends; each adds the
-        /// form it sends.
+        /// packet list fills it with the ALAC packets (the cabinet keeps them for resends); each
+        /// adds the form it sends.
         /// </summary>
         internal override void ProcessAudio(short[] data, IList<RtpPacket> packetList, ulong timestamp, UInt16 seqNum)
         {
@@ -297,7 +297,6 @@ namespace SymeZa.AirTunes
                     {
                         packetList.Add(BuildPacket(Block(data, i), timestamp + (ulong)(i * kFramesPerPacket), (ushort)(seqNum + i)));
                     }
-                    ControlConnection.SharedListener().AddPacketList(packetList, timestamp + (ulong)(count * kFramesPerPacket));
                 }
                 for (int i = 0; i < packetList.Count; i++)
                 {

@@ -266,7 +266,7 @@ namespace SymeZa.AirTunes
 
         /// <summary>
         /// The block to every speaker with one packet list (which the first connected remote speaker
-        /// fills), then the sync that may be due.
+        /// fills), kept by the control connection for resends, then the sync that may be due.
         /// </summary>
         void SendBlock()
         {
@@ -278,10 +278,7 @@ namespace SymeZa.AirTunes
             }
             mTimestamp += kFramesPerBlock;
             mSeqNum++;
-            if (packets.Count == 0)
-            {
-                ControlConnection.SharedListener().AddPacketList(packets, mTimestamp);
-            }
+            ControlConnection.SharedListener().AddPacketList(packets, mTimestamp);
             ControlConnection.SharedListener().SendSyncIfNecessary();
         }
 
