@@ -72,12 +72,7 @@ namespace SymeZa.Tests {
             Properties.HostName = "Test Speakers";
             Server = new Server(this, 64);
             Server.Run(Invoker);
-            using(var found = new ManualResetEvent(false))
-            using(var browser = new ServiceBrowser()) {
-                browser.ServiceAdded += (s, e) => { e.Service.Resolve(); Port = e.Service.UPort; found.Set(); };
-                browser.Browse(AddressProtocol.Any, "_airfoilspeaker._tcp.", "local.");
-                Assert.True(found.WaitOne(10000), "the server was not published");
-            }
+            Port = AirTunesServerTests.Resolved("_airfoilspeaker._tcp.").UPort;
         }
 
         public ISyncedAudioPlayer CreateSyncedAudioPlayer(ICloseSignaler closeSignaler) {
@@ -150,6 +145,17 @@ namespace SymeZa.Tests {
 
         public AirTunesServerTests(AirTunesServerFixture fixture) {
             _fixture = fixture;
+        }
+
+        // The first service of that type, resolved, as a sender finds it.
+        internal static IResolvableService Resolved(string regType) {
+            using(var found = new BlockingCollection<IResolvableService>())
+            using(var browser = new ServiceBrowser()) {
+                browser.ServiceAdded += (s, e) => { e.Service.Resolve(); found.Add(e.Service); };
+                browser.Browse(AddressProtocol.Any, regType, "local.");
+                Assert.True(found.TryTake(out var service, 10000), regType + " was not found");
+                return service;
+            }
         }
 
         internal static void WaitFor(Func<bool> condition) {

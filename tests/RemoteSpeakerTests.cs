@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Threading;
-using Mono.Zeroconf;
 using SymeZa.AirTunes;
 using SymeZa.AirTunes.Net;
 using SymeZa.AirTunes.Server;
@@ -18,17 +16,6 @@ namespace SymeZa.Tests {
 
         public RemoteSpeakerTests(AirTunesServerFixture fixture) {
             _fixture = fixture;
-        }
-
-        static RemoteSpeaker Find(string regType) {
-            RemoteSpeaker speaker = null;
-            using(var found = new ManualResetEvent(false))
-            using(var browser = new ServiceBrowser()) {
-                browser.ServiceAdded += (s, e) => { e.Service.Resolve(); speaker = new RemoteSpeaker(e.Service); found.Set(); };
-                browser.Browse(AddressProtocol.Any, regType, "local.");
-                Assert.True(found.WaitOne(10000), "the speaker was not found");
-            }
-            return speaker;
         }
 
         [Theory]
@@ -49,7 +36,7 @@ namespace SymeZa.Tests {
             _fixture.Server.ConnectionReady += onReady;
             _fixture.Server.RSAKey = key;
             try {
-                var speaker = Find(encrypted ? "_raop._tcp." : "_airfoilspeaker._tcp.");
+                var speaker = new RemoteSpeaker(Resolved(encrypted ? "_raop._tcp." : "_airfoilspeaker._tcp."));
                 var client = Guid.NewGuid();
                 speaker.RSAKey = key;
                 speaker.DACPID = "366B4165DD64AD3A";
@@ -94,7 +81,7 @@ namespace SymeZa.Tests {
 
         [Fact]
         public void PasswordIsAskedForCancelledRefusedWhenWrongAndTakenWhenRight() {
-            var speaker = Find("_airfoilspeaker._tcp.");
+            var speaker = new RemoteSpeaker(Resolved("_airfoilspeaker._tcp."));
             Properties.Password = "secret";
             Properties.PasswordEnabled = true;
             try {

@@ -63,17 +63,6 @@ namespace SymeZa.Tests {
             _fixture = fixture;
         }
 
-        // The instance ID the sender's remote-control server advertises to receivers.
-        static Guid SenderInstance() {
-            using(var found = new BlockingCollection<IResolvableService>())
-            using(var browser = new ServiceBrowser()) {
-                browser.ServiceAdded += (s, e) => { e.Service.Resolve(); found.Add(e.Service); };
-                browser.Browse(AddressProtocol.Any, "_slipstreamrem._tcp.", "local.");
-                Assert.True(found.TryTake(out var service, 10000), "the sender was not advertised");
-                return Guid.Parse(service.TxtRecord["instance-identifier"].ValueString);
-            }
-        }
-
         internal static short[] Tone(int blocks) {
             var packet = CodecTests.Packet(false);
             var tone = new short[blocks * packet.Length / 2];
@@ -98,7 +87,8 @@ namespace SymeZa.Tests {
                     speaker.Connect(false);
                     WaitFor(() => speaker.State == ConnectionState.Connected);
                     var player = _fixture.LastPlayer;
-                    var instance = SenderInstance();
+                    // The instance ID the sender's remote-control server advertises to receivers.
+                    var instance = Guid.Parse(Resolved("_slipstreamrem._tcp.").TxtRecord["instance-identifier"].ValueString);
                     WaitFor(() => ready != null && ready.DACPID == cabinet.DACPID && ready.SSRClientID == instance);
 
                     // The track data of the connection, then that of an update.
