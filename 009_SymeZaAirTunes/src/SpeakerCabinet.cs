@@ -266,7 +266,7 @@ namespace SymeZa.AirTunes
 
         /// <summary>
         /// The block to every speaker with one packet list (which the first connected remote speaker
-        /// fills), then the sync that may be due.
+        /// fills), kept by the control connection for resends, then the sync that may be due.
         /// </summary>
         void SendBlock()
         {
@@ -278,10 +278,7 @@ namespace SymeZa.AirTunes
             }
             mTimestamp += kFramesPerBlock;
             mSeqNum++;
-            if (packets.Count == 0)
-            {
-                ControlConnection.SharedListener().AddPacketList(packets, mTimestamp);
-            }
+            ControlConnection.SharedListener().AddPacketList(packets, mTimestamp);
             ControlConnection.SharedListener().SendSyncIfNecessary();
         }
 
@@ -360,7 +357,7 @@ namespace SymeZa.AirTunes
                 speaker.PairVerifyTokens = tokens;
             }
             speaker.SpeakerAuthenticated += OnSpeakerAuthenticated;
-            SetMetadata(speaker);
+            SetMetadata(new[] { speaker });
             AddSpeaker(speaker, e.Service.FullName);
         }
 
@@ -392,7 +389,7 @@ namespace SymeZa.AirTunes
             foreach (CCDevice device in found)
             {
                 var speaker = new ChromecastSpeaker(device, mBufferMs);
-                SetMetadata(speaker);
+                SetMetadata(new[] { speaker });
                 AddSpeaker(speaker, device.FullName);
             }
             Array.ForEach(lost, RemoveSpeaker);
@@ -496,23 +493,21 @@ namespace SymeZa.AirTunes
 
         void OnMetadataDidUpdate(object sender, EventArgs e)
         {
-            ForEach(SetMetadata);
+            SetMetadata(AllSpeakers);
         }
 
         /// <summary>
-        /// The track playing and its artwork (none when the provider has none), to a network speaker.
+        /// The track playing and its artwork (none when the provider has none), read once, to the
+        /// speakers.
         /// </summary>
-        void SetMetadata(Speaker speaker)
+        void SetMetadata(IEnumerable<Speaker> speakers)
         {
             byte[] art = MetadataProvider.AlbumArt;
             art = art != null && art.Length > 0 ? art : null;
-            if (speaker is RemoteSpeaker)
+            string title = MetadataProvider.Title, artist = MetadataProvider.Artist, album = MetadataProvider.Album;
+            foreach (Speaker speaker in speakers)
             {
-                ((RemoteSpeaker)speaker).SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
-            }
-            else if (speaker is ChromecastSpeaker)
-            {
-                ((ChromecastSpeaker)speaker).SetMetadata(MetadataProvider.Title, MetadataProvider.Artist, MetadataProvider.Album, art);
+                speaker.SetMetadata(title, artist, album, art);
             }
         }
 
