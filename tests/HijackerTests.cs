@@ -54,6 +54,26 @@ namespace SymeZa.Tests {
 
         [Fact]
         public void PipedScriptingAnswersTitleArtistAndPlayPauseFromThePlayersPipe() {
+            WithPlayer((path, folder, requests) => {
+                var source = new ApplicationAudioSource(path);
+                var updated = new ManualResetEventSlim();
+                source.MetadataUpdated += (sender, e) => updated.Set();
+                source.ActivateScripting();
+                Assert.True(updated.Wait(Timeout), "scripting didn't start");
+                Assert.True(source.ProvidesTrackMetadata);
+                Assert.Equal("Song", source.TrackTitle);
+                Assert.Equal("Singer", source.ArtistName);
+                Assert.True(source.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause));
+                lock(requests)
+                    Assert.Contains("remotePlayPause", requests);
+                source.DeactivateScripting();
+            });
+        }
+
+        // Runs the body with a running application (a copy of sleep, in a folder of its own) whose metadata pipe the
+        // test answers as its player: the body gets its path, the folder and the requests, and has deactivated the
+        // scripting by its end, which ends the player.
+        internal static void WithPlayer(Action<string, string, List<string>> body) {
             var folder = NewFolder();
             var target = StartTarget(folder, out var path);
             try {
@@ -61,18 +81,8 @@ namespace SymeZa.Tests {
                 using(var pipe = new NamedPipeServerStream(target.Id + "_airfoil_metadata", PipeDirection.InOut)) {
                     var player = new Thread(() => AnswerAsPlayer(pipe, requests));
                     player.Start();
-                    var source = new ApplicationAudioSource(path);
-                    var updated = new ManualResetEventSlim();
-                    source.MetadataUpdated += (sender, e) => updated.Set();
-                    source.ActivateScripting();
-                    Assert.True(updated.Wait(Timeout), "scripting didn't start");
-                    Assert.True(source.ProvidesTrackMetadata);
-                    Assert.Equal("Song", source.TrackTitle);
-                    Assert.Equal("Singer", source.ArtistName);
-                    Assert.True(source.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause));
-                    source.DeactivateScripting();
+                    body(path, folder, requests);
                     Assert.True(player.Join(Timeout));
-                    Assert.Contains("remotePlayPause", requests);
                 }
             } finally {
                 target.Kill();

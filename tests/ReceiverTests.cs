@@ -181,48 +181,36 @@ namespace SymeZa.Tests {
         // controls, and from a capture of the receiver through the receiver's metadata pipe (012's piped scripting).
         [Fact]
         public void ReceiverSelectsTheSendersSourceAndPlayPausesItFromItsControlsAndItsMetadataPipe() {
-            var folder = HijackerTests.NewFolder();
-            var target = HijackerTests.StartTarget(folder, out var path);
-            try {
-                var requests = new List<string>();
-                using(var pipe = new NamedPipeServerStream(target.Id + "_airfoil_metadata", PipeDirection.InOut)) {
-                    var player = new Thread(() => HijackerTests.AnswerAsPlayer(pipe, requests));
-                    player.Start();
-                    ((Airfoil.Settings)_receiver.Sender.Settings).Recent_Sources.Add(new ApplicationAudioSource(path));
-                    AudioSource selected = null;
-                    _receiver.Sender.Events.GetEvent<Airfoil.AudioSourceChangedEvent>().Subscribe(source => selected = source);
+            HijackerTests.WithPlayer((path, folder, requests) => {
+                ((Airfoil.Settings)_receiver.Sender.Settings).Recent_Sources.Add(new ApplicationAudioSource(path));
+                AudioSource selected = null;
+                _receiver.Sender.Events.GetEvent<Airfoil.AudioSourceChangedEvent>().Subscribe(source => selected = source);
 
-                    // The list again: the provider had it when the sender had no recent source.
-                    var provider = _receiver.Provider;
-                    provider.TheSSRSource.GetSourceList();
-                    WaitFor(() => provider.GetRemoteSources(RemoteSourceType.RecentApplication)?.Length == 1);
-                    Assert.Single(provider.GetRemoteSources(RemoteSourceType.SystemAudio));
-                    provider.SetRemoteSource(provider.GetRemoteSources(RemoteSourceType.RecentApplication)[0]);
-                    WaitFor(() => selected != null);
-                    Assert.Equal(path, ((ApplicationAudioSource)selected).FileName);
-                    // The sender's source controller starts the player's scripting with the selection.
-                    selected.ActivateScripting();
-                    WaitFor(() => selected.SupportsRemoteControl);
+                // The list again: the provider had it when the sender had no recent source.
+                var provider = _receiver.Provider;
+                provider.TheSSRSource.GetSourceList();
+                WaitFor(() => provider.GetRemoteSources(RemoteSourceType.RecentApplication)?.Length == 1);
+                Assert.Single(provider.GetRemoteSources(RemoteSourceType.SystemAudio));
+                provider.SetRemoteSource(provider.GetRemoteSources(RemoteSourceType.RecentApplication)[0]);
+                WaitFor(() => selected != null);
+                Assert.Equal(path, ((ApplicationAudioSource)selected).FileName);
+                // The sender's source controller starts the player's scripting with the selection.
+                selected.ActivateScripting();
+                WaitFor(() => selected.SupportsRemoteControl);
 
-                    // Remote commands want the sender's DACP ID, which its connection brings.
-                    _receiver.WhileConnected(() => {
-                        bool? done = null;
-                        provider.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause, result => done = result);
-                        WaitFor(() => done == true);
-                        var scripting = typeof(AudioSource).Assembly.GetType("SymeZa.Hijacker.Source.Scripting.PipedScriptInterface");
-                        using(var capture = (IDisposable)Activator.CreateInstance(scripting, Process.GetCurrentProcess().Id)) {
-                            Assert.True((bool)scripting.GetMethod("TogglePlay").Invoke(capture, null));
-                        }
-                        WaitFor(() => { lock(requests) return requests.Count(request => request == "remotePlayPause") == 2; });
-                    });
-                    selected.DeactivateScripting();
-                    Assert.True(player.Join(10000));
-                }
-            } finally {
-                target.Kill();
-                target.WaitForExit();
-                Directory.Delete(folder, true);
-            }
+                // Remote commands want the sender's DACP ID, which its connection brings.
+                _receiver.WhileConnected(() => {
+                    bool? done = null;
+                    provider.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause, result => done = result);
+                    WaitFor(() => done == true);
+                    var scripting = typeof(AudioSource).Assembly.GetType("SymeZa.Hijacker.Source.Scripting.PipedScriptInterface");
+                    using(var capture = (IDisposable)Activator.CreateInstance(scripting, Process.GetCurrentProcess().Id)) {
+                        Assert.True((bool)scripting.GetMethod("TogglePlay").Invoke(capture, null));
+                    }
+                    WaitFor(() => { lock(requests) return requests.Count(request => request == "remotePlayPause") == 2; });
+                });
+                selected.DeactivateScripting();
+            });
         }
     }
 }

@@ -63,46 +63,35 @@ namespace SymeZa.Tests {
 
         [Fact]
         public void MetadataControllerFollowsTheSelectedSourcesTrackData() {
-            var folder = HijackerTests.NewFolder();
-            var target = HijackerTests.StartTarget(folder, out var path);
-            try {
-                using(var pipe = new NamedPipeServerStream(target.Id + "_airfoil_metadata", PipeDirection.InOut)) {
-                    var player = new Thread(() => HijackerTests.AnswerAsPlayer(pipe, new List<string>()));
-                    player.Start();
-                    var settings = Settings.LoadFromFile(Path.Combine(folder, "Airfoil.pref"));
-                    var events = new EventAggregator();
-                    var metadata = new MetadataController(events, settings);
-                    var updated = new ManualResetEventSlim();
-                    metadata.MetadataDidUpdate += (sender, e) => updated.Set();
-                    var source = new ApplicationAudioSource(path);
+            HijackerTests.WithPlayer((path, folder, requests) => {
+                var settings = Settings.LoadFromFile(Path.Combine(folder, "Airfoil.pref"));
+                var events = new EventAggregator();
+                var metadata = new MetadataController(events, settings);
+                var updated = new ManualResetEventSlim();
+                metadata.MetadataDidUpdate += (sender, e) => updated.Set();
+                var source = new ApplicationAudioSource(path);
 
-                    events.GetEvent<AudioSourceChangedEvent>().Publish(source);
-                    Assert.True(updated.IsSet);
-                    Assert.Equal(source.FriendlyName, metadata.SourceName);
-                    Assert.False(metadata.ProvidesTrackMetadata);
+                events.GetEvent<AudioSourceChangedEvent>().Publish(source);
+                Assert.True(updated.IsSet);
+                Assert.Equal(source.FriendlyName, metadata.SourceName);
+                Assert.False(metadata.ProvidesTrackMetadata);
 
-                    // The source selector starts the player's scripting with the selection.
-                    updated.Reset();
-                    source.ActivateScripting();
-                    Assert.True(updated.Wait(10000), "no update from the source");
-                    Assert.True(metadata.ProvidesTrackMetadata);
-                    Assert.Equal("Song", metadata.Title);
-                    Assert.Equal("Singer", metadata.Artist);
-                    Assert.True(metadata.SupportsRemoteControl);
-                    settings.Allow_Remote_Control = false;
-                    Assert.False(metadata.SupportsRemoteControl);
+                // The source selector starts the player's scripting with the selection.
+                updated.Reset();
+                source.ActivateScripting();
+                Assert.True(updated.Wait(10000), "no update from the source");
+                Assert.True(metadata.ProvidesTrackMetadata);
+                Assert.Equal("Song", metadata.Title);
+                Assert.Equal("Singer", metadata.Artist);
+                Assert.True(metadata.SupportsRemoteControl);
+                settings.Allow_Remote_Control = false;
+                Assert.False(metadata.SupportsRemoteControl);
 
-                    events.GetEvent<AudioSourceChangedEvent>().Publish(null);
-                    Assert.Equal("", metadata.Title);
-                    Assert.Equal("No Source Selected", metadata.SourceName);
-                    source.DeactivateScripting();
-                    Assert.True(player.Join(10000));
-                }
-            } finally {
-                target.Kill();
-                target.WaitForExit();
-                Directory.Delete(folder, true);
-            }
+                events.GetEvent<AudioSourceChangedEvent>().Publish(null);
+                Assert.Equal("", metadata.Title);
+                Assert.Equal("No Source Selected", metadata.SourceName);
+                source.DeactivateScripting();
+            });
         }
 
         [Fact]
