@@ -12,8 +12,6 @@ namespace SymeZa.Tests {
             switch(args[0]) {
                 case "logger":
                     return LoggerTests.WriteLines(args[1]);
-                case "slipstream":
-                    return SlipstreamTests.Run(args[1]);
                 case "updates":
                     return UpdatesTests.Check(args);
                 case "hijacker":

@@ -13,52 +13,43 @@ namespace SymeZa.Tests {
 
     // The remote-control protocol (013) over loopback: an SSRServer answering as the sender's
     // SSRController does, and SSRClients that find it through the Zeroconf stand-in, as the
-    // receiver's do. Each case runs in a process of its own with its own registration folder,
-    // since the folder is named by an environment variable that other tests may set.
+    // receiver's do. Each case has a registration folder of its own (the tests run one at a time).
     public class SlipstreamTests {
 
         const int Timeout = 10000;
 
-        static void RunCase(string name) {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            var code = Program.Run(new[] { "slipstream", name }, out var output, "SYMEZA_ZEROCONF_DIR", folder);
-            Assert.True(code == 0, output);
+        static void RunCase(Action<SSRServer> body) {
+            var previous = Environment.GetEnvironmentVariable("SYMEZA_ZEROCONF_DIR");
+            Environment.SetEnvironmentVariable("SYMEZA_ZEROCONF_DIR", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            try {
+                using(var server = new SSRServer("SSR test " + Guid.NewGuid().ToString("N"))) {
+                    server.ListenAddress = IPAddress.Loopback;
+                    server.StartServer();
+                    body(server);
+                }
+            } finally {
+                Environment.SetEnvironmentVariable("SYMEZA_ZEROCONF_DIR", previous);
+            }
         }
 
         [Fact]
         public void ClientFindsServerNegotiatesAndExchangesARequestAndItsReply() {
-            RunCase("exchange");
+            RunCase(Exchange);
         }
 
         [Fact]
         public void SubscribedClientGetsNotificationAndUnsubscribedOneDoesNot() {
-            RunCase("notify");
+            RunCase(Notify);
         }
 
         [Fact]
         public void RequestAnsweredWithAnErrorArrivesAsErrorReplyWithItsCode() {
-            RunCase("error");
+            RunCase(Error);
         }
 
         [Fact]
         public void PasswordAuthenticationSucceedsWithRightPasswordAndFailsWithWrongOne() {
-            RunCase("password");
-        }
-
-        // In the child process (see Program).
-        internal static int Run(string name) {
-            var server = new SSRServer("SSR test " + Guid.NewGuid().ToString("N"));
-            server.ListenAddress = IPAddress.Loopback;
-            server.StartServer();
-            switch(name) {
-                case "exchange": Exchange(server); break;
-                case "notify": Notify(server); break;
-                case "error": Error(server); break;
-                case "password": Password(server); break;
-                default: return 2;
-            }
-            server.Dispose();
-            return 0;
+            RunCase(Password);
         }
 
         // Browses for the server as the receiver does, connects, and collects what arrives.
