@@ -67,11 +67,16 @@ namespace SymeZa.Tests {
                 Buffer.BlockCopy(tone, 0, expected, 0, expected.Length);
                 Assert.Equal(expected, player.Played.SelectMany(played => played).ToArray());
 
+                // A run of changes, as the slider or the tray's volume steps send them, then a disconnect: the
+                // receiver ends at the last volume, and the disconnect doesn't wait behind them.
+                for(int i = 1; i <= 12; i++) speaker.Volume = 1.0f - i * 0.04f;
+                for(int i = 1; i <= 12; i++) speaker.Volume = 0.52f + i * 0.04f;
                 speaker.Volume = 0.5f;
                 WaitFor(() => Math.Abs(player.Volume - 0.5f) < 0.001f);
 
                 speaker.Disconnect();
                 WaitFor(() => speaker.State == ConnectionState.Disconnected && player.Stopped);
+                Assert.Equal(0.5f, player.Volume, 3);
                 Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Connected, ConnectionState.Disconnecting, ConnectionState.Disconnected }, states.ToArray());
             } finally {
                 _fixture.Server.ConnectionReady -= onReady;

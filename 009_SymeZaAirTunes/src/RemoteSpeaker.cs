@@ -19,7 +19,7 @@ namespace SymeZa.AirTunes
     /// A speaker on the network, as a Zeroconf browse found and resolved it, reached through its
     /// AirTunes (RTSP) session, which runs on a thread of its own, and fed RTP audio packets. Its
     /// events are raised on the thread that changes it: the session's, a pool thread's for the
-    /// requests sent once the session is up, or the caller's.
+    /// requests sent, in order, once the session is up, or the caller's.
     /// </summary>
     public class RemoteSpeaker : Speaker
     {
@@ -43,6 +43,8 @@ namespace SymeZa.AirTunes
         readonly Dictionary<string, string> mTxt = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly RemoteSpeakerPersonality mPersonality = new RemoteSpeakerPersonality();
         readonly object mSessionLock = new object();
+        readonly Queue<KeyValuePair<SyncCloseSignaler, Func<Request>>> mLaterRequests = new Queue<KeyValuePair<SyncCloseSignaler, Func<Request>>>();
+        bool mSendingLater;
         string mIdentifier;
         string mMacAddress;
         string mName;
@@ -737,8 +739,9 @@ namespace SymeZa.AirTunes
         }
 
         /// <summary>
-        /// Sends a request on a pool thread if the session is up. A refusal is logged; a broken
-        /// session is reported and ended.
+        /// Queues a request if the session is up; one pool thread at a time sends the queue in the
+        /// order asked, each request made when it goes out, until the session is being ended. A
+        /// refusal is logged; a broken session is reported and ended.
         /// </summary>
         void SendLater(Func<Request> makeRequest)
         {
@@ -747,11 +750,40 @@ namespace SymeZa.AirTunes
             {
                 return;
             }
-            ThreadPool.QueueUserWorkItem(state =>
+            lock (mLaterRequests)
             {
+                mLaterRequests.Enqueue(new KeyValuePair<SyncCloseSignaler, Func<Request>>(signaler, makeRequest));
+                if (mSendingLater)
+                {
+                    return;
+                }
+                mSendingLater = true;
+            }
+            ThreadPool.QueueUserWorkItem(state => SendQueued());
+        }
+
+        void SendQueued()
+        {
+            while (true)
+            {
+                KeyValuePair<SyncCloseSignaler, Func<Request>> next;
+                lock (mLaterRequests)
+                {
+                    if (mLaterRequests.Count == 0)
+                    {
+                        mSendingLater = false;
+                        return;
+                    }
+                    next = mLaterRequests.Dequeue();
+                }
+                SyncCloseSignaler signaler = next.Key;
+                if (signaler.ShouldClose || mState != ConnectionState.Connected)
+                {
+                    continue;
+                }
                 try
                 {
-                    Request request = makeRequest();
+                    Request request = next.Value();
                     Response response = SendRequest(signaler, request);
                     if (response.StatusCode != 200)
                     {
@@ -767,7 +799,7 @@ namespace SymeZa.AirTunes
                         Close(signaler, false);
                     }
                 }
-            });
+            }
         }
 
         Request SessionRequest(string method, bool withPosition)
