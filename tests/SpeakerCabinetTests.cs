@@ -6,9 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Practices.Prism.PubSubEvents;
 using Mono.Zeroconf;
 using SymeZa.AirTunes;
+using SymeZa.AirTunes.Net;
 using SymeZa.AirTunes.Server;
 using SymeZa.AirTunes.SSR;
 using SymeZa.SlipstreamRemote;
@@ -161,6 +163,41 @@ namespace SymeZa.Tests {
                     // The control connection's latency: two seconds.
                     Assert.True(DateTime.UtcNow - sent > TimeSpan.FromSeconds(1.9));
                     local.Disconnect();
+                }
+            } finally {
+                Environment.SetEnvironmentVariable("SYMEZA_DSOUND_WAV", null);
+                File.Delete(wav);
+            }
+        }
+
+        [Fact]
+        public void LocalSpeakerMakesUpForAMovedSyncWithoutAJump() {
+            var wav = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
+            Environment.SetEnvironmentVariable("SYMEZA_DSOUND_WAV", wav);
+            try {
+                var local = new LocalSpeaker(Guid.Empty, 160);
+                local.Connect(false);
+                // Two seconds of a 441 Hz tone, heard from 0.3 s on; then a sync moves it 10 ms later, which the drift
+                // correction makes up by playing slower until it is back within 5 ms.
+                double w = 2 * Math.PI * 441 / 44100;
+                var tone = new short[2 * 44100 * 2];
+                for(int i = 0; i < tone.Length; i++) tone[i] = (short)Math.Round(10000 * Math.Sin(w * (i / 2)));
+                var start = RtpTiming.Now + TimeSpan.FromSeconds(0.3);
+                local.SetNowPlayingTimestamp(0, start);
+                local.ProcessAudio(tone, null, 0, 0);
+                Thread.Sleep(600);
+                local.SetNowPlayingTimestamp(0, start + TimeSpan.FromMilliseconds(10));
+                Thread.Sleep(2100);
+                local.Disconnect();
+
+                var data = File.ReadAllBytes(wav);
+                var heard = new short[(data.Length - 44) / 2];
+                Buffer.BlockCopy(data, 44, heard, 0, heard.Length * 2);
+                int first = Array.FindIndex(heard, x => x != 0) / 2, last = Array.FindLastIndex(heard, x => x != 0) / 2;
+                Assert.True(last - first > 44100 * 2 + 150, "the drift was not made up");
+                // Every frame of the tone but its ends lies on the sine through its neighbours.
+                for(int i = first + 10; i < last - 10; i++) {
+                    Assert.True(Math.Abs(heard[2 * i + 2] - 2 * heard[2 * i] + heard[2 * i - 2] + w * w * heard[2 * i]) < 30, "a jump at frame " + (i - first));
                 }
             } finally {
                 Environment.SetEnvironmentVariable("SYMEZA_DSOUND_WAV", null);

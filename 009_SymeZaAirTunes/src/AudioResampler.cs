@@ -30,24 +30,15 @@ namespace SymeZa.AirTunes
 				reset();
 			}
 
-			double current = m_current;
 			double ratio = rate_in / rate_out;
-			int frames_in;
-			if (ratio == 1)
-            {
-                // With a 1:1 ratio the samples are copied as they are, and the interpolator state
-                // is left unchanged apart from the history below.
-                Array.Copy( src, dst, frames_out * 2 );
-                frames_in = frames_out;
-            }
-            else
-            {
-                frames_in = frames_in_cnt(rate_in, rate_out, frames_out);
-                current = resample_i2ch16_priv(src, dst, ratio, frames_out);
-                // m_current is kept relative to the start of the next input buffer: the read
-                // position minus the frames consumed here, e.g. 10.3 - 10 = 0.3.
-                m_current = current - frames_in;
-            }
+			// A 1:1 ratio is interpolated too: at whole positions that gives the samples as they are,
+			// and the output stays as far behind the input (the history) as at any other ratio, so a
+			// change of ratio makes no jump.
+			int frames_in = frames_in_cnt(rate_in, rate_out, frames_out);
+			double current = resample_i2ch16_priv(src, dst, ratio, frames_out);
+			// m_current is kept relative to the start of the next input buffer: the read
+			// position minus the frames consumed here, e.g. 10.3 - 10 = 0.3.
+			m_current = current - frames_in;
 			
 			// store last samples in hist buffer
 			int pos = frames_in * 2;

@@ -152,7 +152,8 @@ namespace SymeZa.AirTunes.Net
             if (mLastSyncRTPTime == null) {
                 mLastSyncRTPTime = RtpTiming.Now;
             } else {
-                mLastSyncRTPTime = mLastSyncRTPTime + TimeSpan.FromSeconds((double)diff / (double)kSyncInterval);
+                // To the tick: TimeSpan.FromSeconds rounds to the millisecond, which ran the clock 0.3 ms a second fast.
+                mLastSyncRTPTime = mLastSyncRTPTime + TimeSpan.FromTicks((long)Math.Round((double)diff * TimeSpan.TicksPerSecond / kSyncInterval));
             }
 
             Logger.Write ("Sending sync {0} ({1}) (time since last: {2})", mTimestamp, diff, DateTime.Now - mLastSyncTimeDebug);
