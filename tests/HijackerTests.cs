@@ -163,10 +163,10 @@ namespace SymeZa.Tests {
             }
         }
 
-        // A quarter second of 16-bit stereo at 44.1 kHz, each sample different from its neighbours (or silence).
-        internal static byte[] WriteWav(string path, bool silent = false) {
-            var pcm = new byte[44100];
-            for(int i = 0; i < pcm.Length && !silent; i++)
+        // 16-bit stereo at 44.1 kHz: sound, each sample different from its neighbours, then silence.
+        internal static byte[] WriteWav(string path, double soundSeconds = 0.25, double silentSeconds = 0) {
+            var pcm = new byte[(int)((soundSeconds + silentSeconds) * 44100) * 4];
+            for(int i = 0; i < soundSeconds * 44100 * 4; i++)
                 pcm[i] = (byte)(i * 7 + i / 256);
             using(var writer = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(44100, 16, 2)))
                 writer.Write(pcm, 0, pcm.Length);

@@ -105,7 +105,7 @@ namespace SymeZa.Tests {
         }
 
         [Fact]
-        public void SilenceMonitorDisconnectsAllAfterItsLimit() {
+        public void SilenceMonitorDisconnectsAllAfterSilencePastItsLimitButNotAfterSound() {
             HijackerTests.RunCase("silence", "sender");
         }
 
@@ -113,7 +113,7 @@ namespace SymeZa.Tests {
         // application whose hook plays silence (or, for "deliver", sound), and for the cases with a speaker a
         // receiver (008) registered in the case's Zeroconf folder.
         internal static int Run(string name, string folder) {
-            HijackerTests.WriteWav(Path.Combine(folder, "played.wav"), name != "deliver");
+            HijackerTests.WriteWav(Path.Combine(folder, "played.wav"), name == "fixer" ? 0 : 1.5, name == "deliver" ? 0 : 1.5);
             var target = HijackerTests.StartTarget(folder, out var path);
             var receiver = name == "fixer" ? null : new AirTunesServerFixture();
             try {
@@ -149,8 +149,18 @@ namespace SymeZa.Tests {
                     WaitFor(() => played.Any(block => block.Any(b => b != 0)));
                     speaker.Disconnect();
                 } else {
-                    settings.Silence_Monitor_Minutes = 0;
+                    // The monitor on, its limit shortened to a second: the speaker stays through the sound and is
+                    // disconnected when the silence after it has lasted the limit.
+                    var lastSound = DateTime.Now;
+                    TimeSpan? silence = null;
+                    source.AudioReceived += (sender, e) => { if(e.AudioData.Any(b => b != 0)) lastSound = DateTime.Now; };
+                    chain.SilenceMonitor.PropertyChanged += (sender, e) => {
+                        if(e.PropertyName == "LimitElapsed") silence ??= DateTime.Now - lastSound;
+                    };
                     settings.Silence_Monitor_Enabled = true;
+                    chain.SilenceMonitor.TimeLimit = 1;
+                    WaitFor(() => silence != null);
+                    Assert.True(silence >= TimeSpan.FromSeconds(0.9), "disconnected after " + silence + " of silence");
                 }
                 WaitFor(() => speaker.State == ConnectionState.Disconnected && !source.IsActive);
                 return 0;
