@@ -1,15 +1,34 @@
 using System;
+using System.Threading;
 using System.Windows.Input;
 
 namespace SymeZa.Epidermis
 {
     /// <summary>
-    /// Base of the suite's commands. CanExecuteChanged is raised only through OnCanExecuteChanged,
-    /// on the caller's thread.
+    /// Base of the suite's commands. As WPF's own commands do, CanExecuteChanged follows WPF's
+    /// requery (CommandManager.RequerySuggested); OnCanExecuteChanged raises it too, from any
+    /// thread, on the thread the command was made on (through that thread's
+    /// SynchronizationContext: the UI thread's, for the view models).
     /// </summary>
     public abstract class Command : ICommand
     {
-        public event EventHandler CanExecuteChanged;
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+        private readonly Thread _thread = Thread.CurrentThread;
+        private EventHandler _canExecuteChanged;
+
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                _canExecuteChanged += value;
+                CommandManager.RequerySuggested += value;
+            }
+            remove
+            {
+                _canExecuteChanged -= value;
+                CommandManager.RequerySuggested -= value;
+            }
+        }
 
         public abstract bool CanExecute(object parameter);
 
@@ -17,7 +36,15 @@ namespace SymeZa.Epidermis
 
         protected void OnCanExecuteChanged()
         {
-            EventHandler handler = CanExecuteChanged;
+            if (_context != null && Thread.CurrentThread != _thread)
+                _context.Post(state => RaiseCanExecuteChanged(), null);
+            else
+                RaiseCanExecuteChanged();
+        }
+
+        private void RaiseCanExecuteChanged()
+        {
+            EventHandler handler = _canExecuteChanged;
             if (handler != null)
                 handler(this, EventArgs.Empty);
         }
