@@ -220,8 +220,8 @@ namespace SymeZa.Airfoil
 
         /// <summary>
         /// Called from the window's Closing handler. Speakers are disconnected before the cabinet
-        /// is stopped. The 250 ms sleep blocks the UI thread before the tray icon is hidden and the
-        /// application shuts down.
+        /// is stopped, then the settings are saved. The 250 ms sleep blocks the UI thread before the
+        /// tray icon is hidden and the application shuts down.
         /// </summary>
         void DoQuit()
         {
@@ -230,6 +230,12 @@ namespace SymeZa.Airfoil
             {
                 _speakers.DisconnectAll();
                 _speakers.Stop();
+            }
+
+            // Keep the settings, the window position among them, as the receiver does at quit.
+            if (_appSettings != null)
+            {
+                _appSettings.Save();
             }
 
             System.Threading.Thread.Sleep(250);
