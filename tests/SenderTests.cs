@@ -110,8 +110,8 @@ namespace SymeZa.Tests {
         }
 
         // In the child process: the audio core as App.ConfigureAudio builds and starts it, the selected source an
-        // application whose hook plays silence (or, for "deliver", sound), and for the cases with a speaker a
-        // receiver (008) registered in the case's Zeroconf folder.
+        // application whose hook plays silence ("fixer"), sound ("deliver") or sound then silence ("silence"), and for
+        // the cases with a speaker a receiver (008) registered in the case's Zeroconf folder.
         internal static int Run(string name, string folder) {
             HijackerTests.WriteWav(Path.Combine(folder, "played.wav"), name == "fixer" ? 0 : 1.5, name == "deliver" ? 0 : 1.5);
             var target = HijackerTests.StartTarget(folder, out var path);
