@@ -11,6 +11,7 @@ namespace SymeZa.Airfoil
     class FxLevelMeters
     {
         DateTime mProcTime = DateTime.Now;
+        DateTime mPeakTime = DateTime.Now;
 
         float mMaxL;                    //  PEAK VALUES
         float mMaxR;
@@ -38,6 +39,7 @@ namespace SymeZa.Airfoil
             mPSeqNo = 0;
             mRSeqNo = 0;
             mProcTime = DateTime.Now;
+            mPeakTime = mProcTime;
         }
 
         internal void Process(short[] data)
@@ -45,11 +47,12 @@ namespace SymeZa.Airfoil
             // Stored levels are first decayed by the time since the last buffer, then raised to
             // this buffer's levels if those are higher.
             TimeSpan elapsed = DateTime.Now - mProcTime;
+            TimeSpan peakElapsed = DateTime.Now - mPeakTime;
             
             lock (this)
             {
-                mMaxL = CalcNewLevelValue(mMaxL, elapsed);
-                mMaxR = CalcNewLevelValue(mMaxR, elapsed);
+                mMaxL = CalcNewLevelValue(mMaxL, peakElapsed);
+                mMaxR = CalcNewLevelValue(mMaxR, peakElapsed);
                 mRMSL = CalcNewLevelValue(mRMSL, elapsed);
                 mRMSR = CalcNewLevelValue(mRMSR, elapsed);
             }
@@ -98,12 +101,13 @@ namespace SymeZa.Airfoil
                 mDSeqNo += 1;
 
                 mProcTime = DateTime.Now;
+                mPeakTime = mProcTime;
             }
         }
 
         internal void GetPeakDecibels(out float left, out float right)
         {
-            TimeSpan elapsed = DateTime.Now - mProcTime;
+            TimeSpan elapsed = DateTime.Now - mPeakTime;
             
             lock (this)
             {
@@ -127,6 +131,7 @@ namespace SymeZa.Airfoil
                 {
                     mMaxL = maxL;
                     mMaxR = maxR;
+                    mPeakTime += elapsed;
                 }
             }
         }
@@ -154,6 +159,7 @@ namespace SymeZa.Airfoil
                 {
                     mRMSL = rmsL;
                     mRMSR = rmsR;
+                    mProcTime += elapsed;
                 }
             }
         }
