@@ -73,7 +73,16 @@ namespace SymeZa.Airfoil
             {
             // Every change discards all view models and their edit state. Selection and edit mode
             // therefore have to be set again on the new instances.
+            SpeakerGroupViewModel previous = SelectedGroup;
             CreateSpeakerGroupViewModels();
+            SelectedGroup = null;
+            foreach(SpeakerGroupViewModel candidate in SpeakerGroupViewModels)
+                {
+                if (previous != null && previous.Group.Identifier == candidate.Group.Identifier)
+                    SelectedGroup = candidate;
+                }
+            if (SelectedGroup == null && SpeakerGroupViewModels.Count > 0)
+                SelectedGroup = SpeakerGroupViewModels[0];
 
             switch (e.Action) 
                 {
