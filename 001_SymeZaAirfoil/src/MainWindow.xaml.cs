@@ -169,14 +169,15 @@ namespace SymeZa.Airfoil
                 // The window should always stay on the primary monitor, as it's the
                 // one with the ability to quit and traditional starting point.
                 var screenWidth = System.Windows.SystemParameters.PrimaryScreenWidth;
-                // Only a Left beyond the primary width or a Top beyond its height re-centers. With
-                // a 1920x1080 primary, a saved Left of 2000 re-centers, but a Left of -500 does
-                // not.
+                // A Left or Top below zero, or beyond the primary width or height, re-centers. With
+                // a 1920x1080 primary, a saved Left of 2000 re-centers, and so does a Left of -500.
                 var screenHeight = System.Windows.SystemParameters.PrimaryScreenHeight;
 
                 // If we're outside of the display region on the main monitor... pop back to default
                 if( (screenWidth < this.Left) ||
-                    (screenHeight < this.Top) )
+                    (screenHeight < this.Top) ||
+                    (this.Left < 0) ||
+                    (this.Top < 0) )
                     CenterWindowOnScreen();
             }
         }
