@@ -419,8 +419,8 @@ namespace SymeZa.Airfoil
                     // Save the current state to Manual first, since we're switching to a preset now.
                     _appSettings.CustomPresets.Add("Manual", TheAudioChain.Effects.Levels);
                 }
-                // The earlier Remove is what lets Add succeed for a name that already existed.
-                _appSettings.CustomPresets.Add(presetName, TheAudioChain.Effects.Levels);
+                // Assigning by key also replaces an entry already stored under this name.
+                _appSettings.CustomPresets[presetName] = TheAudioChain.Effects.Levels;
                 _cachedPresets = null;
 
                 // The name is stored and saved before SetEQValues applies it.
