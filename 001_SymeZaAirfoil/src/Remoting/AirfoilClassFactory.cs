@@ -40,8 +40,8 @@ namespace SymeZa.Airfoil.Remoting
         public void CreateInstance(IntPtr pUnkOuter, ref Guid riid, out IntPtr ppvObject)
         {
             Logger.SharedLogger.Write("AirfoilClassFactory::CreateInstance({0}, {1}, ...)", pUnkOuter, riid);
-            // All four accepted IIDs get the same result, a pointer to IAirfoil. Any other riid
-            // fails.
+            // Each of the four accepted IIDs is queried on the new object, so the pointer returned
+            // matches riid or the call fails. Any other riid fails.
             if (riid == Marshal.GenerateGuidForType(typeof(IAirfoil))
                 ||
                 riid == Marshal.GenerateGuidForType(typeof(IAirfoilEvents))
@@ -54,7 +54,19 @@ namespace SymeZa.Airfoil.Remoting
                 AirfoilApp afApp = new AirfoilApp(_mainWindow, _appSettings);
                 try
                 {
-                    ppvObject = Marshal.GetComInterfaceForObject(afApp, typeof(IAirfoil));
+                    IntPtr pUnk = Marshal.GetIUnknownForObject(afApp);
+                    try
+                    {
+                        int qhr = Marshal.QueryInterface(pUnk, ref riid, out ppvObject);
+                        if (qhr != 0)
+                        {
+                            Marshal.ThrowExceptionForHR(qhr);
+                        }
+                    }
+                    finally
+                    {
+                        Marshal.Release(pUnk);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -6,7 +6,7 @@ namespace SymeZa.Airfoil.Remoting
 {
     /// <summary>
     /// This is dispatch-only, so handlers are bound by DispId, and those numbers must stay fixed.
-    /// CreateInstance accepts this IID but returns an IAirfoil pointer.
+    /// CreateInstance accepts this IID and returns what querying the new object for it gives.
     /// </summary>
     [ComVisible(true)]
     [Guid("033B8510-A611-4176-87E8-6F7DBA6B6152")]
