@@ -42,6 +42,7 @@ namespace SymeZa.Airfoil
             {
                 if (! _appSettings.Silence_Monitor_Enabled)
                 {
+                    _lastProcessTime = currentTime;
                     return;
                 }
 
