@@ -556,7 +556,7 @@ namespace SymeZa.Airfoil
 
         void OnSourceMetadataUpdated(object sender, EventArgs e)
         {
-            OnMetadataDidUpdate(this, e);
+            UpdateMetadata();
         }
 
         /// <summary>
@@ -615,7 +615,14 @@ namespace SymeZa.Airfoil
 
                 if (_currentSource != null)
                 {
-                    _currentSource.ActivateScripting(2000);
+                    try
+                    {
+                        _currentSource.ActivateScripting(2000);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.SharedLogger.Write("Exception while activating scripting: {0}", e);
+                    }
                 }
             }
             // These are raised outside the lock so handlers can call back into this controller
