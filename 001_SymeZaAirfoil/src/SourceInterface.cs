@@ -167,7 +167,7 @@ namespace SymeZa.Airfoil
                 }
             } else if (type.Equals("recentApplications")) {
  			    // It's possible that these have changed since the last push, so fetch once more
-                foreach (ApplicationAudioSource source in _recentSourcesController.GetRecentSources()) {
+                foreach (ApplicationAudioSource source in _recentSourcesController.GetRecentSources().OfType<ApplicationAudioSource>()) {
                     if (source.ID.Equals(identifier))
                         return source;
                 }
