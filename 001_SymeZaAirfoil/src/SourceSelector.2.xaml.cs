@@ -235,7 +235,7 @@ namespace SymeZa.Airfoil
 
 		private void PopulateApplications()
 		{
-			List<ApplicationAudioSource> recents = null;
+			List<ApplicationAudioSource> recents = new List<ApplicationAudioSource>();
 
 			// see what sources we've got in our recent list
 			if (_recentSourcesDelegate != null)
