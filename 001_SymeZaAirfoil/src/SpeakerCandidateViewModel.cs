@@ -41,7 +41,7 @@ namespace SymeZa.Airfoil
         public bool	IsOnline
 		    {
 		    get { return _isOnline; }
-		    set { _isOnline = value; NotifyPropertyChanged("IsOnline"); }
+		    set { _isOnline = value; NotifyPropertyChanged("IsOnline"); NotifyPropertyChanged("DisplayName"); }
 		    }
 
         bool	_isMember;
