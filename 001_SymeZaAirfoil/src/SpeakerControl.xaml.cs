@@ -29,6 +29,7 @@ namespace SymeZa.Airfoil {
         // updates.
         UpdateVolumeControlVisibility();
         OnSpeakerStateChanged();
+        OnIsMutedChanged();
       }
     }
 
