@@ -35,10 +35,12 @@ namespace SymeZa.Airfoil
 			get { return _isMuted; }
 			set
 			{
+				bool wasMuted = _isMuted;
 				_isMuted = value;
 				if (_isMuted)
 				{
-					_preMuteVolume = this.TheSpeaker.Volume;
+					if (!wasMuted)
+						_preMuteVolume = this.TheSpeaker.Volume;
 					this.TheSpeaker.Volume = 0.0f;
 				}
 				else
@@ -253,7 +255,7 @@ namespace SymeZa.Airfoil
 		{
 			// Writes the speaker directly, so these values skip the Volume setter's clamping and
 			// settings save.
-			if (AppSettings.Audio_LinkVolume)
+			if (AppSettings.Audio_LinkVolume && !_isMuted)
 			{
 				if (SystemVolume.GetMuted())
 				{
