@@ -366,8 +366,9 @@ namespace SymeZa.Airfoil
                 }));
             }
 
-            // Every queued speaker is connected, or all are deactivated, under the same lock that
-            // guards adds, so no queued request is lost.
+            // Every queued speaker is connected, or the queue is cleared, under the same lock that
+            // guards adds, so no queued request is lost. The list is deactivated on its dispatcher
+            // before that lock is taken, so the lock is never held while waiting for the UI thread.
             if (success) {
                 lock(_waitingForSource) {
                     foreach (var speakerPassword in _waitingForSource) {
@@ -380,9 +381,9 @@ namespace SymeZa.Airfoil
                     _waitingForSource.Clear();
                 }
             } else {
+                // deactivate the waiting speakers
+                _speakerList.Dispatcher.Invoke (new Action (() => _speakerList.DeactivateAll ()));
                 lock(_waitingForSource) {
-                    // deactivate the waiting speakers
-                    _speakerList.DeactivateAll();
                     _waitingForSource.Clear ();
                 }
             }
@@ -421,7 +422,7 @@ namespace SymeZa.Airfoil
             if (_appSettings.Audio_LinkVolume) {
                 e.Speaker.Volume = _systemVolumeLevel;
             }
-            _speakerList.UpdateVolumeLevels ();
+            _speakerList.Dispatcher.Invoke (new Action (() => _speakerList.UpdateVolumeLevels ()));
             // Subscribed after the initial volume is set, so loading does not save the value
             // straight back.
             e.Speaker.SpeakerVolumeChanged += new EventHandler<SpeakerVolumeDidChangeEventArgs> (SpeakerVolumeChanged);
