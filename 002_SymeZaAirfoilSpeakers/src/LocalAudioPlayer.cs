@@ -504,7 +504,7 @@ namespace SymeZa.AirfoilSpeakers
                 else
                 {
                     // Make a whole number of frames so we stay aligned
-                    int size = ((bytesLeft - (int)bytesDiff) / 4) * 4;
+                    int size = ((int)bytesDiff / 4) * 4;
                     fillBufferIndex += size;
                     Logger.Write("padding increased fill buffer index by {0}", size);
                     mPlayingState = PlayingFlags.Playing;
