@@ -97,7 +97,13 @@ namespace SymeZa.AirfoilSpeakers
 					RemoteSpeakers.RemoveAt(i);
 				}
 
-				foreach(SSRSpeakerDictionary speaker in _speakerObjects)
+				List<SSRSpeakerDictionary> speakers;
+				lock(_speakerLock)
+				{
+					speakers = new List<SSRSpeakerDictionary>(_speakerObjects);
+				}
+
+				foreach(SSRSpeakerDictionary speaker in speakers)
 				{
 					RemoteSpeakerControlViewModel speakerControl = new RemoteSpeakerControlViewModel(speaker, _theSource);
 					RemoteSpeakers.Add(speakerControl);
@@ -110,10 +116,10 @@ namespace SymeZa.AirfoilSpeakers
 			lock(_speakerLock)
 			{
 				_speakerObjects.Add(speaker);
-				// Invoke is synchronous, so _speakerLock stays held until the UI thread finishes
-				// the rebuild. On the UI thread it runs inline.
-				Application.Current.Dispatcher.Invoke(new Action(RebuildSpeakerControls));
 			}
+			// Invoke is synchronous and waits until the UI thread finishes the rebuild; _speakerLock
+			// is not held meanwhile. On the UI thread it runs inline.
+			Application.Current.Dispatcher.Invoke(new Action(RebuildSpeakerControls));
 		}
 
 		internal void RemoveSpeaker(SSRSpeakerDictionary speaker)
@@ -122,8 +128,8 @@ namespace SymeZa.AirfoilSpeakers
 			{
 				// Removes only the first matching entry and does nothing if the speaker is absent.
 				_speakerObjects.Remove(speaker);
-				Application.Current.Dispatcher.Invoke(new Action(RebuildSpeakerControls));
 			}
+			Application.Current.Dispatcher.Invoke(new Action(RebuildSpeakerControls));
 		}
 
 
