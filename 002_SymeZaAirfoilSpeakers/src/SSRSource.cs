@@ -396,7 +396,7 @@ namespace SymeZa.AirfoilSpeakers
     /// </summary>
     private void SpeakerListChanged(SSRSpeakerListChangedMessage message)
     {
-      lock (_remoteSpeakers)
+      lock (_remoteSpeakersLock)
       {
 				if( message.ChangeType == null )
 					return;
