@@ -253,7 +253,7 @@ namespace SymeZa.Cytokine
 			// time in samples; 0.5 s since that check adds 24000.
 			if (_previousPlayTime == 0 && _lastTimeCheck != null) {
 				double diff = DateTime.Now.Subtract (_lastTimeCheck.SendTime).TotalSeconds;
-				_previousPlayTime = (ulong)((double)_lastTimeCheck.ReturnTimeStamp + (diff * kSampleRate) + _latency);
+				_previousPlayTime = (ulong)((double)_lastTimeCheck.ReturnTimeStamp + (diff * kSampleRate) + (_latency * kSampleRate));
 			}
 
 			CCAudioMessage msg = new CCAudioMessage ();
