@@ -73,7 +73,11 @@ namespace SymeZa.Cytokine
             {
                 lock (Devices)
                 {
-                    // Every resolution adds a new entry, with no check for an existing FullName.
+                    // A service that resolves again keeps its existing entry.
+                    foreach (var ccDevice in Devices)
+                    {
+                        if (ccDevice.FullName.Equals(args.Service.FullName)) return;
+                    }
                     Devices.Add(new CCDevice(args.Service, _appLabel, _appIcon ));
                 }
                 NotifyPropertyChanged("Devices");
