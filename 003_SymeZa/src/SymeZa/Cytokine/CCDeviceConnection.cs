@@ -86,7 +86,11 @@ namespace SymeZa.Cytokine
             if (_readBuffer == null) {
               byte[] _readSize = new byte[SizeBufferLength];
               for (int i = SizeBufferLength - 1; i >= 0; i--) {
-                _readSize[i] = (byte)_sslStream.ReadByte();
+                int b = _sslStream.ReadByte();
+                if (b < 0) {
+                  throw new EndOfStreamException();
+                }
+                _readSize[i] = (byte)b;
               }
               _expected = BitConverter.ToUInt32(_readSize, 0);
               _readBuffer = new byte[_expected];
@@ -94,6 +98,9 @@ namespace SymeZa.Cytokine
             } else {
               int length = (int)_expected - _bytesRead;
               int bytes = _sslStream.Read(_readBuffer, _bytesRead, length);
+              if (bytes == 0 && length > 0) {
+                throw new EndOfStreamException();
+              }
               _bytesRead += bytes;
 
               if (_bytesRead == _expected) {
@@ -107,6 +114,12 @@ namespace SymeZa.Cytokine
             }
           } catch (Exception e) {
             System.Console.WriteLine(e);
+            _readBuffer = null;
+            _expected = 0;
+            _bytesRead = 0;
+            if (e is IOException || e is ObjectDisposedException) {
+              _keepReading = false;
+            }
           }
         }
       }
