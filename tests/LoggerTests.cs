@@ -8,13 +8,15 @@ namespace SymeZa.Tests {
 
     public class LoggerTests {
 
-        // In the child process: log through both call forms, with this assembly excluded first.
+        // In the child process: log through both call forms, with this assembly excluded first, after a line whose
+        // format wants an argument more than it is given.
         internal static int WriteLines(string marker) {
             Logger.Activate();
             Logger.Exclusions = new List<string> { "SymeZa.Te" };
             Logger.Write("excluded {0}", marker);
             Thread.Sleep(600);
             Logger.Exclusions = new List<string> { "SomethingElse" };
+            Logger.Write("unfilled {0} {1}", marker);
             Logger.Write("direct {0}", marker);
             Logger.SharedLogger.Write("shared {0}", marker);
             Logger.SharedLogger.Write(Logger.Level.ERROR, "level {0}", marker);
@@ -40,6 +42,7 @@ namespace SymeZa.Tests {
             Assert.Contains("direct " + marker, log);
             Assert.Contains("shared " + marker, log);
             Assert.Contains("level " + marker, log);
+            Assert.Contains("unfilled {0} {1}", log);
             Assert.DoesNotContain("excluded " + marker, log);
         }
     }

@@ -76,7 +76,11 @@ namespace SymeZa {
                         // With no args the format is written verbatim, so braces in a plain
                         // message do not have to be escaped.
                         if(entry.args.Length > 0) {
-                            message = string.Format("{0} - {1}", eventTime, string.Format(entry.format, entry.args));
+                            try {
+                                message = string.Format("{0} - {1}", eventTime, string.Format(entry.format, entry.args));
+                            } catch(FormatException) {
+                                message = string.Format("{0} - {1}", eventTime, entry.format);
+                            }
                         } else {
                             message = string.Format("{0} - {1}", eventTime, entry.format);
                         }
