@@ -62,6 +62,26 @@ namespace SymeZa.Tests {
             });
         }
 
+        [Fact]
+        public void FailedDevconInstallFailsTheRegistrationWithMinusOne() {
+            WithDevices(devices => {
+                var copy = Path.Combine(devices, "installer");
+                Directory.CreateDirectory(Path.Combine(copy, "driver"));
+                foreach(var file in new[] { "SystemAudioInstaller.exe", "libsetupapi.so", "driver/devcon32.exe", "driver/devcon64.exe" }) {
+                    File.Copy(Path.Combine(Folder, file), Path.Combine(copy, file));
+                }
+                // INFs that stage, but declare no driver for the hardware ID, so devcon fails.
+                foreach(var inf in new[] { "vbMmeCable64_win7.inf", "vbMmeCable_win7.inf" }) {
+                    File.WriteAllText(Path.Combine(copy, "driver", inf), "[Version]\n");
+                }
+                var code = Program.Run(new[] { "installer", Path.Combine(copy, "SystemAudioInstaller.exe") }, out var output, "SYMEZA_DEVICES_DIR", devices);
+                Assert.True(code == (-1 & 0xFF), output);
+                Assert.Contains("INF setup succeeded", output);
+                Assert.Contains("Registration failed", output);
+                Assert.Contains("0 matching device(s) found.", Devcon("find " + HardwareID));
+            });
+        }
+
         // Runs the installer in this process as on 64-bit Windows 8: the runtime's Environment.OSVersion, which
         // LocalSystem reads, answers Windows until the installer names the INF it picked, then this system again (Mono's
         // Process reads it to start devcon). An Environment.Exit in the installer ends the process with its code.

@@ -35,17 +35,26 @@ namespace SymeZa.SystemAudioInstaller {
                     proc.StartInfo.UseShellExecute = false;
                     proc.StartInfo.RedirectStandardOutput = true;
                     proc.StartInfo.RedirectStandardError = true;
+                    proc.ErrorDataReceived += (sender, ev) => { if (ev.Data != null) Console.WriteLine(ev.Data); };
                     proc.Start();
-                    // Waits for devcon before echoing its output; the exit code is never checked,
-                    // so "Removal succeeded" is printed whatever devcon reported.
-                    proc.WaitForExit();
+                    // Echoes devcon's output while it runs, then checks its exit code before
+                    // reporting success.
+                    proc.BeginErrorReadLine();
 
                     String line;
                     while ((line = proc.StandardOutput.ReadLine()) != null) {
                         Console.WriteLine(line);
                     }
 
+                    proc.WaitForExit();
+                    int exitCode = proc.ExitCode;
                     proc.Close();
+
+                    // devcon exits with 1 when the change waits for a restart, and above it when it fails.
+                    if (exitCode > 1) {
+                        Console.WriteLine("Removal failed");
+                        Environment.Exit(-1);
+                    }
 
                     Console.WriteLine("Removal succeeded");
                     return;
@@ -88,18 +97,26 @@ namespace SymeZa.SystemAudioInstaller {
                     proc.StartInfo.UseShellExecute = false;
                     proc.StartInfo.RedirectStandardOutput = true;
                     proc.StartInfo.RedirectStandardError = true;
+                    proc.ErrorDataReceived += (sender, ev) => { if (ev.Data != null) Console.WriteLine(ev.Data); };
                     proc.Start();
-                    // WaitForExit runs before stdout is read, so a devcon run that fills the
-                    // redirected pipe buffer can stall both processes; stderr is redirected but
-                    // never read.
-                    proc.WaitForExit();
+                    // stdout and stderr are drained while devcon runs, and WaitForExit follows,
+                    // so a full pipe buffer cannot stall either process.
+                    proc.BeginErrorReadLine();
 
                     String line;
                     while ((line = proc.StandardOutput.ReadLine()) != null) {
                         Console.WriteLine(line);
                     }
 
+                    proc.WaitForExit();
+                    int exitCode = proc.ExitCode;
                     proc.Close();
+
+                    // devcon exits with 1 when the change waits for a restart, and above it when it fails.
+                    if (exitCode > 1) {
+                        Console.WriteLine("Registration failed");
+                        Environment.Exit(-1);
+                    }
 
                     Console.WriteLine("Registration succeeded");
                 }

@@ -5,7 +5,7 @@
 //   devcon install <inf> <hwid>   creates a device for the hardware ID, whose driver the INF must declare
 //   devcon remove <hwid>          removes every device of the hardware ID
 //   devcon find <hwid>            lists the devices of the hardware ID
-// Exit codes: 0 done, 1 failed, 2 wrong usage.
+// Exit codes, devcon's own: 0 done, 2 failed, 3 wrong usage (its 1, done once Windows restarts, never comes here).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,7 +49,7 @@ namespace Devcon
 				return 0;
 			}
 			Console.WriteLine("Usage: devcon install <inf> <hwid> | remove <hwid> | find <hwid>");
-			return 2;
+			return 3;
 		}
 
 		static int Install(string inf, string hardwareID, List<string[]> devices, string file)
@@ -57,12 +57,12 @@ namespace Devcon
 			if (!File.Exists(inf))
 			{
 				Console.WriteLine("devcon failed: {0} not found.", inf);
-				return 1;
+				return 2;
 			}
 			if (File.ReadAllText(inf).IndexOf(hardwareID, StringComparison.OrdinalIgnoreCase) < 0)
 			{
 				Console.WriteLine("devcon failed: {0} has no driver for {1}.", inf, hardwareID);
-				return 1;
+				return 2;
 			}
 			int number = 0;
 			while (devices.Any(device => device[0] == string.Format("ROOT\\MEDIA\\{0:D4}", number)))
