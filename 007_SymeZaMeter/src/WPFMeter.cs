@@ -335,9 +335,9 @@ namespace SymeZa.Meter
                         var x = (segmentWidth + segmentMargin) * i;
                         for (int currentSegment = 0; currentSegment < verticalSegments; currentSegment++)
                         {
-                            // Rows stack upward from y = ActualHeight, one segment-plus-gap step
-                            // per row.
-                            var y = this.ActualHeight - ((segmentHeight + segmentHeightMargin) * (currentSegment));
+                            // Rows stack upward from the bottom edge, one segment-plus-gap step
+                            // per row, the bottom row starting one step above ActualHeight.
+                            var y = this.ActualHeight - ((segmentHeight + segmentHeightMargin) * (currentSegment + 1));
                             var rect = new System.Windows.Rect(x, y, segmentWidth, segmentHeight);
 
                             var brush = SegmentBrush(currentSegment);
