@@ -44,8 +44,15 @@ namespace SymeZa.AirTunes.Server
 				ipAddress = sb.ToString ();
 			}
 			
+			object sync = new object();
+			bool finished = false;
+			bool allocated = false;
+			ServiceRef ref_query = default(ServiceRef);
 			ThreadPool.QueueUserWorkItem(new WaitCallback((state) => {
-				ServiceRef ref_query;
+				lock (sync) {
+				if (finished) {
+					return;
+				}
 				ServiceError error = Mono.Zeroconf.Providers.Bonjour.Native.DNSServiceQueryRecord(out ref_query, 
 					ServiceFlags.ForceMulticast, 
 					0, 
@@ -59,15 +66,25 @@ namespace SymeZa.AirTunes.Server
 					hostName = null;
 					return;
 				}
+				allocated = true;
+				}
 		             
-				// Process dispatches the reply to OnQueryRecordReply on this pool thread.
-				ref_query.Process();
+				// ProcessSingle dispatches one reply to OnQueryRecordReply on this pool thread,
+				// and returns once the handle is deallocated after the wait.
+				ref_query.ProcessSingle();
 			}));
 			
 			var widow = DateTime.Now;
 			while (DateTime.Now < widow.AddMilliseconds(timeOut) && hostName == null) { 
 	            Thread.Sleep (125); 
 	        }
+			
+			lock (sync) {
+				finished = true;
+				if (allocated) {
+					ref_query.Deallocate();
+				}
+			}
 			
 			return hostName;
 		}

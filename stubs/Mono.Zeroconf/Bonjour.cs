@@ -70,7 +70,7 @@ namespace Mono.Zeroconf.Providers.Bonjour
 	}
 
 	/// <summary>
-	/// A query made through Native; Process delivers its answer to the reply callback.
+	/// A query made through Native; ProcessSingle delivers its answer to the reply callback.
 	/// </summary>
 	public struct ServiceRef
 	{
@@ -80,7 +80,7 @@ namespace Mono.Zeroconf.Providers.Bonjour
 		internal byte[] Answer;
 		internal IntPtr Context;
 
-		public void Process()
+		public ServiceError ProcessSingle()
 		{
 			IntPtr rdata = Marshal.AllocHGlobal(Answer.Length);
 			try
@@ -92,6 +92,14 @@ namespace Mono.Zeroconf.Providers.Bonjour
 			{
 				Marshal.FreeHGlobal(rdata);
 			}
+			return ServiceError.NoError;
+		}
+
+		/// <summary>
+		/// Nothing to release: a query here holds no handle of the Bonjour service.
+		/// </summary>
+		public void Deallocate()
+		{
 		}
 	}
 
