@@ -17,6 +17,7 @@ namespace SymeZa.AirTunes.Server
 		private TimeSpan mDeath;
 		private System.Threading.Timer mTimer;
 		private bool mRunning;
+		private readonly object mLock = new object ();
 
 		public event HealthWatcherHealthChanged HealthChanged;
 
@@ -31,10 +32,14 @@ namespace SymeZa.AirTunes.Server
 
 		public void NotePacketReceived ()
 		{
-			mLastReceivedTime = DateTime.Now;
+			bool healthy;
+			lock (mLock) {
+				mLastReceivedTime = DateTime.Now;
+				healthy = mHealth == ConnectionHealth.Healthy;
+			}
 			// Only a recovery needs an immediate check. While Healthy, the pending timer
 			// re-evaluates on its own.
-			if (mHealth != ConnectionHealth.Healthy) {
+			if (!healthy) {
 				// On this path CheckHealth is marshalled onto the Invokable's thread, so
 				// HealthChanged handlers run there.
 				if (Server.Invokable.InvokeRequired) {
@@ -51,7 +56,9 @@ namespace SymeZa.AirTunes.Server
 
 		private void CheckHealth ()
 		{
-			if (!mRunning) {
+			bool changed = false;
+			lock (mLock) {
+			if (!mRunning || mTimer == null) {
 				return;
 			}
 
@@ -81,17 +88,27 @@ namespace SymeZa.AirTunes.Server
 
 			if (calculatedHealth != mHealth) {
 				mHealth = calculatedHealth;
+				changed = true;
+			}
+			}
+			if (changed) {
 				OnHealthCHanged ();
 			}
 		}
 
 		public void Run ()
 		{
-			mRunning = true;
-			if (mTimer == null) {
-				mTimer = new System.Threading.Timer ((state) => {
-					CheckHealth ();
-				}, null, 1000, Timeout.Infinite);
+			lock (mLock) {
+				mRunning = true;
+				if (mTimer == null) {
+					mTimer = new System.Threading.Timer ((state) => {
+						if (Server.Invokable.InvokeRequired) {
+							Server.Invokable.Invoke (new MethodInvoker (() => CheckHealth ()), null);
+						} else {
+							CheckHealth ();
+						}
+					}, null, 1000, Timeout.Infinite);
+				}
 			}
 			// Stamps a fresh receive time so the watcher starts Healthy instead of measuring from
 			// an old packet or from DateTime.MinValue.
@@ -105,8 +122,10 @@ namespace SymeZa.AirTunes.Server
 
 		public void Stop ()
 		{
-			mRunning = false;
-			mTimer = null;
+			lock (mLock) {
+				mRunning = false;
+				mTimer = null;
+			}
 		}
 
 		protected virtual void OnHealthCHanged ()
