@@ -45,9 +45,9 @@ namespace SymeZa.Neurotransmitter.PList
         /// <returns>string value in plist format</returns>
         public override string ToString()
         {
-            // The value is inserted verbatim: '<' and '&' are not escaped, and null gives
+            // The value is inserted with '&', '<' and '>' escaped, and null gives
             // "<string></string>".
-            return "<string>" + mString + "</string>";
+            return "<string>" + (mString == null ? null : mString.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")) + "</string>";
         }
 
         #region IPListElement Members
