@@ -77,7 +77,7 @@ namespace SymeZa.Neurotransmitter.PList
         public override string ToString()
         {
             if (mNumberType == PLNumberType.PLNumberRealType) {
-				return "<real>" + mNumberReal.ToString() + "</real>";
+				return "<real>" + mNumberReal.ToString(CultureInfo.InvariantCulture) + "</real>";
 			}
 			return "<integer>" + mNumberInteger.ToString() + "</integer>";
         }
@@ -98,7 +98,7 @@ namespace SymeZa.Neurotransmitter.PList
             {
                 if (mNumberType == PLNumberType.PLNumberRealType)
                 {
-                    return mNumberReal.ToString();
+                    return mNumberReal.ToString(CultureInfo.InvariantCulture);
                 }
                 return mNumberInteger.ToString();
             }
@@ -108,13 +108,13 @@ namespace SymeZa.Neurotransmitter.PList
         {
             if (mNumberType == PLNumberType.PLNumberIntegerType)
             {
-                // Uses the current culture, as do ToString and the real case; a culture with a
-                // comma decimal separator produces reals that other readers reject.
+                // Integers use the current culture; reals are read and written with the
+                // invariant culture so the decimal separator is always a period.
                 mNumberInteger = Int64.Parse(value);
             }
             else
             {
-                mNumberReal = Double.Parse(value);
+                mNumberReal = Double.Parse(value, CultureInfo.InvariantCulture);
             }
         }
 
@@ -145,9 +145,8 @@ namespace SymeZa.Neurotransmitter.PList
 
 		public override string  ToString()
 		{
-			// The time is written unconverted with a Z suffix, so a local DateTime is labelled UTC
-			// without being shifted.
-			return "<date>" + mDate.ToString("s") + "Z</date>";
+			// The time is converted to UTC and written with a Z suffix.
+			return "<date>" + mDate.ToUniversalTime().ToString("s") + "Z</date>";
 		}
 
         public string ElementName
@@ -158,7 +157,7 @@ namespace SymeZa.Neurotransmitter.PList
 		public string ElementString
 		{
 			get {
-				return mDate.ToString("s") + "Z";
+				return mDate.ToUniversalTime().ToString("s") + "Z";
 			}
 		}
 
