@@ -150,6 +150,15 @@ namespace SymeZa.AirTunes.Server.Rtp
 				{
 					Logger.SharedLogger.Write("Exception while sending packet, ignoring: {0}",
 						ex);
+
+					try
+					{
+						mCloseSignaler.WaitForTimeout(1000);
+					}
+					catch (SyncClosedException)
+					{
+						keepGoing = false;
+					}
 				}					
 			}
 
