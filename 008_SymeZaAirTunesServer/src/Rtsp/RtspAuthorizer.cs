@@ -130,7 +130,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			string toHashLast = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", firstHash, authDict["nonce"], secondHash);
 			string finalHash = ComputeHash(toHashLast);
 			
-			bool result = (finalHash == authDict["response"]);
+			bool result = string.Equals(finalHash, authDict["response"], StringComparison.OrdinalIgnoreCase);
 			return result;
 		}
 		
