@@ -21,7 +21,7 @@ namespace SymeZa.AirTunes.Server.Rtsp {
             if (firstLineComponents.Length < 2) throw new ProtocolException ("invalid RTSP request");
             String method = firstLineComponents[0];
             String uri = firstLineComponents[1];
-            Dictionary<String, String> headers = new Dictionary<String, String>();
+            Dictionary<String, String> headers = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
             for (int i = 1; i < lines.Count; i++) {
                 line = lines[i];
                 int colonIndex = line.IndexOf (": ", StringComparison.OrdinalIgnoreCase);
@@ -46,7 +46,7 @@ namespace SymeZa.AirTunes.Server.Rtsp {
         public String ContentType {
             get {
                 if (mHeaders != null)
-                    return mHeaders["Content-Type"];
+                    return GetHeaderValue ("Content-Type");
                 return null;
             }
         }
