@@ -96,6 +96,7 @@ namespace SymeZa.AirTunes
 					mPublishTimer.Dispose ();
 					mPublishTimer = null;
 				}
+				StopListenSockets ();
 				mConnectionListLock = true;
 				foreach (Connection connection in mConnections) {
 					connection.Stop ();
@@ -120,6 +121,20 @@ namespace SymeZa.AirTunes
 			public Dictionary<string, string> RSAKey {
 				get { return mRSAKey; }
 				set { mRSAKey = value; ReloadService ();}
+			}
+
+			private void StopListenSockets ()
+			{
+				TcpListener listener = mRTSPListenSocket;
+				TcpListener listenerV6 = mRTSPListenSocketV6;
+				mRTSPListenSocket = null;
+				mRTSPListenSocketV6 = null;
+				if (listener != null) {
+					listener.Stop ();
+				}
+				if (listenerV6 != null) {
+					listenerV6.Stop ();
+				}
 			}
 
 			private void CreateListenSocket ()
@@ -161,6 +176,14 @@ namespace SymeZa.AirTunes
 				} catch (SocketException) {
 					Logger.SharedLogger.Write ("Failed!");
 					client = null;
+				} catch (ObjectDisposedException) {
+					return;
+				}
+				if (listener != mRTSPListenSocket && listener != mRTSPListenSocketV6) {
+					if (client != null) {
+						client.Close ();
+					}
+					return;
 				}
 				if (client != null) {
 					Logger.SharedLogger.Write ("We have a client");
@@ -186,7 +209,9 @@ namespace SymeZa.AirTunes
 					}
 				}
 				// Re-armed even after a failed or rejected accept so the listener keeps accepting.
-				listener.BeginAcceptTcpClient(new AsyncCallback(DoAcceptTcpClientCallback), listener);
+				if (listener == mRTSPListenSocket || listener == mRTSPListenSocketV6) {
+					listener.BeginAcceptTcpClient(new AsyncCallback(DoAcceptTcpClientCallback), listener);
+				}
 			}
 
 			private void connection_IsReady (object sender, EventArgs e)
@@ -408,6 +433,7 @@ namespace SymeZa.AirTunes
 				// Connections and the timer are touched only when disposing, never from the
 				// finalizer.
 				if (disposing) {
+					StopListenSockets ();
 					foreach (Connection connection in mConnections) {
 						connection.Dispose ();
 					}
