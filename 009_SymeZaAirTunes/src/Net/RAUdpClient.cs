@@ -296,6 +296,14 @@ namespace SymeZa.AirTunes.Net {
             if (isDisposed) return;
 
             isDisposed = true;
+            if (disposing) {
+                lock (_timeLock) {
+                    if (_resendTimer != null) {
+                        _resendTimer.Dispose();
+                    }
+                }
+                socket.Close();
+            }
         }
 
         ~RAUdpClient() {
