@@ -52,14 +52,13 @@ namespace SymeZa.AirTunes.Net
                 {
                     break;
                 }
-                // Lines without ": " are skipped; a repeated header key makes Add throw
-                // ArgumentException.
+                // Lines without ": " are skipped; a repeated header key keeps the last value.
                 int index = line.IndexOf(": ", StringComparison.Ordinal);
                 if (index >= 0)
                 {
                     string key = line.Substring(0, index);
                     string value = line.Substring(index + 2);
-                    newHeaders.Add(key, value);
+                    newHeaders[key] = value;
                 }
             }
 
