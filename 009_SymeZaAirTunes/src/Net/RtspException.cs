@@ -107,10 +107,12 @@ namespace SymeZa.AirTunes.Net
 		/// </summary>
 		public override string Message
 		{
-			// Message is always built from StatusCode and ReasonPhrase. The text given to the
-			// string constructors is held by the base class but is not returned here.
+			// Message is built from StatusCode and ReasonPhrase, unless the exception was made
+			// from a message string only, in which case that text is returned.
 			get
 			{
+				if (mStatusCode == 0 && mReasonPhrase == null)
+					return base.Message;
 				// With status 453 and reason "Not Enough Bandwidth" this gives "(Code: 453, Reason
 				// Not Enough Bandwidth)". CurrentCulture is used because the text is shown to the
 				// user.
