@@ -71,11 +71,11 @@ namespace SymeZa.Tests {
         }
 
         // The speaker's side of SRP, from the same PIN: its credentials B and, given A, the session key K.
-        static Srp6Server Speaker(SecureRandom random) {
+        static Srp6Server Speaker(SecureRandom random, byte[] salt) {
             var verifiers = new Srp6VerifierGenerator();
             verifiers.Init(Group, new Sha1Digest());
             var server = new Srp6Server();
-            server.Init(Group, verifiers.GenerateVerifier(Salt, Encoding.UTF8.GetBytes(User), Encoding.UTF8.GetBytes(Pin)), new Sha1Digest(), random);
+            server.Init(Group, verifiers.GenerateVerifier(salt, Encoding.UTF8.GetBytes(User), Encoding.UTF8.GetBytes(Pin)), new Sha1Digest(), random);
             return server;
         }
 
@@ -85,35 +85,39 @@ namespace SymeZa.Tests {
         }
 
         // The client's proof M1 that the speaker expects.
-        static byte[] Proof(byte[] A, byte[] B, byte[] K) {
+        static byte[] Proof(byte[] A, byte[] B, byte[] K, byte[] salt) {
             var ng = Hash(new Sha1Digest(), Group.N.ToByteArrayUnsigned());
             var g = Hash(new Sha1Digest(), Group.G.ToByteArrayUnsigned());
             for(int i = 0; i < ng.Length; i++) {
                 ng[i] ^= g[i];
             }
-            return Hash(new Sha1Digest(), ng, Hash(new Sha1Digest(), Encoding.UTF8.GetBytes(User)), Salt, A, B, K);
+            return Hash(new Sha1Digest(), ng, Hash(new Sha1Digest(), Encoding.UTF8.GetBytes(User)), salt, A, B, K);
         }
 
         static byte[] AesKey(string salt, byte[] K) {
             return Hash(new Sha512Digest(), Encoding.UTF8.GetBytes(salt), K).Take(16).ToArray();
         }
 
-        [Fact]
-        public void PinPairingSealsTheClientKeyForTheSpeaker() {
+        [Theory]
+        [InlineData("salt for pairing")]
+        [InlineData("\0salt for pairing")]
+        public void PinPairingSealsTheClientKeyForTheSpeaker(string saltText) {
+            // A salt may start with a zero byte (one in 256 do): it is hashed whole all the same.
+            var salt = Encoding.ASCII.GetBytes(saltText);
             // Rounds whose key starts with a zero byte are passed over (a key of another length).
             for(int round = 0; round < 100; round++) {
                 var setup = new PairSetup(User, Pin, BitConverter.GetBytes(round));
                 Assert.Equal("pin", ((Dictionary<string, object>)Plist.readPlist(setup.stageOneData()))["method"]);
 
-                var speaker = Speaker(new SecureRandom());
+                var speaker = Speaker(new SecureRandom(), salt);
                 var B = speaker.GenerateServerCredentials().ToByteArrayUnsigned();
-                var answer = (Dictionary<string, object>)Plist.readPlist(setup.stageTwoData(Plist.writeBinary(new Dictionary<string, object> { { "pk", B }, { "salt", Salt } })));
+                var answer = (Dictionary<string, object>)Plist.readPlist(setup.stageTwoData(Plist.writeBinary(new Dictionary<string, object> { { "pk", B }, { "salt", salt } })));
                 var A = (byte[])answer["pk"];
                 var K = SessionKey(speaker, A);
                 if(K[0] == 0) {
                     continue;
                 }
-                var M1 = Proof(A, B, K);
+                var M1 = Proof(A, B, K, salt);
                 Assert.Equal(M1, (byte[])answer["proof"]);
 
                 // Our proof accepted, the client sends its long-term key, sealed with a key derived from K.
@@ -134,13 +138,13 @@ namespace SymeZa.Tests {
             var client = new ATVSRPClient();
             client.Init(Group, new Sha1Digest(), Seeded(577));
             var A = client.GenerateClientCredentials(Salt, Encoding.UTF8.GetBytes(User), Encoding.UTF8.GetBytes(Pin)).ToByteArrayUnsigned();
-            var speaker = Speaker(Seeded(1));
+            var speaker = Speaker(Seeded(1), Salt);
             var B = speaker.GenerateServerCredentials();
             var K = SessionKey(speaker, A);
             Assert.Equal(0xFF, K[0]);
 
             client.CalculateSecret(B);
-            Assert.Equal(Proof(A, B.ToByteArrayUnsigned(), K), client.CalculateClientEvidenceMessage().ToByteArrayUnsigned());
+            Assert.Equal(Proof(A, B.ToByteArrayUnsigned(), K, Salt), client.CalculateClientEvidenceMessage().ToByteArrayUnsigned());
             Assert.Equal(AesKey("Pair-Setup-AES-Key", K), client.MakeAESKey("Pair-Setup-AES-Key"));
         }
 

@@ -87,7 +87,7 @@ namespace SymeZa.AirTunes
 
             // The order matters: A comes from the credentials, the secret needs it, and the proof
             // M1 needs the secret.
-            _A = _srpClient.GenerateClientCredentials(_salt.ToByteArrayUnsigned(), Encoding.UTF8.GetBytes(_userName), Encoding.UTF8.GetBytes(_pin));
+            _A = _srpClient.GenerateClientCredentials(servSalt, Encoding.UTF8.GetBytes(_userName), Encoding.UTF8.GetBytes(_pin));
 
             _S = _srpClient.CalculateSecret(_B);
 
