@@ -191,7 +191,10 @@ namespace SymeZa.AirTunes
             get
             {
                 // Returns a copy, so changes the caller makes do not touch the group.
-                return new Dictionary<string, string>(_groupMemberIDToName);
+                lock (_speakerLock)
+                {
+                    return new Dictionary<string, string>(_groupMemberIDToName);
+                }
             }
         }
 
