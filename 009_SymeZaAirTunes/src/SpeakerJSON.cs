@@ -195,11 +195,12 @@ namespace SymeZa.AirTunes
 				BitmapImage image = new BitmapImage();
 
 				image.BeginInit();
+				image.CacheOption = BitmapCacheOption.OnLoad;
 				image.StreamSource = resourceStream.Stream;
 				image.EndInit();
 
-				// The stream is closed right after EndInit without OnLoad caching, so the image
-				// decoding must not need the stream afterwards.
+				// The stream is closed right after EndInit; OnLoad caching decodes the image
+				// fully first, so the image does not need the stream afterwards.
 				resourceStream.Stream.Close();
 				resourceStream.Stream.Dispose();
 
