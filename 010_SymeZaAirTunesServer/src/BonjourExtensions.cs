@@ -52,8 +52,12 @@ namespace SymeZa.AirTunes.Server
 				ipAddress = reverseAddress.ToString();
 			}
 
-			// The query runs on a pool thread because Process() blocks, while the caller polls
+			// The query runs on a pool thread because processing replies blocks, while the caller polls
 			// below so it can give up after timeOut.
+			object sync = new object();
+			bool finished = false;
+			bool started = false;
+			ServiceRef activeRef = default(ServiceRef);
 			ThreadPool.QueueUserWorkItem(
 				delegate
 				{
@@ -74,7 +78,27 @@ namespace SymeZa.AirTunes.Server
 					}
 					else
 					{
-						sdRef.Process();
+						lock (sync)
+						{
+							if (finished)
+							{
+								sdRef.Deallocate();
+								return;
+							}
+							activeRef = sdRef;
+							started = true;
+						}
+						while (this.hostName == null && sdRef.ProcessSingle() == ServiceError.NoError)
+						{
+						}
+						lock (sync)
+						{
+							if (!finished)
+							{
+								finished = true;
+								sdRef.Deallocate();
+							}
+						}
 					}
 				});
 
@@ -84,6 +108,18 @@ namespace SymeZa.AirTunes.Server
 			while (DateTime.Now < start.AddMilliseconds(timeOut) && this.hostName == null)
 			{
 				Thread.Sleep(125);
+			}
+
+			lock (sync)
+			{
+				if (!finished)
+				{
+					finished = true;
+					if (started)
+					{
+						activeRef.Deallocate();
+					}
+				}
 			}
 
 			// Returns null when the query failed, no reply arrived in time, or the reply could not
