@@ -18,7 +18,7 @@ namespace SymeZa.Hijacker
    /// </summary>
    class MetroPackages
    {
-      [DllImport("shlwapi.dll", CharSet = CharSet.Unicode , CallingConvention = CallingConvention.Cdecl , EntryPoint= "SHLoadIndirectString")]
+      [DllImport("shlwapi.dll", CharSet = CharSet.Unicode , CallingConvention = CallingConvention.StdCall , EntryPoint= "SHLoadIndirectString")]
       //shlwapi.h: HRESULT SHLoadIndirectString(PCWSTR pszSource, PWSTR pszOutBuf, UINT   cchOutBuf, void  **ppvReserved);
       static extern int SHLoadIndirectString(string pszSource, StringBuilder pszOutBuf, int cchOutBuf, IntPtr ppvReserved);
 
@@ -382,6 +382,7 @@ namespace SymeZa.Hijacker
             var stream = Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/SymeZa.Hijacker;component/source/apphijack/metro-icons/{0}-full.png", selectValue))).Stream;
             BitmapImage icon = new BitmapImage();
             icon.BeginInit();
+            icon.CacheOption = BitmapCacheOption.OnLoad;
             icon.StreamSource = stream;
             icon.EndInit();
             stream.Close();
