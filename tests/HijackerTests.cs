@@ -6,6 +6,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using SymeZa.Hijacker;
 using SymeZa.SlipstreamRemote;
 using Xunit;
@@ -61,6 +62,10 @@ namespace SymeZa.Tests {
                 source.ActivateScripting();
                 Assert.True(updated.Wait(Timeout), "scripting didn't start");
                 Assert.True(source.ProvidesTrackMetadata);
+                // An empty reply (a track without an album) is read as such, and the replies after it keep in step.
+                var album = Task.Run(() => source.AlbumName);
+                Assert.True(album.Wait(Timeout), "the empty reply was not read");
+                Assert.Equal("", album.Result);
                 Assert.Equal("Song", source.TrackTitle);
                 Assert.Equal("Singer", source.ArtistName);
                 Assert.True(source.ExecuteRemoteCommand(SSRRemoteCommand.PlayPause));
@@ -95,7 +100,7 @@ namespace SymeZa.Tests {
         internal static void AnswerAsPlayer(NamedPipeServerStream pipe, List<string> requests) {
             var answers = new Dictionary<string, string> {
                 { "supportsRemoteControl", "true" }, { "providesTrackData", "true" },
-                { "requestTrackTitle", "Song" }, { "requestTrackArtist", "Singer" }, { "remotePlayPause", "OK" },
+                { "requestTrackTitle", "Song" }, { "requestTrackArtist", "Singer" }, { "requestTrackAlbum", "" }, { "remotePlayPause", "OK" },
             };
             pipe.WaitForConnection();
             while(true) {

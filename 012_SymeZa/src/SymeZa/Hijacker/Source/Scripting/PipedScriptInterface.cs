@@ -23,6 +23,7 @@ namespace SymeZa.Hijacker.Source.Scripting
         /// </summary>
         private string _currentTrackTitle = "<<<FAKETITLE>>>";
         private NamedPipeClientStream _pipe;
+        private readonly object _pipeLock = new object();
 
         // Message and comunications
         private const char kMessageDelimeter = ';';
@@ -136,8 +137,8 @@ namespace SymeZa.Hijacker.Source.Scripting
         }
 
         /// <summary>
-        /// Timers.Timer raises this on a thread-pool thread. The pipe call it makes can therefore
-        /// overlap a request sent from another thread, and nothing here serialises the two.
+        /// Timers.Timer raises this on a thread-pool thread. SendMessage holds a lock for each
+        /// request and its reply, so this call does not overlap a request sent from another thread.
         /// </summary>
         private void _metaCheckTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -162,22 +163,25 @@ namespace SymeZa.Hijacker.Source.Scripting
         /// </summary>
         public string SendMessage(string message)
         {
-            try
+            lock (_pipeLock)
             {
-                // The prefix counts bytes, not characters, so non-ASCII text is still framed
-                // correctly.
-                int bytes = Encoding.UTF8.GetByteCount(message);
-                string messageWithSize = String.Format("{0}{1}{2}", bytes, kMessageDelimeter, message);
-                byte[] bytesToWrite = Encoding.UTF8.GetBytes(messageWithSize);
-                _pipe.Write(bytesToWrite, 0, bytesToWrite.Length);
-                _pipe.Flush();
-                return ReadMessage();
+                try
+                {
+                    // The prefix counts bytes, not characters, so non-ASCII text is still framed
+                    // correctly.
+                    int bytes = Encoding.UTF8.GetByteCount(message);
+                    string messageWithSize = String.Format("{0}{1}{2}", bytes, kMessageDelimeter, message);
+                    byte[] bytesToWrite = Encoding.UTF8.GetBytes(messageWithSize);
+                    _pipe.Write(bytesToWrite, 0, bytesToWrite.Length);
+                    _pipe.Flush();
+                    return ReadMessage();
+                }
+                catch(Exception e)
+                {
+                    Logger.Write("Exception sending piped metadata request: {0}", e);
+                }
+                return null;
             }
-            catch(Exception e)
-            {
-                Logger.Write("Exception sending piped metadata request: {0}", e);
-            }
-            return null;
         }
 
         /// <summary>
@@ -200,10 +204,11 @@ namespace SymeZa.Hijacker.Source.Scripting
                     char readChar = (char) _pipe.ReadByte();
                     if (readChar == kMessageDelimeter)
                     {
-                        // A length of 0 leaves toRead at 0, so the loop goes back to reading a new
-                        // length prefix instead of returning an empty reply.
+                        // A length of 0 means an empty reply, which is returned at once.
                         toRead = int.Parse(message.ToString());
                         message.Clear();
+                        if (toRead == 0)
+                            return "";
                     }
                     else
                     {
@@ -267,9 +272,10 @@ namespace SymeZa.Hijacker.Source.Scripting
                 var base64EncodedBytes = Convert.FromBase64String(encodedArt);
 
                 // Image.FromStream requires its stream to stay open for the image's lifetime. Here
-                // the stream is disposed as soon as the method returns.
+                // the image is copied, so the stream can be disposed as soon as the method returns.
                 using (var stream = new MemoryStream(base64EncodedBytes))
-                return Image.FromStream(stream);
+                using (var image = Image.FromStream(stream))
+                return new Bitmap(image);
             }
             catch(Exception e)
             {
