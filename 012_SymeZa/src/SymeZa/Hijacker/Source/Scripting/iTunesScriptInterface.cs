@@ -68,7 +68,7 @@ namespace SymeZa.Hijacker.Source.Scripting
             if (_currentTrackTitle == null || !_currentTrackTitle.Equals(title))
             {
                 _currentTrackTitle = title;
-                OnMetadataUpdated(EventArgs.Empty);
+                iTunesTrackChanged(null);
             }
         }
         /// <summary>
@@ -176,13 +176,23 @@ namespace SymeZa.Hijacker.Source.Scripting
                         // iTunes can only export artwork to a file, so the image goes through a
                         // temp file.
                         var imageLocation = Path.GetTempFileName();
-                        // The COM artwork collection is indexed from 1, so this is the first
-                        // image.
-                        track.Artwork[1].SaveArtworkToFile(imageLocation);
-                        // A Bitmap built from a file keeps that file open until the bitmap is
-                        // disposed.
-                        var art = new Bitmap(imageLocation);
-                        _cachedAlbumArt = art;
+                        try
+                        {
+                            // The COM artwork collection is indexed from 1, so this is the first
+                            // image.
+                            track.Artwork[1].SaveArtworkToFile(imageLocation);
+                            // A Bitmap built from a file keeps that file open until the bitmap is
+                            // disposed.
+                            using (var fileArt = new Bitmap(imageLocation))
+                            {
+                                var art = new Bitmap(fileArt);
+                                _cachedAlbumArt = art;
+                            }
+                        }
+                        finally
+                        {
+                            File.Delete(imageLocation);
+                        }
                     }
                     else
                     {
