@@ -62,6 +62,7 @@ namespace SymeZa.SlipstreamRemote
 
 			// Each speaker is re-serialized to text and deserialized separately; entries are
 			// appended to the existing list, so populating twice accumulates speakers.
+			if (obj.data.speakers != null)
 			foreach (var sd in obj.data.speakers) {
 				SSRSpeakerDictionary speakerDictionary = JsonConvert.DeserializeObject<SSRSpeakerDictionary> (sd.ToString ());
 				Speakers.Add (speakerDictionary);
