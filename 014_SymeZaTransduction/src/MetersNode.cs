@@ -174,6 +174,11 @@ namespace SymeZa.Transduction
 				{
 					_RMSLeft = outSampleLeft;
 					_RMSRight = outSampleRight;
+
+					_maxLeft = CalcNewLevelValue( _maxLeft, elapsed );
+					_maxRight = CalcNewLevelValue( _maxRight, elapsed );
+
+					_processTime += elapsed;
 				}
 			}
 		}
