@@ -44,7 +44,7 @@ namespace SymeZa.AirTunes.Net
             int newStatusCode = Int32.Parse(chunks[1], CultureInfo.InvariantCulture);
             string newReasonPhrase = chunks[2];
 
-            var newHeaders = new Dictionary<string, string>();
+            var newHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 1; i < lines.Count; i++)
             {    // header lines
                 line = lines[i];
@@ -109,7 +109,7 @@ namespace SymeZa.AirTunes.Net
         }
 
         /// <summary>
-        /// Returns null for a header that is absent; keys are matched case-sensitively.
+        /// Returns null for a header that is absent; keys are matched in any letter case.
         /// </summary>
         public string GetHeaderValue(string key)
         {
