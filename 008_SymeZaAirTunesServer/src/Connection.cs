@@ -399,7 +399,7 @@ namespace SymeZa.AirTunes.Server
                         Server.Invokable.Invoke((MethodInvoker)delegate
                         {
                             //Once we start receiving audio packets, we start monitoring for the 
-                            //Speedy death outlined in Trac #13200. Since we're on the main thread
+                            //speedy death of the audio stream. Since we're on the main thread
                             //there's no risk of these being created more than once.
                             if (mAudioHealthWatcher == null)
                             {
