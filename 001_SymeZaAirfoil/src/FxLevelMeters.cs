@@ -196,7 +196,7 @@ namespace SymeZa.Airfoil
             return Math.Max(0f, metered);
         }
 
-        const float kMinSampleValue = (float) 0.000001f;
+        const float kMinSampleValue = 0.000001f;
         const float kDecayLevelPerSecond = 20.0f;
 
         private float CalcNewLevelValue(float value, TimeSpan elapsed)

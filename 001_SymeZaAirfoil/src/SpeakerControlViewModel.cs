@@ -88,7 +88,7 @@ namespace SymeZa.Airfoil
 			get { return _isMuted ? 0.0f : this.TheSpeaker.Volume; }
 			set
 			{
-				this.TheSpeaker.Volume = (float)Math.Max(Math.Min( value, 1.0f), 0.0f);
+				this.TheSpeaker.Volume = Math.Max(Math.Min( value, 1.0f), 0.0f);
 				_isMuted = false;
 				NotifyPropertyChanged(nameof(Volume));
 				NotifyPropertyChanged(nameof(IsMuted));

@@ -22,7 +22,7 @@ namespace SymeZa.AirfoilSpeakers
 
 		SSRSource					_ssrSource;
 
-		private const char kMessageDelimeter			= (char)';';
+		private const char kMessageDelimeter			= ';';
 		private const int kReadBufferMax				= 32768;
 		private const int kPollingTime					= 5000;
 		private const int kTimeout						= 5000;

@@ -23,7 +23,7 @@ namespace SymeZa.AirfoilSpeakers
 			AudioControlsViewModel viewModel = new AudioControlsViewModel(audioController);
 			this.DataContext = viewModel;
 			viewModel.PropertyChanged += OnPropertyChanged;
-			this.vuMeter.DataProvider = (IMeterDataProvider)audioController;
+			this.vuMeter.DataProvider = audioController;
 			OnMuteChanged();
 		}
 		

@@ -525,11 +525,11 @@ namespace SymeZa.AirfoilSpeakers
       {
         try
         {
-            _remoteSources[RemoteSourceType.RecentApplication] = ((SSRGetSourceListReplyMessage) tempGetSourceList).RecentApplications;
-            _remoteSources[RemoteSourceType.RunningApplication] = ((SSRGetSourceListReplyMessage) tempGetSourceList).RunningApplications;
-            _remoteSources[RemoteSourceType.AudioDevice] = ((SSRGetSourceListReplyMessage) tempGetSourceList).AudioDevices;
-            _remoteSources[RemoteSourceType.Special] = ((SSRGetSourceListReplyMessage) tempGetSourceList).SpecialApplications;
-            _remoteSources[RemoteSourceType.SystemAudio] = ((SSRGetSourceListReplyMessage) tempGetSourceList).SystemAudio;
+            _remoteSources[RemoteSourceType.RecentApplication] = tempGetSourceList.RecentApplications;
+            _remoteSources[RemoteSourceType.RunningApplication] = tempGetSourceList.RunningApplications;
+            _remoteSources[RemoteSourceType.AudioDevice] = tempGetSourceList.AudioDevices;
+            _remoteSources[RemoteSourceType.Special] = tempGetSourceList.SpecialApplications;
+            _remoteSources[RemoteSourceType.SystemAudio] = tempGetSourceList.SystemAudio;
 
           NotifySourceListChanged();
         }
@@ -579,14 +579,14 @@ namespace SymeZa.AirfoilSpeakers
         {
           // If CanConnect or CanRemoteControl is null, the cast throws. The catch block then turns
           // both abilities off, resets the metadata and raises no events.
-          _canReverseConnect = (bool)((SSRSubscribeReplyMessage)tempSubscribeReply).CanConnect;
-          _canRemoteControl = (bool)((SSRSubscribeReplyMessage)tempSubscribeReply).CanRemoteControl;
+          _canReverseConnect = (bool)tempSubscribeReply.CanConnect;
+          _canRemoteControl = (bool)tempSubscribeReply.CanRemoteControl;
 
           lock (_remoteSpeakersLock)
           {
             // Speakers are merged by LongIdentifier, not replaced. Speakers already known but
             // missing from the reply stay in the list.
-            foreach (SSRSpeakerDictionary tempSpeakerDictionary in ((SSRSubscribeReplyMessage)tempSubscribeReply).Speakers)
+            foreach (SSRSpeakerDictionary tempSpeakerDictionary in tempSubscribeReply.Speakers)
             {
               _remoteSpeakers[tempSpeakerDictionary.LongIdentifier] = tempSpeakerDictionary;
             }
@@ -633,7 +633,7 @@ namespace SymeZa.AirfoilSpeakers
       {
         if (tempGetRemoteCommandCapabilitiesReply.Protocol.ContainsKey("ssr"))
         {
-          _remoteCommands = ((SSRGetRemoteCommandCapabilitiesReply)tempGetRemoteCommandCapabilitiesReply).Protocol["ssr"].Commands;
+          _remoteCommands = tempGetRemoteCommandCapabilitiesReply.Protocol["ssr"].Commands;
         }
         else
         {
@@ -688,7 +688,7 @@ namespace SymeZa.AirfoilSpeakers
       
       try
       {
-        SSRMetadataDictionary tempMetadata = ((SSRGetSourceMetadataReplyMessage)tempGetSourceMetadataReply).Metadata;
+        SSRMetadataDictionary tempMetadata = tempGetSourceMetadataReply.Metadata;
   
         if (tempMetadata != null)
         {
@@ -750,7 +750,7 @@ namespace SymeZa.AirfoilSpeakers
       	var tempConnectToSpeakerReply = (SSRConnectToSpeakerReplyMessage)msg;
         if (tempConnectToSpeakerReply.Success == false)
         {
-          Logger.Write("Error while trying to connect: {0} - {1}", tempConnectToSpeakerReply.ErrorCode, ((SSRConnectToSpeakerReplyMessage)tempConnectToSpeakerReply).ErrorMessage);
+          Logger.Write("Error while trying to connect: {0} - {1}", tempConnectToSpeakerReply.ErrorCode, tempConnectToSpeakerReply.ErrorMessage);
           // Show an alert to the user so they know something went wrong
           if (tempConnectToSpeakerReply.ErrorMessage != null)
           {

@@ -74,7 +74,7 @@ namespace SymeZa.AirfoilSpeakers
 							{
 								// ShowDialog returns a nullable bool. Only an explicit true opens
 								// the download page.
-								if (true == ((Window)w).ShowDialog())
+								if (true == w.ShowDialog())
 								{
 									LocalSystem.OpenURL(w.DowloadURL);
 								}

@@ -29,7 +29,7 @@ namespace SymeZa.Cytokine
       _client.Connect(address.ToString(), port);
 
       LocalAddress = _client.Client.LocalEndPoint.ToString();
-      _sslStream = new System.Net.Security.SslStream((Stream)(_client.GetStream()),
+      _sslStream = new System.Net.Security.SslStream(_client.GetStream(),
         true, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
 
       _sslStream.AuthenticateAsClient(address.ToString(), null, SslProtocols.Tls, false);
