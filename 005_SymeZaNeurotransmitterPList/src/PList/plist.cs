@@ -239,7 +239,7 @@ namespace SymeZa.Neurotransmitter.PList
 		{
 			get 
             {
-				return (PLElement) mList[key];
+				return mList[key];
 			}
 		}
 
@@ -330,7 +330,7 @@ namespace SymeZa.Neurotransmitter.PList
 		public PLElement this[String key]
 		{
 			get {
-				return (PLElement) mDictionary[key];
+				return mDictionary[key];
 			}
 		}
 
@@ -545,7 +545,7 @@ namespace SymeZa.Neurotransmitter.PList
             Stack<String> keyStack = new Stack<String>();
             
             PLElement retObject = null;
-			Stack<PLElement> stackz = new Stack<PLElement>();
+			Stack<PLElement> parents = new Stack<PLElement>();
 
 			while (reader.Read())
 			{
@@ -555,7 +555,7 @@ namespace SymeZa.Neurotransmitter.PList
 						{
 							// create a new element just because we found a start element
 							if (retObject != null) {
-								stackz.Push(retObject);
+								parents.Push(retObject);
 							}
 							retObject = null;
 
@@ -623,9 +623,9 @@ namespace SymeZa.Neurotransmitter.PList
 							// Pop objects off the stack and add them to 
 							// their parent.  The last object added to
 							// the stack will be the last object returned.
-							if (stackz.Count > 0)
+							if (parents.Count > 0)
 							{
-								PLElement parent = stackz.Pop();
+								PLElement parent = parents.Pop();
 
                                 if (parent is PLArray)
                                 {
@@ -634,11 +634,11 @@ namespace SymeZa.Neurotransmitter.PList
                                 }
                                 else if (parent is PLDictionary)
                                 {
-                                    PLDictionary parray = (PLDictionary)parent;
+                                    PLDictionary pdict = (PLDictionary)parent;
                                     // Each value inside a dict takes the most recent pending key;
                                     // a dict value with no preceding key makes Pop throw.
                                     String key = keyStack.Pop();
-                                    parray.Add(key, retObject);
+                                    pdict.Add(key, retObject);
                                 }
                                 else
                                 {
