@@ -237,10 +237,9 @@ namespace SymeZa.AirfoilSpeakers
                 // 0 to 1
                 double gain = 0.0000000001;
                 double speed = 1 - gain;
-                float fvalue = value;
                 // 2000 × log10(v); v = 0.5 gives about -602. The tiny gain keeps log10 finite at
                 // 0, and the clamps then limit the result to -10000 up to 0.
-                int ivalue = (int)((Math.Log10(speed * fvalue + gain)) * 200 * 10);
+                int ivalue = (int)((Math.Log10(speed * value + gain)) * 200 * 10);
                 ivalue = Math.Max(-10000, ivalue);
                 ivalue = Math.Min(0, ivalue);
                 Logger.Write("Setting volume to {0} = {1}", value, ivalue);

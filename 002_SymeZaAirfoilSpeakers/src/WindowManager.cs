@@ -48,8 +48,6 @@ namespace SymeZa.AirfoilSpeakers
 				return;
 			}
 
-			var audioController = (AudioController)context;
-
 			var prefsWindow	 = new PreferencesWindow(_appSettings, _audioController, _eventAggregator);
 			prefsWindow.Owner = _mainWindow;
 			prefsWindow.Show();

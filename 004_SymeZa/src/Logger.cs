@@ -160,8 +160,7 @@ namespace SymeZa {
             config.AddTarget("file", fileTarget);
             // Debug is the minimum level, which matches the NLogger.Debug calls used for every
             // entry.
-            var rule2 = new LoggingRule("*", LogLevel.Debug, fileTarget);
-            config.LoggingRules.Add(rule2);
+            config.LoggingRules.Add(new LoggingRule("*", LogLevel.Debug, fileTarget));
 
             LogManager.Configuration = config;
         }

@@ -92,8 +92,7 @@ namespace SymeZa.SystemAudioInstaller {
                     // The INF path is quoted because it is built from the executable's directory,
                     // which may contain spaces; the hardware ID is not quoted and must hold no
                     // spaces.
-                    string args2 = string.Format("install \"{0}\" {1}", infPath, HWID);
-                    proc.StartInfo.Arguments = args2;
+                    proc.StartInfo.Arguments = string.Format("install \"{0}\" {1}", infPath, HWID);
                     proc.StartInfo.UseShellExecute = false;
                     proc.StartInfo.RedirectStandardOutput = true;
                     proc.StartInfo.RedirectStandardError = true;

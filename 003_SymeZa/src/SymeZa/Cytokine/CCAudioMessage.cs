@@ -47,20 +47,20 @@ namespace SymeZa.Cytokine
 
 			// For example, 10 bytes of JSON padded to 12 plus a 6-byte payload padded to 8 give 16
 			// + 12 + 8 = 36.
-			var messageSize = UInt32.Parse((kHeaderSize + jsonData.Length).ToString());
+			var messageSize = (UInt32)(kHeaderSize + jsonData.Length);
 			if (_payload != null)
-				messageSize += UInt32.Parse(_payload.Length.ToString());
+				messageSize += (UInt32)_payload.Length;
 
 			byte[] data = new byte[messageSize];
 			// This must come before the size write, which overwrites bytes 4-6 that this write
 			// spills into.
-			BitConverter.GetBytes(UInt32.Parse(1.ToString())).CopyTo(data, 3);
+			BitConverter.GetBytes(1u).CopyTo(data, 3);
 			BitConverter.GetBytes(messageSize).Reverse().ToArray().CopyTo(data, 4);
 			// The length fields hold unpadded sizes, reversed to big-endian on a little-endian
 			// host.
-			BitConverter.GetBytes(UInt32.Parse(jsonLength.ToString())).Reverse().ToArray().CopyTo(data, 8);
+			BitConverter.GetBytes((UInt32)jsonLength).Reverse().ToArray().CopyTo(data, 8);
 			if (_payload != null)
-				BitConverter.GetBytes(UInt32.Parse((_payload.Length - _payLoadPadding).ToString())).Reverse().ToArray().CopyTo(data, 12);
+				BitConverter.GetBytes((UInt32)(_payload.Length - _payLoadPadding)).Reverse().ToArray().CopyTo(data, 12);
 
 			jsonData.CopyTo(data, kHeaderSize);
 			if (_payload != null)

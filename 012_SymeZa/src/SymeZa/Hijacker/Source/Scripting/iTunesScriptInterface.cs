@@ -185,8 +185,7 @@ namespace SymeZa.Hijacker.Source.Scripting
                             // disposed.
                             using (var fileArt = new Bitmap(imageLocation))
                             {
-                                var art = new Bitmap(fileArt);
-                                _cachedAlbumArt = art;
+                                _cachedAlbumArt = new Bitmap(fileArt);
                             }
                         }
                         finally
