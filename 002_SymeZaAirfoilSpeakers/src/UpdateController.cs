@@ -92,8 +92,8 @@ namespace SymeZa.AirfoilSpeakers
 					if (updateResult.checkSucceeded)
 					{
 						instructionText = "You're up to date!";
-						var version		= Assembly.GetExecutingAssembly().GetName().Name;
-						infoText		= String.Format("{0} {1} is currently the newest version available.", version, RAVersion.MainAssemblyVersion.ProductVersion);
+						var productName	= Assembly.GetExecutingAssembly().GetName().Name;
+						infoText		= String.Format("{0} {1} is currently the newest version available.", productName, RAVersion.MainAssemblyVersion.ProductVersion);
 					}
 					else
 					{

@@ -200,13 +200,13 @@ namespace SymeZa.Meter
                     throw new ArgumentOutOfRangeException("width", width, "exceeds meter width");
                 }
 
-                float[] tmp = GetSpectrumDecibels();
+                float[] spectrumDb = GetSpectrumDecibels();
                 // The value b is chosen so that b raised to the power width equals height. For
                 // example, height 32 and width 16 give b of about 1.2418.
                 float b = (float)Math.Pow(10.0, Math.Log10(height) / width);
                 float[] result = new float[width];
 
-                result[0] = tmp[0];
+                result[0] = spectrumDb[0];
                 for (int i = 1; i < width; i++)
                 {
                     float f = (float)Math.Pow(b, i);
@@ -226,7 +226,7 @@ namespace SymeZa.Meter
                         bin_next = height - 1;
                     }
 
-                    result[i] = ComputeAverage(tmp, bin, bin_next);
+                    result[i] = ComputeAverage(spectrumDb, bin, bin_next);
                 }
 
                 for (int i = 0; i < width; i++)
@@ -297,20 +297,20 @@ namespace SymeZa.Meter
             // Attempt to fill buffer
             if (mAccBufferUsed < width2)
             {
-                int trailingZeros;
+                int samplesToCopy;
                 int cpyOffset;
 
-                trailingZeros = Math.Min((width2 - mAccBufferUsed), farBufSize);
+                samplesToCopy = Math.Min((width2 - mAccBufferUsed), farBufSize);
                 cpyOffset = mAccBufferUsed;
 
-                for (int i = 0; i < trailingZeros; i++)
+                for (int i = 0; i < samplesToCopy; i++)
                 {
                     mAccBuffer[cpyOffset + i] = SingleFloatFromAudioData_16b2ch(data, dataOffset);
                     dataOffset++;
                 }
 
-                mAccBufferUsed += trailingZeros;
-                farBufSize -= trailingZeros;
+                mAccBufferUsed += samplesToCopy;
+                farBufSize -= samplesToCopy;
             }
 
             // If there is not enough data to fully fill the buffer
@@ -382,21 +382,21 @@ namespace SymeZa.Meter
                 // This averages the summed power over the transforms done in this call, so it does
                 // not depend on how much data arrived.
                 float powerVal = accSpectrum[i] / accumCount; 
-                float negligibleThreshold;
+                float levelDb;
                 
                 // Power below 1e-8, which is -80 dB, is forced to the -120 dB floor.
                 if (powerVal < kMinPowerValue)
                 {
-                    negligibleThreshold = -120;
+                    levelDb = -120;
                 }
                 else
                 {
-                    negligibleThreshold = Math.Min((10.0f * (float)Math.Log10(powerVal)), 0.0f);
+                    levelDb = Math.Min((10.0f * (float)Math.Log10(powerVal)), 0.0f);
                 }
 
                 // This works as a peak hold: a new level below the decayed old one is ignored, so
                 // displayed values fall no faster than the decay rate.
-                mSpectrum[i] = Math.Max(CalcNewSpectrum_dB(mSpectrum[i], elapsed), negligibleThreshold);
+                mSpectrum[i] = Math.Max(CalcNewSpectrum_dB(mSpectrum[i], elapsed), levelDb);
             }
 
             mProcTime = DateTime.Now;
