@@ -74,8 +74,8 @@ namespace SymeZa.AirTunes.Server
 				ref_query.ProcessSingle();
 			}));
 			
-			var widow = DateTime.Now;
-			while (DateTime.Now < widow.AddMilliseconds(timeOut) && hostName == null) { 
+			var waitStart = DateTime.Now;
+			while (DateTime.Now < waitStart.AddMilliseconds(timeOut) && hostName == null) { 
 	            Thread.Sleep (125); 
 	        }
 			

@@ -37,11 +37,11 @@ namespace SymeZa.AirTunes
 			Dictionary<string, string> members = group.MembershipSnapshot;
 			foreach(string key in members.Keys)
 			{
-				string value2 = members[key];
+				string memberName = members[key];
 				
 				writer.WriteStartObject();
 				writer.WritePropertyName("name");
-				writer.WriteValue(value2);
+				writer.WriteValue(memberName);
 				writer.WritePropertyName("id");
 				writer.WriteValue(key);
 				writer.WriteEndObject();
@@ -180,18 +180,18 @@ namespace SymeZa.AirTunes
 			// eg, we might pick an icon for iPhone, but decorate it differently if it's locked etc.
 
 			try {
-				string name2 = IconNameForMachineName(name);
+				string iconFileName = IconNameForMachineName(name);
 				
 
 				if (isLocked == true) {
 					// Locked devices use a resource named "<icon>_locked.png", which must exist
 					// beside the plain "<icon>.png".
-					name2 = string.Format("{0}_locked.png", name2);
+					iconFileName = string.Format("{0}_locked.png", iconFileName);
 				} else {
-					name2 = string.Format("{0}.png", name2);
+					iconFileName = string.Format("{0}.png", iconFileName);
 				}
 
-				StreamResourceInfo resourceStream = Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/SymeZa.AirTunes;component/resources/speakericons/{0}", name2)));
+				StreamResourceInfo resourceStream = Application.GetResourceStream(new Uri(string.Format("pack://application:,,,/SymeZa.AirTunes;component/resources/speakericons/{0}", iconFileName)));
 				BitmapImage image = new BitmapImage();
 
 				image.BeginInit();

@@ -43,9 +43,9 @@ namespace SymeZa.AirTunes.Server
 				// becomes "f.2." and the whole name is the 32 nibbles in reverse order.
 				for (int i = 15; i >= 0; i--)
 				{
-					byte temp1 = tempAddressBytes[i];
-					byte low = (byte)((temp1) & 0xf);
-					byte high = (byte)((temp1 >> 4) & 0xf);
+					byte addressByte = tempAddressBytes[i];
+					byte low = (byte)((addressByte) & 0xf);
+					byte high = (byte)((addressByte >> 4) & 0xf);
 					reverseAddress.AppendFormat("{0:x1}.{1:x1}.", low, high);
 				}
 				reverseAddress.Append("ip6.arpa.");

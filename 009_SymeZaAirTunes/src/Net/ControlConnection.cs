@@ -310,10 +310,10 @@ namespace SymeZa.AirTunes.Net
                 uint foundSoFar = 0;
                 
                 lock (mRecoveryList) {
-                    foreach (RtpPacket tmopacket in mRecoveryList) {
+                    foreach (RtpPacket cachedPacket in mRecoveryList) {
                         // Bytes 2 and 3 of the audio data hold the sequence number in network
                         // order, hence the swap.
-                        ushort currentPacketNumber = BitConverter.ToUInt16 (tmopacket.UnencryptedAudioData, 2);
+                        ushort currentPacketNumber = BitConverter.ToUInt16 (cachedPacket.UnencryptedAudioData, 2);
                         Endian.Swap (ref currentPacketNumber);
                         
                         MIN = Math.Min (MIN, currentPacketNumber);
@@ -323,7 +323,7 @@ namespace SymeZa.AirTunes.Net
                         // 65535 to 0 matches only its lower part.
                         if (currentPacketNumber >= firstSeqNum && currentPacketNumber < firstSeqNum + count) {
                             Logger.Write ("Found sequence number {0} in cache, sending it.", currentPacketNumber);
-                            (speaker as RemoteSpeaker).ControlConnectionResendPacket (tmopacket);
+                            (speaker as RemoteSpeaker).ControlConnectionResendPacket (cachedPacket);
                             foundSoFar += 1;
                         }
                     }

@@ -146,7 +146,7 @@ namespace SymeZa.AirTunes.Net {
             return input.Substring(index1 + s1.Length, index2 - (index1 + s1.Length));
         }
 
-        string ComputerHash(string str, bool lowercase) {
+        string ComputeHash(string str, bool lowercase) {
             MD5 md5 = MD5.Create();
             byte[] strBytes = Encoding.UTF8.GetBytes(str);
             byte[] hash = md5.ComputeHash(strBytes);
@@ -182,13 +182,13 @@ namespace SymeZa.AirTunes.Net {
             string nonce = SubstringBetweenTwo(authenticateHeader, "nonce=\"", "\"");
 
             string hashOne = string.Format(CultureInfo.InvariantCulture,"{0}:{1}:{2}", username,realm,password);
-            hashOne = ComputerHash(hashOne, lowercase);
+            hashOne = ComputeHash(hashOne, lowercase);
 
             string hashTwo = string.Format(CultureInfo.InvariantCulture, "{0}:{1}", this.Method, this.URI);
-            hashTwo = ComputerHash(hashTwo, lowercase);
+            hashTwo = ComputeHash(hashTwo, lowercase);
 
-            string nonceVal = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", hashOne, nonce, hashTwo);
-            nonceVal = ComputerHash(nonceVal, lowercase);
+            string digestResponse = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", hashOne, nonce, hashTwo);
+            digestResponse = ComputeHash(digestResponse, lowercase);
 
             string authValue = string.Format(CultureInfo.InvariantCulture, "Digest username=\"{0}\", " +
                                                                            "realm=\"{1}\", " +
@@ -199,7 +199,7 @@ namespace SymeZa.AirTunes.Net {
                                                                            realm,
                                                                            nonce,
                                                                            this.URI,
-                                                                           nonceVal);
+                                                                           digestResponse);
 
             SetHeaderValue("Authorization", authValue);
         }

@@ -322,16 +322,16 @@ namespace SymeZa.AirTunes.SSR
             {
                 try
                 {
-                    string tempname = "";
+                    string speakerLongIdentifier = "";
                     if (s.SpeakerType == AudioDestinationType.Local)
                     {
-                        tempname = "com.symeza.airfoil.LocalSpeaker";
+                        speakerLongIdentifier = "com.symeza.airfoil.LocalSpeaker";
                     }
                     else
                     {
-                        tempname = s.Identifier;
+                        speakerLongIdentifier = s.Identifier;
                     }
-                    if (tempname.Equals(longIdentifier))
+                    if (speakerLongIdentifier.Equals(longIdentifier))
                     {
 
                         SSRSpeakerDictionary d = BuildSpeakerListEntry(s);
@@ -379,16 +379,16 @@ namespace SymeZa.AirTunes.SSR
             foreach (var s in speakers)
             {
                 
-                string tempname = "";
+                string speakerLongIdentifier = "";
                 if (s.SpeakerType == AudioDestinationType.Local)
                 {
-                    tempname = "com.symeza.airfoil.LocalSpeaker";
+                    speakerLongIdentifier = "com.symeza.airfoil.LocalSpeaker";
                 }
                 else
                 {
-                    tempname = s.Identifier;
+                    speakerLongIdentifier = s.Identifier;
                 }
-                if (tempname.Equals(longIdentifier))
+                if (speakerLongIdentifier.Equals(longIdentifier))
                 {
                     s.Volume = (float)msg.Volume.Value;
                     replymsg.Success = true;

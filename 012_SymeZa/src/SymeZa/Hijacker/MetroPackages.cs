@@ -68,16 +68,16 @@ namespace SymeZa.Hijacker
                      pkg.Icon = GetMetroIcon(pkg);
 
                      // PackageID is split at its first and last underscore. For
-                     // "Porthole.Beta_1.9.2500.0_x86__57ysxqrxxyrxc", part1 is "Porthole.Beta" and
-                     // part2 is "57ysxqrxxyrxc", giving TempStorageFolder
+                     // "Porthole.Beta_1.9.2500.0_x86__57ysxqrxxyrxc", packageName is "Porthole.Beta" and
+                     // publisherId is "57ysxqrxxyrxc", giving TempStorageFolder
                      // "Porthole.Beta_57ysxqrxxyrxc".
                      int start = pkg.PackageID.IndexOf("_");
-                     string part1 = pkg.PackageID.Substring(0, start);
+                     string packageName = pkg.PackageID.Substring(0, start);
 
                      int lastIndex = pkg.PackageID.LastIndexOf("_") + 1;
-                     string part2 = pkg.PackageID.Substring(lastIndex);
+                     string publisherId = pkg.PackageID.Substring(lastIndex);
 
-                     pkg.TempStorageFolder = string.Format("{0}_{1}", part1, part2);
+                     pkg.TempStorageFolder = string.Format("{0}_{1}", packageName, publisherId);
 
                      _packages.Add(pkg);
                   }
@@ -189,9 +189,9 @@ namespace SymeZa.Hijacker
                   // "SpotifyAB.SpotifyMusic_1.9.2.791.g41c298f5_x86__2p29v6kracfwe" this is
                   // "2p29v6kracfwe", giving "SpotifyAB.SpotifyMusic_2p29v6kracfwe".
                   int lastIndex = directoryname.LastIndexOf("_") + 1;
-                  string part2 = directoryname.Substring(lastIndex);
+                  string publisherId = directoryname.Substring(lastIndex);
 
-                  pkg.TempStorageFolder = string.Format("{0}_{1}", pkg.PackageID, part2);
+                  pkg.TempStorageFolder = string.Format("{0}_{1}", pkg.PackageID, publisherId);
 
                   _packages.Add(pkg);
                }

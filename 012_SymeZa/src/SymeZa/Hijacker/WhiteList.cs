@@ -407,9 +407,9 @@ namespace SymeZa.Hijacker
                         fs.SetLength(0);
                         using (StreamWriter sw = new StreamWriter(fs))
                         {
-                            foreach(String kleenexLine in lines)
+                            foreach(String keptLine in lines)
                             {
-                                sw.WriteLine(kleenexLine);
+                                sw.WriteLine(keptLine);
                             }
                         }
                     }
