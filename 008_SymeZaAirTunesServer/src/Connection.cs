@@ -620,7 +620,7 @@ namespace SymeZa.AirTunes.Server
             void RtspConnectionDelegate.SetSamplesPerPacket(uint samplesPerPacket)
             {
                 // Samples per packet reach the control channel, which works with RTP timestamps.
-                mRTPControlConnection.SamplesPerPacket = (uint)samplesPerPacket;
+                mRTPControlConnection.SamplesPerPacket = samplesPerPacket;
             }
 
             /// <summary>

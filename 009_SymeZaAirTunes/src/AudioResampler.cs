@@ -181,7 +181,7 @@ namespace SymeZa.AirTunes
 				x3 = src[pos]; // 4 points to interpolate
 
 				// find channel 0 interpolated output
-				s_hist = (short)x1 - (short)x2;
+				s_hist = x1 - x2;
 				double value = x1 + alpha * (3.0f * (x2-s_hist) - 2.0f * x0 - x3) + beta * (x0 - x1 - s_hist) + alpha3 * (3.0f * s_hist + x3 - x0);
 				dst[dst_pos] = DoubleToInt16(value);
 
@@ -203,7 +203,7 @@ namespace SymeZa.AirTunes
 				x3 = src[pos+1]; // 4 points to interpolate
 
 				// find channel 1 interpolated output
-				s_hist = (short)x1 - (short)x2;
+				s_hist = x1 - x2;
 				value = x1 + alpha * (3.0f * (x2-s_hist) - 2.0f * x0 - x3) + beta * (x0 - x1 - s_hist) + alpha3 * (3.0f * s_hist + x3 - x0);
 				dst[dst_pos+1] = DoubleToInt16(value);
 				
@@ -242,7 +242,7 @@ namespace SymeZa.AirTunes
 				short x2 = src[pos-2]; // current - 1idx
 				short x3 = src[pos]; // 4 points to interpolate
 
-				int s_hist = (short)x1 - (short)x2;
+				int s_hist = x1 - x2;
 				double value = x1 + alpha * (3.0f * (x2-s_hist) - 2.0f * x0 - x3) + beta * (x0 - x1 - s_hist) + alpha3 * (3.0f * s_hist + x3 - x0);
 				dst[dst_pos] = DoubleToInt16(value);
 
@@ -252,7 +252,7 @@ namespace SymeZa.AirTunes
 				x2 = src[pos-1];
 				x3 = src[pos+1]; // 4 points to interpolate
 
-				s_hist = (short)x1 - (short)x2;
+				s_hist = x1 - x2;
 				value = x1 + alpha * (3.0f * (x2-s_hist) - 2.0f * x0 - x3) + beta * (x0 - x1 - s_hist) + alpha3 * (3.0f * s_hist + x3 - x0);
 				dst[dst_pos+1] = DoubleToInt16(value);
 				

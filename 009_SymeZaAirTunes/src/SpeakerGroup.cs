@@ -63,7 +63,7 @@ namespace SymeZa.AirTunes
             get 
             {
                 // Reports the state last set by SetState, not anything gathered from the members.
-                return (ConnectionState)this.mState; 
+                return this.mState; 
             }
         }
         #endregion

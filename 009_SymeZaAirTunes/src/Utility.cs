@@ -100,7 +100,7 @@ namespace SymeZa.AirTunes
 						if (encryptedPartialBytes.Length == data.Length) 
 						{
 							// If the whole packet was encrypted we can just return
-							Result = (byte[])encryptedPartialBytes;
+							Result = encryptedPartialBytes;
 						} 
 						else 
 						{

@@ -231,7 +231,7 @@ namespace SymeZa.SlipstreamRemote
             IPAddress[] sortedAddressV4 = addresses.ToArray();
 
             // Sorting uses the IPv4 preference comparer, then the order is logged for diagnosis.
-            Array.Sort(sortedAddressV4, (IComparer<IPAddress>)nc);
+            Array.Sort(sortedAddressV4, nc);
             Logger.Write("Sorting addresses:");
             foreach (IPAddress add in sortedAddressV4)
                 Logger.Write("{0}", add);

@@ -214,7 +214,7 @@ namespace SymeZa.Transduction
 			LoadPresets();
 
 			// Starts flat.
-			Band32 = Band64 = Band125 = Band250 = Band500 = Band1K = Band2K = Band4K = Band8K = Band16K = (float)0.5f;
+			Band32 = Band64 = Band125 = Band250 = Band500 = Band1K = Band2K = Band4K = Band8K = Band16K = 0.5f;
 		}
 
 		/// <summary>

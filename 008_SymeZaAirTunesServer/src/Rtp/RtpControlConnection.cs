@@ -67,7 +67,7 @@ namespace SymeZa.AirTunes.Server.Rtp
         public uint SamplesPerPacket
         {
             set {
-                mSamplesPerPacket = (uint) value;
+                mSamplesPerPacket = value;
             }
             get {
                 return mSamplesPerPacket;

@@ -34,7 +34,7 @@ namespace SymeZa.AirTunes.Net
                 }
 
                 var code = DAAPTypes.IDForName(entry.Key);
-                blocks.Add (new DaapStringBlock(code, entry.Value) as DaapBlock);
+                blocks.Add (new DaapStringBlock(code, entry.Value));
             }
 
             var block = new DaapContainerBlock (DAAPTypes.IDForName ("dmap.listingitem"), blocks);

@@ -390,7 +390,7 @@ namespace SymeZa.AirTunes.SSR
                 }
                 if (speakerLongIdentifier.Equals(longIdentifier))
                 {
-                    s.Volume = (float)msg.Volume.Value;
+                    s.Volume = msg.Volume.Value;
                     replymsg.Success = true;
                     break;
                 }

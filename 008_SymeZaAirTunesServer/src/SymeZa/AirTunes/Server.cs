@@ -256,7 +256,7 @@ namespace SymeZa.AirTunes
 			private static string MachineString {
 				get {
 					// Gives strings such as "Win32NT.6", sent as the "ramach" TXT value.
-					return String.Format ((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture, "{0}.{1}", System.Environment.OSVersion.Platform, System.Environment.OSVersion.Version.Major);
+					return String.Format (System.Globalization.CultureInfo.InvariantCulture, "{0}.{1}", System.Environment.OSVersion.Platform, System.Environment.OSVersion.Version.Major);
 				}
 			}
 
