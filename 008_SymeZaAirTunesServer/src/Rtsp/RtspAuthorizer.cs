@@ -36,8 +36,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 				return false;
 			}
 			
-			bool result = IsAuthStringGood(authHeader);
-			return result;
+			return IsAuthStringGood(authHeader);
 		}
 		
 		public static Dictionary<string, string> GenerateUnauthorizedHeaders()
@@ -130,8 +129,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			string toHashLast = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", firstHash, authDict["nonce"], secondHash);
 			string finalHash = ComputeHash(toHashLast);
 			
-			bool result = string.Equals(finalHash, authDict["response"], StringComparison.OrdinalIgnoreCase);
-			return result;
+			return string.Equals(finalHash, authDict["response"], StringComparison.OrdinalIgnoreCase);
 		}
 		
 		private static string ComputeHash(string str)

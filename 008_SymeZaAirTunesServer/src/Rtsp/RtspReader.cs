@@ -23,8 +23,7 @@ namespace SymeZa.AirTunes.Server.Rtsp
 		public RtspRequest ReadRequest()
 		{
 			IList<string> requestLines = ReadRequsetLines();
-			RtspRequest request = RequestFromLines(requestLines);
-			return request;
+			return RequestFromLines(requestLines);
 		}
 		
 		private RtspRequest RequestFromLines(IList<string> lines)

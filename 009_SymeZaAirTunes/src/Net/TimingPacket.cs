@@ -91,8 +91,7 @@ namespace SymeZa.AirTunes.Net
                 return null;
             }
 
-            TimingPacket packet = new TimingPacket(header, packetData);
-            return packet;
+            return new TimingPacket(header, packetData);
         }
 
         RtpHeader mRTPHeader;

@@ -751,8 +751,7 @@ namespace SymeZa.AirTunes.SSR
 
                 if (keys.ContainsKey("machineModel"))
                 {
-                    string modelname = "com.microsoft.win32";
-                    metadata.MachineModel = modelname;
+                    metadata.MachineModel = "com.microsoft.win32";
                 }
 
                 if (keys.ContainsKey("remoteControlAvailable"))

@@ -17,9 +17,7 @@ namespace SymeZa.AirTunes.Server.Rtp.Audio
 		{			
 			try {
 				uint size = 0;		
-				byte[] output = _Alac.DecodeFrame( data, ref size );
-			
-				return output;
+				return _Alac.DecodeFrame( data, ref size );
 			} catch ( Exception ex ) {
 				Logger.SharedLogger.Write( "Got bad alac data." );
 				Logger.SharedLogger.Write( ex.ToString() );

@@ -244,8 +244,7 @@ namespace SymeZa.Hijacker.Source.Scripting
 
         public override string GetTrackTitle()
         {
-            var responseFromScript = SendMessage(kRequestTrackTitle);
-            return responseFromScript;
+            return SendMessage(kRequestTrackTitle);
         }
 
         public override string GetTrackArtist()
