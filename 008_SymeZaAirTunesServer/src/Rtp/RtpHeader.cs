@@ -52,7 +52,7 @@ namespace SymeZa.AirTunes.Server.Rtp
 
 		public static RtpHeader PacketFromData(byte[] data)
 		{
-			if (data.Length < 4)
+			if (data.Length < kRTPHeaderSize)
 			{
 				return null;
 			}
@@ -88,7 +88,7 @@ namespace SymeZa.AirTunes.Server.Rtp
 		{
 			get
 			{
-				byte[] outData = new byte[4];
+				byte[] outData = new byte[kRTPHeaderSize];
 				outData[0] = 0x80;
 				if (Extension)
 				{

@@ -51,7 +51,7 @@ namespace SymeZa.AirTunes.Net
         public static RtpHeader PacketFromData(byte[] data)
         {
             // Only the length is checked; the version bits in byte 0 are not validated.
-            if (data.Length < 4)
+            if (data.Length < kRTPHeaderSize)
             {
                 return null;
             }

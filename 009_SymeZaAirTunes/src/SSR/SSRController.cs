@@ -271,7 +271,7 @@ namespace SymeZa.AirTunes.SSR
             SSRSpeakerDictionary d = new SSRSpeakerDictionary();
             if (s.SpeakerType == AudioDestinationType.Local)
             {
-                d.LongIdentifier = "com.symeza.airfoil.LocalSpeaker";
+                d.LongIdentifier = LocalSpeaker.kIdentifier;
             }
             else
             {
@@ -325,7 +325,7 @@ namespace SymeZa.AirTunes.SSR
                     string speakerLongIdentifier = "";
                     if (s.SpeakerType == AudioDestinationType.Local)
                     {
-                        speakerLongIdentifier = "com.symeza.airfoil.LocalSpeaker";
+                        speakerLongIdentifier = LocalSpeaker.kIdentifier;
                     }
                     else
                     {
@@ -382,7 +382,7 @@ namespace SymeZa.AirTunes.SSR
                 string speakerLongIdentifier = "";
                 if (s.SpeakerType == AudioDestinationType.Local)
                 {
-                    speakerLongIdentifier = "com.symeza.airfoil.LocalSpeaker";
+                    speakerLongIdentifier = LocalSpeaker.kIdentifier;
                 }
                 else
                 {

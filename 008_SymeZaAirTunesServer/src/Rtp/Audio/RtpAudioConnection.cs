@@ -190,7 +190,7 @@ namespace SymeZa.AirTunes.Server.Rtp.Audio
 
 		public void SetNowPlayingTimestamp(UInt64 timestamp, TimeSpan remoteTime)
 		{
-			double playbackTime = timestamp / 44100.0;
+			double playbackTime = timestamp / RtpTiming.kTimestampsPerSec;
 			mTimestampDelta = playbackTime - remoteTime.TotalSeconds;
 			mHaveTimestampDelta = true;
 			UpdateDeltas();

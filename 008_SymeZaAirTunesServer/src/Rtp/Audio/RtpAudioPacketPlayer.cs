@@ -45,7 +45,7 @@ namespace SymeZa.AirTunes.Server.Rtp.Audio
 			byte[] data = packet.DecodedAudioData(mAESKey, mAESIV);
 			UInt64 fullTimestamp = mTimestampFixer.FullTimestampForTimestamp(packet.Timestamp);
 	
-			double seconds = fullTimestamp / 44100.0;
+			double seconds = fullTimestamp / RtpTiming.kTimestampsPerSec;
 	
 			mAudioPlayer.Play(data, seconds);
 	
