@@ -79,7 +79,7 @@ namespace SymeZa.AirTunes.Net
             FD_READ = 1 << 0,
             FD_WRITE = 1 << 1,
             FD_OOB = 1 << 2,
-            RF_ACCEPT = 1 << 3,
+            FD_ACCEPT = 1 << 3,
             FD_CONNECT = 1 << 4,
             FD_CLOSE = 1 << 5,
             FD_QOS = 1 << 6,
