@@ -130,7 +130,7 @@ namespace SymeZa.Hijacker
                   var executableID = "Application";  // default value before attempting to parse
 
                   // Get the Executable name. As these Windows Store Applications are Win 10+ (1511+) we're using UWP AppContainers now.
-                  // Thus use the Application node's id, OR use the more modern "Executable" attribute if present. SPO-6070/SPO-6067
+                  // Thus use the Application node's id, OR use the more modern "Executable" attribute if present.
                   executableID = packageXml.GetElementsByTagName("Application")[0].Attributes["Id"].Value;
                   // When the Application node has an Executable attribute, it replaces the Id
                   // value read just above.
