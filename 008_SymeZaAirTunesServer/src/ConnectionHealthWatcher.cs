@@ -40,13 +40,7 @@ namespace SymeZa.AirTunes.Server
 			// Only a recovery needs an immediate check. While Healthy, the pending timer
 			// re-evaluates on its own.
 			if (!healthy) {
-				// On this path CheckHealth is marshalled onto the Invokable's thread, so
-				// HealthChanged handlers run there.
-				if (Server.Invokable.InvokeRequired) {
-					Server.Invokable.Invoke (new MethodInvoker (() => CheckHealth ()), null);
-				} else {
-					CheckHealth ();
-				}
+				CheckHealthOnInvokable ();
 			}
 		}
 
@@ -101,18 +95,20 @@ namespace SymeZa.AirTunes.Server
 			lock (mLock) {
 				mRunning = true;
 				if (mTimer == null) {
-					mTimer = new System.Threading.Timer ((state) => {
-						if (Server.Invokable.InvokeRequired) {
-							Server.Invokable.Invoke (new MethodInvoker (() => CheckHealth ()), null);
-						} else {
-							CheckHealth ();
-						}
-					}, null, 1000, Timeout.Infinite);
+					mTimer = new System.Threading.Timer ((state) => CheckHealthOnInvokable (), null, 1000, Timeout.Infinite);
 				}
 			}
 			// Stamps a fresh receive time so the watcher starts Healthy instead of measuring from
 			// an old packet or from DateTime.MinValue.
 			NotePacketReceived ();
+			CheckHealthOnInvokable ();
+		}
+
+		/// <summary>
+		/// CheckHealth marshalled onto the Invokable's thread, so HealthChanged handlers run there.
+		/// </summary>
+		private void CheckHealthOnInvokable ()
+		{
 			if (Server.Invokable.InvokeRequired) {
 				Server.Invokable.Invoke (new MethodInvoker (() => CheckHealth ()), null);
 			} else {
