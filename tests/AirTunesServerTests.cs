@@ -254,6 +254,11 @@ namespace SymeZa.Tests {
                     Assert.Equal(200, client.Send("OPTIONS", "*", out _, null, null, "Authorization", Digest("secret", nonce)));
                     Assert.Equal(200, client.Send("ANNOUNCE", contentType: "application/sdp", body: Sdp));
                     client.Send("TEARDOWN");
+                    // A new session authorizes with a nonce it was given, once: not a used one, nor one of its own.
+                    using(var again = new RtspTestClient(_fixture.Port)) {
+                        Assert.Equal(401, again.Send("OPTIONS", "*", out _, null, null, "Authorization", Digest("secret", nonce)));
+                        Assert.Equal(401, again.Send("OPTIONS", "*", out _, null, null, "Authorization", Digest("secret", "0123456789ABCDEF")));
+                    }
                 }
             } finally {
                 Properties.PasswordEnabled = false;

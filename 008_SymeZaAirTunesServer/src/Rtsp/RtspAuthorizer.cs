@@ -13,6 +13,9 @@ namespace SymeZa.AirTunes.Server.Rtsp
 	{
 		private RtspAuthorizer() { }
 		
+		// The nonces sent in challenges and not yet answered; each is good for one authorization.
+		private static readonly HashSet<string> sIssuedNonces = new HashSet<string>();
+		
 		private static string Password
 		{
 			get { return Properties.Password; }
@@ -66,6 +69,10 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			for(int ii=0; ii<length; ++ii)
 			{
 				builder.Append("0123456789ABCDEF"[randomBytes[ii] % 16]);
+			}
+			lock(sIssuedNonces)
+			{
+				sIssuedNonces.Add(builder.ToString());
 			}
 			return builder.ToString();
 		}
@@ -129,7 +136,15 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			string toHashLast = string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2}", firstHash, authDict["nonce"], secondHash);
 			string finalHash = ComputeHash(toHashLast);
 			
-			return string.Equals(finalHash, authDict["response"], StringComparison.OrdinalIgnoreCase);
+			if(string.Equals(finalHash, authDict["response"], StringComparison.OrdinalIgnoreCase) == false)
+			{
+				return false;
+			}
+			//Only a nonce this server issued, and only once
+			lock(sIssuedNonces)
+			{
+				return sIssuedNonces.Remove(authDict["nonce"]);
+			}
 		}
 		
 		private static string ComputeHash(string str)
