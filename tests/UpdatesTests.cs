@@ -31,6 +31,14 @@ namespace SymeZa.Tests {
                     answer = string.Join("|", r.checkSucceeded, r.wasAutoCheck, r.isNewer, r.version, r.downloadURL);
                     done.Set();
                 }, args[2] == "silent", usage);
+            } else if(args[1] == "key") {
+                // The receiver's key fetcher, as its AudioController makes it, with no key fetched yet.
+                var fetcher = new AirfoilSpeakers.ATKeyFetcher(AirfoilSpeakers.Settings.LoadFromFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pref")));
+                fetcher.KeyChanged += (sender, e) => {
+                    answer = "key version " + e.Key.ATKeyVersion;
+                    done.Set();
+                };
+                fetcher.UpdateKey();
             } else {
                 new DevNews(Bundle).CheckForNews(r => {
                     answer = string.Join("|", r.checkSucceeded, r.newsUUID, r.displayNews, r.newsDisplayLimit, r.fullNewsURL,
@@ -87,12 +95,14 @@ namespace SymeZa.Tests {
         }
 
         [Fact]
-        public void UpdateCheckWithNoServerFails() {
+        public void UpdateCheckWithNoServerFailsAndTheReceiverKeepsItsStoredKey() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var site = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Assert.Equal("False|True|False||", Check(site, "update", "silent"));
+            // The stored key (version 0 in new settings) still reaches the server.
+            Assert.Equal("key version 0", Check(site, "key"));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace SymeZa.AirfoilSpeakers
 		/// <summary>
 		/// Either starts an asynchronous download or, when the stored key is recent enough, raises
 		/// KeyChanged at once from settings. When a download starts, KeyChanged is raised later
-		/// from the response callback.
+		/// from the response callback, with the stored key if the download fails.
 		/// </summary>
 		public void UpdateKey()
 		{
@@ -53,6 +53,7 @@ namespace SymeZa.AirfoilSpeakers
 				catch (Exception e)
 				{
 					Logger.Write("Exception while downloading new key: {0}", e);
+					LoadKeyFromSettings();
 				}
 			}
 			else
@@ -102,10 +103,11 @@ namespace SymeZa.AirfoilSpeakers
 			{
 				Logger.Write("Exception while parsing key fetch response {0}", e);
 
-				// Reloads the stored key and writes it back unchanged; no KeyChanged event is
-				// raised on failure.
+				// Reloads the stored key and writes it back unchanged; KeyChanged then hands on
+				// the stored key.
 				ATKey key = new ATKey(_appSettings);
 				key.Save();
+				LoadKeyFromSettings();
 			}
 		}
 
