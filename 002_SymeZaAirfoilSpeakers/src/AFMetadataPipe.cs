@@ -67,12 +67,13 @@ namespace SymeZa.AirfoilSpeakers
 
 		public void Close()
 		{
+			_listen = false;
 			if (_pipe != null)
 			{
 				_pipe.Close();
 			}
 
-			if (_messageThread != null && _messageThread.ThreadState == ThreadState.Running)
+			if (_messageThread != null && _messageThread.IsAlive)
 			{
 				// The ThreadAbortException this raises is caught in HandleConnections.
 				_messageThread.Abort();
