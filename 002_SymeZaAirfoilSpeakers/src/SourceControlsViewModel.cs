@@ -264,12 +264,11 @@ namespace SymeZa.AirfoilSpeakers
 				return;
 			}
 
-			// While CurrentTrack is still null, this only sets it to empty. Artist and title are
-			// formatted from the next call on.
+			// While CurrentTrack is still null, it is set to empty first; artist and title are
+			// formatted below, so a track already playing shows at once.
 			if(CurrentTrack == null)
 			{
 				CurrentTrack = "";
-				return;
 			}
 			
 			string newTrack;
