@@ -298,7 +298,7 @@ namespace SymeZa.AirTunes.Net
                         if (_currentConnection != null)
                         {
                             // Sends to the default remote endpoint set by Connect.
-                            result = _currentConnection.Send(dgram, dgram.Length);
+                            result = _currentConnection.Send(dgram, bytes);
                             break;
                         }
                         else 
