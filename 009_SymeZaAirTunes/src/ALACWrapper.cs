@@ -28,7 +28,7 @@ namespace SymeZa.AirTunes
 
         /// <summary>
         /// Returns a fixed 3521-byte buffer; outSize is set by the native encoder, and after an
-        /// exception it is the input length.
+        /// exception it is 0, as nothing was encoded.
         /// </summary>
         internal byte[] EncodeFrame(byte[] data, ref int outSize)
         {
@@ -60,7 +60,7 @@ namespace SymeZa.AirTunes
             catch (Exception e)
             {
                 Logger.Write("Exception while decoding ALAC data: {0}", e);
-                outSize = data.Length;
+                outSize = 0;
             }
             finally
             {
