@@ -70,11 +70,12 @@ namespace SymeZa.AirTunes.Server.Rtsp
 			{
 				builder.Append("0123456789ABCDEF"[randomBytes[ii] % 16]);
 			}
+			string nonce = builder.ToString();
 			lock(sIssuedNonces)
 			{
-				sIssuedNonces.Add(builder.ToString());
+				sIssuedNonces.Add(nonce);
 			}
-			return builder.ToString();
+			return nonce;
 		}
 		
 		public static bool IsAuthStringGood(string authString)
